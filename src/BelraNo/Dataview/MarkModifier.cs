@@ -1,0 +1,9 @@
+namespace BelraNo.Dataview;
+
+/// <summary>
+/// Flags the property that records who last changed the record; it applies to properties only.
+/// </summary>
+[AttributeUsage(AttributeTargets.Property, Inherited = true)]
+public class MarkModifier : Attribute {
+
+}

@@ -1,0 +1,27 @@
+using Microsoft.AspNetCore.Mvc.Filters;
+using SqlSugar;
+
+namespace BelraNo.SqlSugarSupport.Attributes;
+
+[AttributeUsage(AttributeTargets.Method, Inherited = false)]
+public class AutoTransactionAttribute(ISqlSugarClient sqlClient) : Attribute, IAsyncActionFilter
+{
+    private readonly ISqlSugarClient SqlClient = sqlClient;
+
+    public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
+    {
+        try
+        {
+            // Begins before the action runs so every query it issues joins this transaction.
+            await SqlClient.Ado.BeginTranAsync();
+            await next();
+            // Reached only when the action completes without throwing.
+            await SqlClient.Ado.CommitTranAsync();
+        }
+        catch
+        {
+            // Any exception from begin, the action or commit undoes the action's writes.
+            await SqlClient.Ado.RollbackTranAsync();
+        }
+    }
+}
