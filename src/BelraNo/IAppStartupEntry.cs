@@ -4,7 +4,7 @@ using Microsoft.OpenApi.Models;
 using Newtonsoft.Json;
 using SqlSugar;
 using Swashbuckle.AspNetCore.SwaggerGen;
-using static BelraNo.App;
+using static BelraNo.SysaLio;
 
 namespace BelraNo
 {

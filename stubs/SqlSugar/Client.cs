@@ -1,0 +1,267 @@
+// Stand-in for SqlSugar (not served by any registry here): the client, its configuration,
+// ADO access over MySqlConnector/Dapper, AOP events and entity metadata.
+using System.Data;
+using System.Reflection;
+
+namespace SqlSugar;
+
+public class ConnectionConfig
+{
+    public string ConfigId { get; set; }
+    public DbType DbType { get; set; } = DbType.MySql;
+    public string ConnectionString { get; set; }
+    public bool IsAutoCloseConnection { get; set; }
+    public InitKeyType InitKeyType { get; set; } = InitKeyType.Attribute;
+    public ConfigureExternalServices ConfigureExternalServices { get; set; } = new();
+}
+
+public class ConfigureExternalServices
+{
+    public Action<PropertyInfo, EntityColumnInfo> EntityService { get; set; }
+    public Action<Type, EntityInfo> EntityNameService { get; set; }
+    public List<SqlFuncExternal> SqlFuncServices { get; set; }
+}
+
+public class EntityInfo
+{
+    public Type Type { get; set; }
+    public string EntityName { get; set; }
+    public string DbTableName { get; set; }
+    public List<EntityColumnInfo> Columns { get; set; } = new();
+}
+
+public class EntityColumnInfo
+{
+    public PropertyInfo PropertyInfo { get; set; }
+    public string PropertyName { get; set; }
+    public string DbColumnName { get; set; }
+    public string DbTableName { get; set; }
+    public Type EntityType { get; set; }
+    public bool IsPrimarykey { get; set; }
+    public bool IsIdentity { get; set; }
+    public bool IsNullable { get; set; }
+    public bool IsIgnore { get; set; }
+    public int Length { get; set; }
+    public int DecimalDigits { get; set; }
+    public string DataType { get; set; }
+    public string DefaultValue { get; set; }
+    public bool IsOnlyIgnoreInsert { get; set; }
+    public bool IsOnlyIgnoreUpdate { get; set; }
+    public bool IsEnableUpdateVersionValidation { get; set; }
+    public object SqlParameterDbType { get; set; }
+    public Type UnderType { get; set; }
+}
+
+public class SugarParameter
+{
+    public SugarParameter(string name, object value)
+    {
+        ParameterName = name;
+        Value = value;
+    }
+    public string ParameterName { get; set; }
+    public object Value { get; set; }
+    public System.Data.DbType DbType { get; set; }
+}
+
+public class SqlSugarException : Exception
+{
+    public SqlSugarException(string message, Exception inner, string sql, object parametres) : base(message, inner)
+    {
+        Sql = sql;
+        Parametres = parametres;
+    }
+    public string Sql { get; }
+    public object Parametres { get; }
+}
+
+public class StackTraceInfo
+{
+    public string FirstFileName { get; set; }
+    public int FirstLine { get; set; }
+    public string FirstMethodName { get; set; }
+    public List<string> Frames { get; set; } = new();
+    public override string ToString() => string.Join(Environment.NewLine, Frames);
+}
+
+public enum DataFilterType { UpdateByObject = 0, InsertByObject = 1, DeleteByObject = 2 }
+
+public class DataFilterModel
+{
+    public DataFilterType OperationType { get; set; }
+    public EntityColumnInfo EntityColumnInfo { get; set; }
+    public object EntityValue { get; set; }
+    public string PropertyName => EntityColumnInfo?.PropertyName;
+    public object EntityColumnValue => EntityColumnInfo?.PropertyInfo?.GetValue(EntityValue);
+}
+
+public class DataAfterModel
+{
+    public List<EntityColumnInfo> EntityColumnInfos { get; set; }
+    public object EntityValue { get; set; }
+}
+
+public enum DiffType { insert, update, delete }
+
+public class DiffLogModel
+{
+    public DiffType DiffType { get; set; }
+    public string Sql { get; set; }
+    public SugarParameter[] Parameters { get; set; }
+    public object BusinessData { get; set; }
+    public TimeSpan? Time { get; set; }
+}
+
+public class AopProvider
+{
+    public Action<string, SugarParameter[]> OnLogExecuting { get; set; }
+    public Action<string, SugarParameter[]> OnLogExecuted { get; set; }
+    public Action<SqlSugarException> OnError { get; set; }
+    public Action<object, DataFilterModel> DataExecuting { get; set; }
+    public Action<object, DataAfterModel> DataExecuted { get; set; }
+    public Action<DiffLogModel> OnDiffLogEvent { get; set; }
+}
+
+public interface IAdo
+{
+    int CommandTimeOut { get; set; }
+    TimeSpan SqlExecutionTime { get; }
+    StackTraceInfo SqlStackTrace { get; }
+    void BeginTran();
+    void CommitTran();
+    void RollbackTran();
+    Task BeginTranAsync();
+    Task CommitTranAsync();
+    Task RollbackTranAsync();
+    int ExecuteCommand(string sql, params SugarParameter[] parameters);
+    Task<int> ExecuteCommandAsync(string sql, params SugarParameter[] parameters);
+    object GetScalar(string sql, params SugarParameter[] parameters);
+    Task<object> GetScalarAsync(string sql, params SugarParameter[] parameters);
+}
+
+public interface ITenant
+{
+    void BeginTran();
+    void CommitTran();
+    void RollbackTran();
+    Task BeginTranAsync();
+    Task CommitTranAsync();
+    Task RollbackTranAsync();
+}
+
+public interface ICodeFirst
+{
+    void InitTables(Type entityType);
+    void InitTables(params Type[] entityTypes);
+}
+
+public interface ISugarDataConverter
+{
+    SugarParameter ParameterConverter<T>(object columnValue, int columnIndex);
+    T QueryConverter<T>(IDataRecord dataRecord, int dataRecordIndex);
+}
+
+public static class SnowFlakeSingle
+{
+    public static int WorkId { get; set; } = 1;
+    public static int DatacenterId { get; set; } = 1;
+    /// <summary>The next id of this process (41-bit ms time, worker and datacenter, sequence).</summary>
+    public static long NextId() => throw new NotImplementedException();
+}
+
+public static class StaticConfig
+{
+    public static Type DynamicExpressionParserType { get; set; }
+    public static object DynamicExpressionParsingConfig { get; set; }
+}
+
+public static class UtilMethods
+{
+    /// <summary>SQL text with each parameter replaced by its literal value, for logs.</summary>
+    public static string GetNativeSql(string sql, SugarParameter[] pars) => throw new NotImplementedException();
+}
+
+public interface ISqlSugarClient
+{
+    ConnectionConfig CurrentConnectionConfig { get; }
+    AopProvider Aop { get; }
+    IAdo Ado { get; }
+    ICodeFirst CodeFirst { get; }
+    EntityMaintenance EntityMaintenance { get; }
+    IContextMethods Utilities { get; }
+    QueryFilterProvider QueryFilter { get; }
+    ITenant AsTenant();
+    ISugarQueryable<T> Queryable<T>();
+    ISugarQueryable<T> Queryable<T>(string shortName);
+    ISugarQueryable<T> SqlQueryable<T>(string sql) where T : class, new();
+    QueryMethodInfo QueryableByObject(Type entityType, string shortName);
+    IInsertable<T> Insertable<T>(T insertObj) where T : class, new();
+    IUpdateable<T> Updateable<T>() where T : class, new();
+    IUpdateable<T> Updateable<T>(T updateObj) where T : class, new();
+    IDeleteable<T> Deleteable<T>() where T : class, new();
+    IStorageable<T> Storageable<T>(List<T> dataList) where T : class, new();
+    IStorageable<T> Storageable<T>(T data) where T : class, new();
+    InsertNavTaskInit<T, T> InsertNav<T>(T data) where T : class, new();
+    UpdateNavTaskInit<T, T> UpdateNav<T>(T data) where T : class, new();
+    DeleteNavTaskInit<T, T> DeleteNav<T>(T data) where T : class, new();
+}
+
+/// <summary>Entity metadata: table and column names after SugarTable/SugarColumn and the external services.</summary>
+public class EntityMaintenance
+{
+    internal EntityMaintenance(SqlSugarClient context) { Context = context; }
+    internal SqlSugarClient Context { get; }
+    public EntityInfo GetEntityInfo(Type type) => throw new NotImplementedException();
+    public EntityInfo GetEntityInfo<T>() => GetEntityInfo(typeof(T));
+    public string GetTableName(Type entityType) => GetEntityInfo(entityType).DbTableName;
+    public string GetTableName<T>() => GetTableName(typeof(T));
+    public string GetDbColumnName(string propertyName, Type entityType) => throw new NotImplementedException();
+}
+
+public class SqlSugarClient : ISqlSugarClient, IDisposable
+{
+    public SqlSugarClient(ConnectionConfig config) : this(config, null) { }
+    public SqlSugarClient(ConnectionConfig config, Action<SqlSugarClient> configAction) => throw new NotImplementedException();
+    public SqlSugarClient(List<ConnectionConfig> configs, Action<SqlSugarClient> configAction) : this(configs[0], configAction) { }
+
+    public ConnectionConfig CurrentConnectionConfig { get; protected set; }
+    public AopProvider Aop { get; } = new();
+    public IAdo Ado { get; protected set; }
+    public ICodeFirst CodeFirst { get; protected set; }
+    public EntityMaintenance EntityMaintenance { get; protected set; }
+    public IContextMethods Utilities { get; protected set; }
+    public QueryFilterProvider QueryFilter { get; } = new();
+
+    public ITenant AsTenant() => throw new NotImplementedException();
+
+    // ---- internal core used by the query and write builders ----
+    /// <summary>Rows read with a DbDataReader: T = object or Dictionary gives Dictionary&lt;string, object&gt; rows
+    /// (DBNull as null); an entity type is filled by column name (DbColumnName or PropertyName, any case),
+    /// with ISugarDataConverter columns read through QueryConverter; DataExecuted fires for each entity row.</summary>
+    internal Task<List<T>> QueryListAsync<T>(string sql, List<SugarParameter> pars) => throw new NotImplementedException();
+    internal Task<List<object>> QueryListAsync(Type type, string sql, List<SugarParameter> pars) => throw new NotImplementedException();
+    internal Task<int> ExecuteAsync(string sql, List<SugarParameter> pars) => throw new NotImplementedException();
+    internal Task<object> ScalarAsync(string sql, List<SugarParameter> pars) => throw new NotImplementedException();
+
+    public ISugarQueryable<T> Queryable<T>() => Queryable<T>(null);
+    public ISugarQueryable<T> Queryable<T>(string shortName) => throw new NotImplementedException();
+    public ISugarQueryable<T> SqlQueryable<T>(string sql) where T : class, new() => throw new NotImplementedException();
+    public QueryMethodInfo QueryableByObject(Type entityType, string shortName) => throw new NotImplementedException();
+    public IInsertable<T> Insertable<T>(T insertObj) where T : class, new() => throw new NotImplementedException();
+    public IUpdateable<T> Updateable<T>() where T : class, new() => throw new NotImplementedException();
+    public IUpdateable<T> Updateable<T>(T updateObj) where T : class, new() => throw new NotImplementedException();
+    public IDeleteable<T> Deleteable<T>() where T : class, new() => throw new NotImplementedException();
+    public IStorageable<T> Storageable<T>(List<T> dataList) where T : class, new() => throw new NotImplementedException();
+    public IStorageable<T> Storageable<T>(T data) where T : class, new() => Storageable(new List<T> { data });
+    public InsertNavTaskInit<T, T> InsertNav<T>(T data) where T : class, new() => new(this, new List<T> { data });
+    public UpdateNavTaskInit<T, T> UpdateNav<T>(T data) where T : class, new() => new(this, new List<T> { data });
+    public DeleteNavTaskInit<T, T> DeleteNav<T>(T data) where T : class, new() => new(this, new List<T> { data });
+
+    public void Dispose() => throw new NotImplementedException();
+}
+
+/// <summary>A client meant to be kept for the app's life; here the same as SqlSugarClient.</summary>
+public class SqlSugarScope : SqlSugarClient
+{
+    public SqlSugarScope(ConnectionConfig config, Action<SqlSugarClient> configAction) : base(config, configAction) { }
+}

@@ -1,0 +1,159 @@
+// Stand-in for SqlSugar (not served by any registry here): the query builder, conditional
+// models, query filters and the dynamic-LINQ helpers.
+using System.Linq.Expressions;
+
+namespace SqlSugar;
+
+public class RefAsync<T>
+{
+    public RefAsync() { }
+    public RefAsync(T value) { Value = value; }
+    public T Value { get; set; }
+    public static implicit operator RefAsync<T>(T value) => new(value);
+    public static implicit operator T(RefAsync<T> value) => value.Value;
+    public override string ToString() => Value?.ToString();
+}
+
+public class SelectModel
+{
+    public object FieldName { get; set; }
+    public string AsName { get; set; }
+}
+
+public class OrderByModel
+{
+    public object FieldName { get; set; }
+    public OrderByType OrderByType { get; set; }
+}
+
+public enum ConditionalType
+{
+    Equal = 0,
+    Like = 1,
+    GreaterThan = 2,
+    GreaterThanOrEqual = 3,
+    LessThan = 4,
+    LessThanOrEqual = 5,
+    In = 6,
+    NotIn = 7,
+    LikeLeft = 8,
+    LikeRight = 9,
+    NoEqual = 10,
+    IsNullOrEmpty = 11,
+    IsNot = 12,
+    NoLike = 13,
+    EqualNull = 14,
+}
+
+public enum WhereType { And = 0, Or = 1 }
+
+public interface IConditionalModel { }
+
+public class ConditionalModel : IConditionalModel
+{
+    public string FieldName { get; set; }
+    public string FieldValue { get; set; }
+    public ConditionalType ConditionalType { get; set; }
+    public string CSharpTypeName { get; set; }
+}
+
+public class ConditionalCollections : IConditionalModel
+{
+    public List<KeyValuePair<WhereType, ConditionalModel>> ConditionalList { get; set; } = new();
+}
+
+/// <summary>A nested group of conditions joined to the previous one by Key.</summary>
+public class ConditionalTree : IConditionalModel
+{
+    public List<KeyValuePair<WhereType, IConditionalModel>> ConditionalList { get; set; } = new();
+}
+
+public interface IContextMethods
+{
+    List<IConditionalModel> JsonToConditionalModels(string json);
+}
+
+public class QueryFilterProvider
+{
+    /// <summary>Applied to every query of an entity that implements (or is) T, until ClearFilter&lt;T&gt;.</summary>
+    public QueryFilterProvider AddTableFilter<T>(Expression<Func<T, bool>> expression) => throw new NotImplementedException();
+}
+
+public static class SqlFunc
+{
+    public static bool Contains(string thisValue, string parameterValue) => throw new NotSupportedException("Can only be used in expressions");
+    public static bool StartsWith(string thisValue, string parameterValue) => throw new NotSupportedException("Can only be used in expressions");
+    public static bool IsNullOrEmpty(object thisValue) => throw new NotSupportedException("Can only be used in expressions");
+}
+
+public class ExpressionContext { }
+
+public class MethodCallExpressionArgs
+{
+    public bool IsMember { get; set; }
+    public object MemberName { get; set; }
+    public object MemberValue { get; set; }
+}
+
+public class MethodCallExpressionModel
+{
+    public string Name { get; set; }
+    public List<MethodCallExpressionArgs> Args { get; set; } = new();
+}
+
+public class SqlFuncExternal
+{
+    public string UniqueMethodName { get; set; }
+    public Func<MethodCallExpressionModel, DbType, ExpressionContext, string> MethodValue { get; set; }
+}
+
+public static class DynamicCoreHelper
+{
+    /// <summary>Parses dynamic-LINQ text such as "new (u.Id, d.Name as DeptName)" over the named
+    /// parameters into a lambda whose parameters are those names.</summary>
+    public static LambdaExpression GetMember(Dictionary<string, Type> parameterDictionary, Type propertyType, FormattableString memberSql) => throw new NotImplementedException();
+    public static LambdaExpression GetWhere(Dictionary<string, Type> parameterDictionary, FormattableString whereSql) => throw new NotImplementedException();
+}
+
+public interface ISugarQueryable<T>
+{
+    ISugarQueryable<T> AS(string tableName, string shortName);
+    ISugarQueryable<T> AddJoinInfo(Type joinEntityType, Dictionary<string, Type> keyIsShortName_ValueIsType_Dictionary, FormattableString onExpString, JoinType type = JoinType.Left);
+    ISugarQueryable<T> ClearFilter<FilterType1>();
+    ISugarQueryable<T> Distinct();
+    ISugarQueryable<T> GroupBy(Expression<Func<T, object>> expression);
+    ISugarQueryable<T> GroupBy(string groupFileds);
+    ISugarQueryable<T> Having(Expression<Func<T, bool>> expression);
+    ISugarQueryable<T> MergeTable();
+    ISugarQueryable<T> OrderBy(string orderByFields);
+    ISugarQueryable<T> OrderBy(Expression<Func<T, object>> expression, OrderByType type = OrderByType.Asc);
+    ISugarQueryable<T> OrderByDescending(Expression<Func<T, object>> expression);
+    ISugarQueryable<T> OrderByPropertyName(string orderPropertyName, OrderByType? orderByType = null);
+    ISugarQueryable<T> Select(Expression expression);
+    ISugarQueryable<TResult> Select<TResult>(Expression expression);
+    ISugarQueryable<T> Select(List<SelectModel> models);
+    ISugarQueryable<T> Skip(int index);
+    ISugarQueryable<T> Take(int num);
+    ISugarQueryable<T> Where(Expression<Func<T, bool>> expression);
+    ISugarQueryable<T> Where(List<IConditionalModel> conditionalModels);
+    ISugarQueryable<T> Where(string whereString, object parameters = null);
+    ISugarQueryable<T> WhereIF(bool isWhere, Expression<Func<T, bool>> expression);
+    List<T> ToList();
+    Task<List<T>> ToListAsync();
+    Task<List<T>> ToPageListAsync(int pageNumber, int pageSize, RefAsync<int> totalNumber);
+    Task<List<T>> ToTreeAsync(string childPropertyName, string parentIdPropertyName, object rootValue, string primaryKeyPropertyName);
+    Task<int> CountAsync();
+    string ToSqlString();
+}
+
+/// <summary>A query over a type known only at run time (QueryableByObject).</summary>
+public class QueryMethodInfo
+{
+    public QueryMethodInfo Select(string expShortName, FormattableString expSelect, Type resultType) => throw new NotImplementedException();
+    public QueryMethodInfo Select(Dictionary<string, Type> keyIsShortName_ValueIsType_Dictionary, FormattableString expSelect, Type resultType) => throw new NotImplementedException();
+    public QueryMethodInfo Where(string expShortName, FormattableString expressionString) => throw new NotImplementedException();
+    public QueryMethodInfo Where(Dictionary<string, Type> keyIsShortName_ValueIsType_Dictionary, FormattableString expressionString) => throw new NotImplementedException();
+    /// <summary>The rows as a List of the result type (Dictionary&lt;string, object&gt; rows for that type).</summary>
+    public Task<object> ToListAsync() => throw new NotImplementedException();
+    public string ToSqlString() => throw new NotImplementedException();
+}
