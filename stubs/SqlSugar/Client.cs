@@ -244,9 +244,9 @@ public class SqlSugarClient : ISqlSugarClient, IDisposable
     internal Task<object> ScalarAsync(string sql, List<SugarParameter> pars) => throw new NotImplementedException();
 
     public ISugarQueryable<T> Queryable<T>() => Queryable<T>(null);
-    public ISugarQueryable<T> Queryable<T>(string shortName) => throw new NotImplementedException();
-    public ISugarQueryable<T> SqlQueryable<T>(string sql) where T : class, new() => throw new NotImplementedException();
-    public QueryMethodInfo QueryableByObject(Type entityType, string shortName) => throw new NotImplementedException();
+    public ISugarQueryable<T> Queryable<T>(string shortName) => QueryableFactory.Create<T>(this, shortName);
+    public ISugarQueryable<T> SqlQueryable<T>(string sql) where T : class, new() => QueryableFactory.FromSql<T>(this, sql);
+    public QueryMethodInfo QueryableByObject(Type entityType, string shortName) => QueryableFactory.ByObject(this, entityType, shortName);
     public IInsertable<T> Insertable<T>(T insertObj) where T : class, new() => throw new NotImplementedException();
     public IUpdateable<T> Updateable<T>() where T : class, new() => throw new NotImplementedException();
     public IUpdateable<T> Updateable<T>(T updateObj) where T : class, new() => throw new NotImplementedException();

@@ -73,6 +73,30 @@ public interface IContextMethods
     List<IConditionalModel> JsonToConditionalModels(string json);
 }
 
+internal sealed class ContextMethods : IContextMethods
+{
+    public ContextMethods(SqlSugarClient db) { Db = db; }
+    internal SqlSugarClient Db { get; }
+    public List<IConditionalModel> JsonToConditionalModels(string json) => throw new NotImplementedException();
+}
+
+/// <summary>Creates the query builders for the client.</summary>
+internal static class QueryableFactory
+{
+    public static ISugarQueryable<T> Create<T>(SqlSugarClient db, string shortName) => throw new NotImplementedException();
+    public static ISugarQueryable<T> FromSql<T>(SqlSugarClient db, string sql) => throw new NotImplementedException();
+    public static QueryMethodInfo ByObject(SqlSugarClient db, Type entityType, string shortName) => throw new NotImplementedException();
+}
+
+/// <summary>SQL of a boolean lambda; values become parameters @p{n}; aliases parallel the lambda's parameters (null/"" = bare columns).</summary>
+internal sealed class SqlTranslator
+{
+    public SqlTranslator(SqlSugarClient db, List<SugarParameter> pars) { Db = db; Parameters = pars; }
+    internal SqlSugarClient Db { get; }
+    internal List<SugarParameter> Parameters { get; }
+    public string Translate(System.Linq.Expressions.LambdaExpression lambda, params string[] aliases) => throw new NotImplementedException();
+}
+
 public class QueryFilterProvider
 {
     /// <summary>Applied to every query of an entity that implements (or is) T, until ClearFilter&lt;T&gt;.</summary>
