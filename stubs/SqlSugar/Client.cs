@@ -165,8 +165,35 @@ public static class SnowFlakeSingle
 {
     public static int WorkId { get; set; } = 1;
     public static int DatacenterId { get; set; } = 1;
+    private static readonly DateTime Epoch = new(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    private static readonly object Gate = new();
+    private static long lastTimestamp = -1;
+    private static long sequence;
+
     /// <summary>The next id of this process (41-bit ms time, worker and datacenter, sequence).</summary>
-    public static long NextId() => throw new NotImplementedException();
+    public static long NextId()
+    {
+        lock (Gate)
+        {
+            var timestamp = (long)(DateTime.UtcNow - Epoch).TotalMilliseconds;
+            // A clock set back keeps the last time, so ids stay increasing.
+            if (timestamp < lastTimestamp) timestamp = lastTimestamp;
+            if (timestamp == lastTimestamp)
+            {
+                sequence = (sequence + 1) & 0xFFF;
+                if (sequence == 0)
+                {
+                    while (timestamp <= lastTimestamp) timestamp = (long)(DateTime.UtcNow - Epoch).TotalMilliseconds;
+                }
+            }
+            else
+            {
+                sequence = 0;
+            }
+            lastTimestamp = timestamp;
+            return ((timestamp & 0x1FFFFFFFFFFL) << 22) | ((long)(DatacenterId & 0x1F) << 17) | ((long)(WorkId & 0x1F) << 12) | sequence;
+        }
+    }
 }
 
 public static class StaticConfig
@@ -178,7 +205,26 @@ public static class StaticConfig
 public static class UtilMethods
 {
     /// <summary>SQL text with each parameter replaced by its literal value, for logs.</summary>
-    public static string GetNativeSql(string sql, SugarParameter[] pars) => throw new NotImplementedException();
+    public static string GetNativeSql(string sql, SugarParameter[] pars)
+    {
+        if (string.IsNullOrEmpty(sql) || pars == null || pars.Length == 0) return sql;
+        var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        foreach (var par in pars)
+            values[par.ParameterName.StartsWith('@') ? par.ParameterName : "@" + par.ParameterName] = par.Value;
+        return System.Text.RegularExpressions.Regex.Replace(sql, @"@\w+", m => values.TryGetValue(m.Value, out var value) ? ToLiteral(value) : m.Value);
+    }
+
+    private static string ToLiteral(object value) => value switch
+    {
+        null or DBNull => "NULL",
+        string text => "'" + text.Replace("\\", "\\\\").Replace("'", "''") + "'",
+        bool flag => flag ? "1" : "0",
+        DateTime time => "'" + time.ToString("yyyy-MM-dd HH:mm:ss.fff") + "'",
+        byte[] bytes => "0x" + Convert.ToHexString(bytes),
+        Enum item => Convert.ToInt64(item).ToString(),
+        IFormattable number => number.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+        _ => "'" + value.ToString()!.Replace("'", "''") + "'",
+    };
 }
 
 public interface ISqlSugarClient
@@ -211,17 +257,33 @@ public class EntityMaintenance
 {
     internal EntityMaintenance(SqlSugarClient context) { Context = context; }
     internal SqlSugarClient Context { get; }
-    public EntityInfo GetEntityInfo(Type type) => throw new NotImplementedException();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<Type, EntityInfo> cache = new();
+    public EntityInfo GetEntityInfo(Type type) => cache.GetOrAdd(type, t => EntityMapping.BuildEntityInfo(Context, t));
     public EntityInfo GetEntityInfo<T>() => GetEntityInfo(typeof(T));
     public string GetTableName(Type entityType) => GetEntityInfo(entityType).DbTableName;
     public string GetTableName<T>() => GetTableName(typeof(T));
-    public string GetDbColumnName(string propertyName, Type entityType) => throw new NotImplementedException();
+    public string GetDbColumnName(string propertyName, Type entityType)
+    {
+        var columns = GetEntityInfo(entityType).Columns;
+        var column = columns.FirstOrDefault(c => c.PropertyName == propertyName)
+                     ?? columns.FirstOrDefault(c => string.Equals(c.PropertyName, propertyName, StringComparison.OrdinalIgnoreCase));
+        return column?.DbColumnName ?? propertyName;
+    }
 }
 
 public class SqlSugarClient : ISqlSugarClient, IDisposable
 {
     public SqlSugarClient(ConnectionConfig config) : this(config, null) { }
-    public SqlSugarClient(ConnectionConfig config, Action<SqlSugarClient> configAction) => throw new NotImplementedException();
+    public SqlSugarClient(ConnectionConfig config, Action<SqlSugarClient> configAction)
+    {
+        CurrentConnectionConfig = config;
+        AdoProvider = new AdoProvider(this);
+        Ado = AdoProvider;
+        CodeFirst = new CodeFirstProvider(this);
+        EntityMaintenance = new EntityMaintenance(this);
+        Utilities = new ContextMethods(this);
+        configAction?.Invoke(this);
+    }
     public SqlSugarClient(List<ConnectionConfig> configs, Action<SqlSugarClient> configAction) : this(configs[0], configAction) { }
 
     public ConnectionConfig CurrentConnectionConfig { get; protected set; }
@@ -232,32 +294,34 @@ public class SqlSugarClient : ISqlSugarClient, IDisposable
     public IContextMethods Utilities { get; protected set; }
     public QueryFilterProvider QueryFilter { get; } = new();
 
-    public ITenant AsTenant() => throw new NotImplementedException();
+    internal AdoProvider AdoProvider { get; }
+
+    public ITenant AsTenant() => AdoProvider;
 
     // ---- internal core used by the query and write builders ----
     /// <summary>Rows read with a DbDataReader: T = object or Dictionary gives Dictionary&lt;string, object&gt; rows
     /// (DBNull as null); an entity type is filled by column name (DbColumnName or PropertyName, any case),
     /// with ISugarDataConverter columns read through QueryConverter; DataExecuted fires for each entity row.</summary>
-    internal Task<List<T>> QueryListAsync<T>(string sql, List<SugarParameter> pars) => throw new NotImplementedException();
-    internal Task<List<object>> QueryListAsync(Type type, string sql, List<SugarParameter> pars) => throw new NotImplementedException();
-    internal Task<int> ExecuteAsync(string sql, List<SugarParameter> pars) => throw new NotImplementedException();
-    internal Task<object> ScalarAsync(string sql, List<SugarParameter> pars) => throw new NotImplementedException();
+    internal async Task<List<T>> QueryListAsync<T>(string sql, List<SugarParameter> pars) => (await QueryListAsync(typeof(T), sql, pars)).Cast<T>().ToList();
+    internal Task<List<object>> QueryListAsync(Type type, string sql, List<SugarParameter> pars) => AdoProvider.QueryAsync(type, sql, pars);
+    internal Task<int> ExecuteAsync(string sql, List<SugarParameter> pars) => AdoProvider.RunAsync(sql, pars, cmd => cmd.ExecuteNonQueryAsync());
+    internal Task<object> ScalarAsync(string sql, List<SugarParameter> pars) => AdoProvider.RunAsync(sql, pars, async cmd => { var value = await cmd.ExecuteScalarAsync(); return value is DBNull ? null : value; });
 
     public ISugarQueryable<T> Queryable<T>() => Queryable<T>(null);
     public ISugarQueryable<T> Queryable<T>(string shortName) => QueryableFactory.Create<T>(this, shortName);
     public ISugarQueryable<T> SqlQueryable<T>(string sql) where T : class, new() => QueryableFactory.FromSql<T>(this, sql);
     public QueryMethodInfo QueryableByObject(Type entityType, string shortName) => QueryableFactory.ByObject(this, entityType, shortName);
-    public IInsertable<T> Insertable<T>(T insertObj) where T : class, new() => throw new NotImplementedException();
-    public IUpdateable<T> Updateable<T>() where T : class, new() => throw new NotImplementedException();
-    public IUpdateable<T> Updateable<T>(T updateObj) where T : class, new() => throw new NotImplementedException();
-    public IDeleteable<T> Deleteable<T>() where T : class, new() => throw new NotImplementedException();
-    public IStorageable<T> Storageable<T>(List<T> dataList) where T : class, new() => throw new NotImplementedException();
+    public IInsertable<T> Insertable<T>(T insertObj) where T : class, new() => new InsertableProvider<T>(this, new List<T> { insertObj });
+    public IUpdateable<T> Updateable<T>() where T : class, new() => new UpdateableProvider<T>(this, new List<T>());
+    public IUpdateable<T> Updateable<T>(T updateObj) where T : class, new() => new UpdateableProvider<T>(this, new List<T> { updateObj });
+    public IDeleteable<T> Deleteable<T>() where T : class, new() => new DeleteableProvider<T>(this);
+    public IStorageable<T> Storageable<T>(List<T> dataList) where T : class, new() => new StorageableProvider<T>(this, dataList);
     public IStorageable<T> Storageable<T>(T data) where T : class, new() => Storageable(new List<T> { data });
     public InsertNavTaskInit<T, T> InsertNav<T>(T data) where T : class, new() => new(this, new List<T> { data });
     public UpdateNavTaskInit<T, T> UpdateNav<T>(T data) where T : class, new() => new(this, new List<T> { data });
     public DeleteNavTaskInit<T, T> DeleteNav<T>(T data) where T : class, new() => new(this, new List<T> { data });
 
-    public void Dispose() => throw new NotImplementedException();
+    public void Dispose() => AdoProvider.Dispose();
 }
 
 /// <summary>A client meant to be kept for the app's life; here the same as SqlSugarClient.</summary>

@@ -1,5 +1,6 @@
 // Stand-in for SqlSugar (not served by any registry here): the query builder, conditional
 // models, query filters and the dynamic-LINQ helpers.
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 
 namespace SqlSugar;
@@ -57,11 +58,6 @@ public class ConditionalModel : IConditionalModel
     public string CSharpTypeName { get; set; }
 }
 
-public class ConditionalCollections : IConditionalModel
-{
-    public List<KeyValuePair<WhereType, ConditionalModel>> ConditionalList { get; set; } = new();
-}
-
 /// <summary>A nested group of conditions joined to the previous one by Key.</summary>
 public class ConditionalTree : IConditionalModel
 {
@@ -73,34 +69,26 @@ public interface IContextMethods
     List<IConditionalModel> JsonToConditionalModels(string json);
 }
 
-internal sealed class ContextMethods : IContextMethods
-{
-    public ContextMethods(SqlSugarClient db) { Db = db; }
-    internal SqlSugarClient Db { get; }
-    public List<IConditionalModel> JsonToConditionalModels(string json) => throw new NotImplementedException();
-}
-
 /// <summary>Creates the query builders for the client.</summary>
 internal static class QueryableFactory
 {
-    public static ISugarQueryable<T> Create<T>(SqlSugarClient db, string shortName) => throw new NotImplementedException();
-    public static ISugarQueryable<T> FromSql<T>(SqlSugarClient db, string sql) => throw new NotImplementedException();
-    public static QueryMethodInfo ByObject(SqlSugarClient db, Type entityType, string shortName) => throw new NotImplementedException();
-}
-
-/// <summary>SQL of a boolean lambda; values become parameters @p{n}; aliases parallel the lambda's parameters (null/"" = bare columns).</summary>
-internal sealed class SqlTranslator
-{
-    public SqlTranslator(SqlSugarClient db, List<SugarParameter> pars) { Db = db; Parameters = pars; }
-    internal SqlSugarClient Db { get; }
-    internal List<SugarParameter> Parameters { get; }
-    public string Translate(System.Linq.Expressions.LambdaExpression lambda, params string[] aliases) => throw new NotImplementedException();
+    public static ISugarQueryable<T> Create<T>(SqlSugarClient db, string shortName) =>
+        new SugarQueryable<T>(new QueryBuilder(db, typeof(T) == typeof(object) ? null : typeof(T), shortName));
+    public static ISugarQueryable<T> FromSql<T>(SqlSugarClient db, string sql) =>
+        new SugarQueryable<T>(new QueryBuilder(db, typeof(T) == typeof(object) ? null : typeof(T), "t") { TableName = null, FromSql = sql });
+    public static QueryMethodInfo ByObject(SqlSugarClient db, Type entityType, string shortName) => new(new QueryBuilder(db, entityType, shortName));
 }
 
 public class QueryFilterProvider
 {
     /// <summary>Applied to every query of an entity that implements (or is) T, until ClearFilter&lt;T&gt;.</summary>
-    public QueryFilterProvider AddTableFilter<T>(Expression<Func<T, bool>> expression) => throw new NotImplementedException();
+    public QueryFilterProvider AddTableFilter<T>(Expression<Func<T, bool>> expression)
+    {
+        Filters.Add((typeof(T), expression));
+        return this;
+    }
+
+    internal List<(Type Type, LambdaExpression Expression)> Filters { get; } = new();
 }
 
 public static class SqlFunc
@@ -135,8 +123,25 @@ public static class DynamicCoreHelper
 {
     /// <summary>Parses dynamic-LINQ text such as "new (u.Id, d.Name as DeptName)" over the named
     /// parameters into a lambda whose parameters are those names.</summary>
-    public static LambdaExpression GetMember(Dictionary<string, Type> parameterDictionary, Type propertyType, FormattableString memberSql) => throw new NotImplementedException();
-    public static LambdaExpression GetWhere(Dictionary<string, Type> parameterDictionary, FormattableString whereSql) => throw new NotImplementedException();
+    public static LambdaExpression GetMember(Dictionary<string, Type> parameterDictionary, Type propertyType, FormattableString memberSql) =>
+        Parse(parameterDictionary, memberSql.Format.TrimStart().StartsWith("new", StringComparison.Ordinal) ? null : propertyType, memberSql);
+    public static LambdaExpression GetWhere(Dictionary<string, Type> parameterDictionary, FormattableString whereSql) =>
+        Parse(parameterDictionary, typeof(bool), whereSql);
+
+    /// <summary>String arguments are spliced into the text (names); others become the values @0, @1, ….</summary>
+    private static LambdaExpression Parse(Dictionary<string, Type> parameterDictionary, Type resultType, FormattableString text)
+    {
+        var values = new List<object>();
+        var args = text.GetArguments().Select(arg =>
+        {
+            if (arg is string name) return name;
+            values.Add(arg);
+            return "@" + (values.Count - 1);
+        }).ToArray();
+        var parameters = parameterDictionary.Select(p => Expression.Parameter(p.Value, p.Key)).ToArray();
+        var config = StaticConfig.DynamicExpressionParsingConfig as ParsingConfig ?? ParsingConfig.Default;
+        return DynamicExpressionParser.ParseLambda(config, parameters, resultType, string.Format(text.Format, args), values.ToArray());
+    }
 }
 
 public interface ISugarQueryable<T>
@@ -173,11 +178,33 @@ public interface ISugarQueryable<T>
 /// <summary>A query over a type known only at run time (QueryableByObject).</summary>
 public class QueryMethodInfo
 {
-    public QueryMethodInfo Select(string expShortName, FormattableString expSelect, Type resultType) => throw new NotImplementedException();
-    public QueryMethodInfo Select(Dictionary<string, Type> keyIsShortName_ValueIsType_Dictionary, FormattableString expSelect, Type resultType) => throw new NotImplementedException();
-    public QueryMethodInfo Where(string expShortName, FormattableString expressionString) => throw new NotImplementedException();
-    public QueryMethodInfo Where(Dictionary<string, Type> keyIsShortName_ValueIsType_Dictionary, FormattableString expressionString) => throw new NotImplementedException();
+    internal QueryMethodInfo(QueryBuilder builder) { Builder = builder; }
+    internal QueryBuilder Builder { get; }
+    private Type resultType;
+
+    public QueryMethodInfo Select(string expShortName, FormattableString expSelect, Type resultType) =>
+        Select(new Dictionary<string, Type> { { expShortName, Builder.EntityType } }, expSelect, resultType);
+    public QueryMethodInfo Select(Dictionary<string, Type> keyIsShortName_ValueIsType_Dictionary, FormattableString expSelect, Type resultType)
+    {
+        Builder.Select(DynamicCoreHelper.GetMember(keyIsShortName_ValueIsType_Dictionary, resultType, expSelect));
+        this.resultType = resultType;
+        return this;
+    }
+    public QueryMethodInfo Where(string expShortName, FormattableString expressionString) =>
+        Where(new Dictionary<string, Type> { { expShortName, Builder.EntityType } }, expressionString);
+    public QueryMethodInfo Where(Dictionary<string, Type> keyIsShortName_ValueIsType_Dictionary, FormattableString expressionString)
+    {
+        Builder.Where(keyIsShortName_ValueIsType_Dictionary, expressionString);
+        return this;
+    }
     /// <summary>The rows as a List of the result type (Dictionary&lt;string, object&gt; rows for that type).</summary>
-    public Task<object> ToListAsync() => throw new NotImplementedException();
-    public string ToSqlString() => throw new NotImplementedException();
+    public async Task<object> ToListAsync()
+    {
+        var type = resultType ?? Builder.EntityType;
+        if (type == typeof(Dictionary<string, object>)) return await Builder.ToListAsync<Dictionary<string, object>>();
+        var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type));
+        foreach (var row in await Builder.ToListAsync(type)) list.Add(row);
+        return list;
+    }
+    public string ToSqlString() => Builder.ToSqlString();
 }

@@ -40,7 +40,10 @@ public interface IDeleteable<T>
 
 public class LogicDeleteProvider<T>
 {
-    public Task<int> ExecuteCommandAsync(string logicFieldName = "IsDeleted", object deleteValue = null) => throw new NotImplementedException();
+    internal LogicDeleteProvider(Func<string, object, Task<int>> execute) { Execute = execute; }
+    private Func<string, object, Task<int>> Execute { get; }
+    /// <summary>Sets the column (property or column name) to the value (true when none) on the rows instead of deleting them.</summary>
+    public Task<int> ExecuteCommandAsync(string logicFieldName = "IsDeleted", object deleteValue = null) => Execute(logicFieldName, deleteValue ?? true);
     public int ExecuteCommand(string logicFieldName = "IsDeleted", object deleteValue = null) => ExecuteCommandAsync(logicFieldName, deleteValue).GetAwaiter().GetResult();
 }
 

@@ -2,7 +2,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Primitives;
 using Microsoft.IdentityModel.Tokens;
-using BelraNo.OAuth;
+using IAccountIdentity = BelraNo.Authorization.ISignInUserIdentity;
+using AccountIdentity = BelraNo.Authorization.SignInUserIdentity;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -196,6 +197,8 @@ namespace BelraNo.Authorization
             //验证是否开启单点登录
             if (AppOptions.UseSingleSignIn && !string.IsNullOrEmpty(token))
             {
+                // A token that isn't a JWT names no user to look up, so it counts as none.
+                if (DataEncryption.JWTEncryption.ReadJwtToken(token) == null) return "";
                 string cacheToken = await TokenCache.GetStringAsync(GetTokenCacheKey(token));
                 // With single sign-in, a token counts only while it equals the cached token for
                 // its user. A later sign-in or an expired entry makes this return "".
@@ -280,7 +283,8 @@ namespace BelraNo.Authorization
             var jwtClaims = DataEncryption.JWTEncryption.ReadJwtToken(token)?.Claims;
             if (jwtClaims == null)
                 return null;
-            ClaimsIdentity claimsIdentity = new(TokenValidationParameters.DefaultAuthenticationType);
+            // The name and role claim types are those the JwtBearer options set, so IsInRole reads "RoleNames".
+            ClaimsIdentity claimsIdentity = new(TokenValidationParameters.DefaultAuthenticationType, "Account", "RoleNames");
             claimsIdentity.AddClaims(jwtClaims);
             return new ClaimsPrincipal(claimsIdentity);
         }
@@ -294,6 +298,38 @@ namespace BelraNo.Authorization
         {
             var refreshToken = DataEncryption.JWTEncryption.GenerateRefreshToken(accessToken, RefreshTokenExpiredTime);
             this.SetToken(context, accessToken, refreshToken);
+        }
+
+        /// <summary>
+        /// 验证并交换令牌: the principal of the token exchanged for the expired one, carrying that
+        /// token as its BootstrapContext; null when refused.
+        /// </summary>
+        /// <param name="user"></param>
+        /// <param name="expiredToken"></param>
+        /// <param name="refreshToken"></param>
+        /// <returns></returns>
+        public virtual async Task<ClaimsPrincipal> Validate(ClaimsPrincipal user, string expiredToken, string refreshToken)
+        {
+            var token = await GetRefreshedValidToken(expiredToken, refreshToken);
+            var principal = token == null ? null : CreateClaimsPrincipalByToken(token);
+            if (principal?.Identity is ClaimsIdentity identity)
+                identity.BootstrapContext = token;
+            return principal;
+        }
+
+        /// <summary>
+        /// 刷新认证令牌: writes the token that Validate exchanged, with a new refresh token; a token
+        /// that was still valid is left as it is.
+        /// </summary>
+        /// <param name="httpContext"></param>
+        /// <param name="principal"></param>
+        /// <param name="expiredToken"></param>
+        public virtual Task RefreshRequestToken(HttpContext httpContext, ClaimsPrincipal principal, string expiredToken)
+        {
+            var accessToken = (principal.Identity as ClaimsIdentity)?.BootstrapContext as string;
+            if (!string.IsNullOrEmpty(accessToken) && accessToken != expiredToken)
+                SetToken(httpContext, accessToken, DataEncryption.JWTEncryption.GenerateRefreshToken(accessToken, RefreshTokenExpiredTime));
+            return Task.CompletedTask;
         }
 
         /// <summary>
@@ -337,7 +373,7 @@ namespace BelraNo.Authorization
             var properties = typeof(UserT).GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy).ToList();
             properties.ForEach(item=> userData.Add(item.Name, item.GetValue(user)));
             var token = DataEncryption.JWTEncryption.Encrypt(userData, ExpiredTime);
-            var refreshToken = DataEncryption.JWTEncryption.GenerateRefreshToken(token, ExpiredTime);
+            var refreshToken = DataEncryption.JWTEncryption.GenerateRefreshToken(token, RefreshTokenExpiredTime);
             // Writes the new pair to the current request's cookies and headers, and to the cache
             // when single sign-in is on.
             SetToken(HttpContextAccessor.HttpContext, token, refreshToken);

@@ -60,7 +60,7 @@ public static partial class DbDataServiceConditionExtensions
         return new JArray
         {
             new JObject {
-                ["ConditionalList"] = new JArray(
+                ["ConditionalList"] = new JArray((
                     from item in thisQcg
                     select item switch
                     {
@@ -68,7 +68,7 @@ public static partial class DbDataServiceConditionExtensions
                         QueryConditionGroup qcg => new JObject { ["Key"] = prevConditionalConnector, ["Value"] = qcg.ToConditionalJson(entityType)[0] },
                         _ => ParseJoin(item.ToString(), ref prevConditionalConnector),
                     })
-                    .Where(item => item != null)
+                    .Where(item => item != null))
                 }
         };
     }

@@ -116,7 +116,7 @@ namespace BelraNo.Dataview
                                     var result = new JObject()
                                     {
                                         ["Key"] = prevConditionalConnector,
-                                        ["Value"] = qcg.ToConditionalJson<T>()[0]
+                                        ["Value"] = DbDataServiceConditionExtensions.ToConditionalJson<T>(qcg)[0]
                                     };
                                     return result;
                                 }

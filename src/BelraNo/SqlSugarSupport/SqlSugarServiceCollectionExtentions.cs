@@ -1,7 +1,9 @@
 using BelraNo.Database;
+using BelraNo.Database.SqlSugarSupport;
 using BelraNo.Dataview.Options;
 using BelraNo.Logging;
 using BelraNo.SqlSugarSupport.Extentions;
+using BelraNo.SqlSugarSupport.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

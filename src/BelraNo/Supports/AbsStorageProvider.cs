@@ -15,6 +15,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 using BelraNo.FriendlyException;
 using BelraNo.Logging;
+using BelraNo.Supports.StorageProvider;
 
 namespace BelraNo.Supports;
 
@@ -105,9 +106,9 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
     /// <returns></returns>
     public bool IsAllowedExtension(Stream stream, string fileName)
     {
-        // Takes the text after the last dot, lower-cased, and looks for it among the FileTypes
-        // values, e.g. "a.Tar.GZ" gives "gz". A name with no dot compares the whole name.
-        return this.Options.Value.FileTypes.Values
+        // Takes the text after the last dot, lower-cased, and looks for it among AllowSuffix,
+        // e.g. "a.Tar.GZ" gives "gz". A name with no dot compares the whole name.
+        return this.Options.Value.AllowSuffix
             .Contains(fileName.Substring(fileName.LastIndexOf(".", StringComparison.Ordinal) + 1).ToLower());
     }
     
@@ -118,25 +119,16 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
     /// <returns></returns>
     public async Task<bool> Validate(Stream stream)
     {
-        // The first four bytes become eight upper-case hex digits that are matched against the
-        // FileTypes keys, e.g. 0x0A 0xFF 0x00 0x3C gives "0AFF003C".
+        // The first two bytes are written as their decimal values one after the other and matched
+        // against FileTypes, e.g. 0x89 0x50 (PNG) gives "13780".
         var temp = new StringBuilder();
-        // 通过byte字节锁定前四位
-        var bytes = new byte[4];
+        // 通过byte字节锁定前两位
+        var bytes = new byte[2];
         await stream.ReadAsync(bytes);
         foreach (var item in bytes)
         {
-            // 将二进制同0xFF按位与运算，然后转化为16进制，便可得出文件头
-            var value = item & 0xFF;
-            var hv = Convert.ToString(value, 16);
-            // Convert.ToString gives a single digit below 0x10, so a leading 0 keeps every byte at
-            // two digits.
-            if (hv.Length < 2)
-            {
-                temp.Append(0);
-            }
-
-            temp.Append(hv);
+            // 文件头：字节的十进制值
+            temp.Append(item);
         }
 
         // 指针回到文件流开头
@@ -144,8 +136,8 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
         // The stream must be seekable; rewinding lets the caller save the whole file after
         // validation.
         stream.Position = 0;
-        var fileSignCode = temp.ToString().ToUpper();
-        if (this.Options.Value.FileTypes.ContainsKey(fileSignCode))
+        var fileSignCode = temp.ToString();
+        if (this.Options.Value.FileTypes.Contains(fileSignCode))
         {
             return true;
         }
@@ -154,6 +146,41 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
             Log.Warning($"文件签名:{fileSignCode} 未找到映射信息！");
             return false;
         }
+    }
+
+    /// <summary>
+    /// 文件头是否为配置允许的文件类型
+    /// </summary>
+    /// <param name="stream">文件流</param>
+    /// <returns></returns>
+    public bool IsAllowedExtension(Stream stream)
+    {
+        return this.IsAllowedExtension(stream, this.Options.Value.FileTypes);
+    }
+
+    /// <summary>
+    /// 文件头是否为指定的文件类型
+    /// </summary>
+    /// <param name="stream">文件流</param>
+    /// <param name="fileTypes">文件头编码，同 FileTypes</param>
+    /// <returns></returns>
+    public bool IsAllowedExtension(Stream stream, string[] fileTypes)
+    {
+        return fileTypes.Contains(this.GetFileTypeMetaData(stream));
+    }
+
+    /// <summary>
+    /// 获取文件头编码：前两个字节的十进制值相连，如 PNG 为 "13780"
+    /// </summary>
+    /// <param name="stream">文件流</param>
+    /// <returns></returns>
+    public string GetFileTypeMetaData(Stream stream)
+    {
+        var bytes = new byte[2];
+        stream.ReadAtLeast(bytes, bytes.Length, false);
+        // Rewound like Validate, so the caller can still save the whole file.
+        stream.Position = 0;
+        return $"{bytes[0]}{bytes[1]}";
     }
     
     /// <summary>
@@ -185,7 +212,7 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
     /// </summary>
     /// <param name="dirPath">相对保存目录路径</param>
     /// <returns></returns>
-    protected byte[] GetDirectoryZipBytes(string dirPath)
+    public byte[] GetDirectoryZipBytes(string dirPath)
     {
         var directoryContents = this.GetDirectoryContents(dirPath);
         byte[] zipBytes = null;
@@ -237,7 +264,7 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
     /// </summary>
     /// <param name="filePaths">相对保存目录路径</param>
     /// <returns></returns>
-    protected byte[] GetBatchZipBytes(List<string> filePaths)
+    public byte[] GetBatchZipBytes(List<string> filePaths)
     {
         byte[] zipBytes = null;
         using (var outStream = new MemoryStream())

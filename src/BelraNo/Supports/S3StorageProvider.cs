@@ -10,6 +10,7 @@ using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 using BelraNo.FriendlyException;
+using BelraNo.Supports.StorageProvider;
 
 namespace BelraNo.Supports;
 
@@ -132,7 +133,7 @@ public class S3StorageProvider : AbsStorageProvider
 
                 // 更新 ContinuationToken
                 response.ContinuationToken = response.NextContinuationToken;
-            } while (response.IsTruncated);
+            } while (response.IsTruncated == true);
             return new S3DirectoryContents(fileInfos);
         }
         catch (AmazonS3Exception e)

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using BelraNo.Supports.StorageProvider;
 
 namespace BelraNo.Supports;
 

@@ -124,7 +124,7 @@ namespace BelraNo.App.Extensions
                                     ctx.HttpContext.Response.GetTypedHeaders().CacheControl
                                       = new CacheControlHeaderValue()
                                       {
-                                          Public = false,
+                                          Private = true,
                                           MaxAge = TimeSpan.FromSeconds(1)
                                       };
                                     return await next(ctx);

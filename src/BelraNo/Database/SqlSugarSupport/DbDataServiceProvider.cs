@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Mapster;
 using BelraNo.Authorization;
-using BelraNo.Database.SqlSugarSupport.Extensions;
 using SqlSugar;
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using BelraNo.Dataview.Enums;
+using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace BelraNo.Database.SqlSugarSupport
 {
@@ -60,7 +59,7 @@ namespace BelraNo.Database.SqlSugarSupport
         protected override ISignInUserIdentity? GetUserIdentity()
         {
             return MkApp.GetService<IAuthenticationServiceProvider>()
-                ?.GetAuthUser();
+                ?.GetAuthUser().GetAwaiter().GetResult();
         }
 
         public override async Task<bool> DeleteByRecId(string recId)
@@ -185,36 +184,38 @@ namespace BelraNo.Database.SqlSugarSupport
                 navigateEntityType = field.PropertyType.GetGenericArguments()[0];
             }
 
+            // Many-to-many rows are read from the mapping table, the others from the child table.
+            var rowEntityType = navigate.GetNavigateType() == NavigateType.ManyToMany ? navigate.GetMappingType() : navigateEntityType;
             List<SelectModel> selector = new()
             {
                 new SelectModel()
                 {
                     AsName = mapFieldName,
-                    FieldName = db.EntityMaintenance.GetDbColumnName(mapFieldName, navigateEntityType)
+                    FieldName = db.EntityMaintenance.GetDbColumnName(mapFieldName, rowEntityType)
                 },
                 new SelectModel()
                 {
                     AsName = navigate.GetName(),
-                    FieldName = db.EntityMaintenance.GetDbColumnName(navigate.GetName(), navigateEntityType)
+                    FieldName = db.EntityMaintenance.GetDbColumnName(navigate.GetName(), rowEntityType)
                 },
             };
             // For many-to-many, the child ids are read from the Name2 column, and the row's own Id
-            // is also selected for deleting the link rows.
+            // (selected above) is used for deleting the link rows.
             if (navigate.GetNavigateType() == NavigateType.ManyToMany)
             {
                 mapFieldName = navigate.GetName2();
                 selector.Add(new SelectModel
                 {
-                    AsName = nameof(IDataEntity.Id),
-                    FieldName = db.EntityMaintenance.GetDbColumnName(nameof(IDataEntity.Id), navigateEntityType)
+                    AsName = mapFieldName,
+                    FieldName = db.EntityMaintenance.GetDbColumnName(mapFieldName, rowEntityType)
                 });
             }
 
             // The ids are longs, so the IN list built here holds only numbers and commas.
-            var rawDataList = await db.Queryable<object>().AS(db.EntityMaintenance.GetTableName(navigateEntityType), "x")
+            var rawDataList = await db.Queryable<object>().AS(db.EntityMaintenance.GetTableName(rowEntityType), "x")
                 .Select(selector)
                 .Where(
-                    $"x.{db.EntityMaintenance.GetDbColumnName(navigate.GetName(), navigateEntityType)} in({string.Join(",", ids)})")
+                    $"x.{db.EntityMaintenance.GetDbColumnName(navigate.GetName(), rowEntityType)} in({string.Join(",", ids)})")
                 .ToListAsync();
             // When no rows point at the parents, nothing is deleted.
             if (rawDataList.Count == 0)
@@ -309,7 +310,7 @@ namespace BelraNo.Database.SqlSugarSupport
             if (context.Condition != null)
             {
                 var filter =
-                    SqlSugarClient.Utilities.JsonToConditionalModels(context.Condition.ToConditionalJson<T>()
+                    SqlSugarClient.Utilities.JsonToConditionalModels(DbDataServiceConditionExtensions.ToConditionalJson<T>(context.Condition)
                         .ToString());
                 queryable.Where(filter);
             }
@@ -331,8 +332,16 @@ namespace BelraNo.Database.SqlSugarSupport
 
             RefAsync<int> totalCount = context.TotalRecCount;
             // PageNo and PageRecCount are passed to SqlSugar paging, which also fills the total
-            // count.
-            return await queryable.ToPageListAsync(context.PageNo, context.PageRecCount, totalCount);
+            // count; it is handed back to the caller through the context.
+            var list = await queryable.ToPageListAsync(context.PageNo, context.PageRecCount, totalCount);
+            context.TotalRecCount = totalCount;
+            return list;
+        }
+
+        public override List<T> QueryAllList()
+        {
+            // DataviewQueryable turns a DataviewTree dataview into its tree.
+            return SqlSugarClient.DataviewQueryable<T>().ToListAsync().GetAwaiter().GetResult();
         }
 
         public override async Task<List<long>> SaveData(IEnumerable<T> saveTargetList)
@@ -610,31 +619,30 @@ namespace BelraNo.Database.SqlSugarSupport
                         List<object> deleteItems = new List<object>();
                         List<object> rawDataList = new List<object>();
                         var mapFieldName = nameof(IDataEntity.Id);
-                        // Predicate that decides which existing rows are chosen for deletion.
-                        // Many-to-many compares both link columns. One-to-many compares the
-                        // foreign key.
+                        // Predicate that tells whether an incoming item keeps an existing row:
+                        // many-to-many compares the link's child column with the item's Id,
+                        // one-to-many the child's Id. Existing rows no item keeps are deleted.
                         Func<object, Dictionary<string, object>, bool> detectDeleteDataFunc = (item, item1) => true;
                         if (navigate.GetNavigateType() == NavigateType.ManyToMany)
                         {
                             mapFieldName = navigate.GetName2();
                             var dbData = await
-                                GetDbDataList(navigate.GetMappingType(), $"new (x.{nameof(IDataEntity.Id)}), x.{navigate.GetName()},x.{mapFieldName})",
+                                GetDbDataList(navigate.GetMappingType(), $"new (x.{nameof(IDataEntity.Id)}, x.{navigate.GetName()},x.{mapFieldName})",
                                     $"x=>x.{navigate.GetName()}=={mainRecId}");
                             rawDataList = dbData;
-                            detectDeleteDataFunc = (item, item1) => ((dynamic)item)[navigate.GetName()] == item1[navigate.GetName()] &&
-                                                                    ((dynamic)item)[mapFieldName] == item1[mapFieldName];
+                            detectDeleteDataFunc = (item, item1) => (string)Clay.Object(item)[mapFieldName] == Convert.ToString(item1.GetValueOrDefault(nameof(IDataEntity.Id)));
                         }
                         else if (navigate.GetNavigateType() == NavigateType.OneToMany)
                         {
                             rawDataList = await GetDbDataList(navigateEntityType,
                                 $"new (x.{mapFieldName},x.{navigate.GetName()})",
                                 $"x=>x.{navigate.GetName()}=={mainRecId}");
-                            detectDeleteDataFunc = (item, item1) => ((dynamic)item)[navigate.GetName()] == item1[navigate.GetName()];
+                            detectDeleteDataFunc = (item, item1) => (string)Clay.Object(item)[mapFieldName] == Convert.ToString(item1.GetValueOrDefault(nameof(IDataEntity.Id)));
                         }
                         // With no existing rows nothing is deleted. With existing rows but an
                         // empty incoming list, every existing row is deleted.
                         deleteItems = rawDataList.Count > 0 ? modifyDataList.Count > 0 ?
-                            rawDataList.Where(item => modifyDataList.Any(dataItem => detectDeleteDataFunc(item, dataItem))).ToList()
+                            rawDataList.Where(item => !modifyDataList.Any(dataItem => detectDeleteDataFunc(item, dataItem))).ToList()
                             : rawDataList.ToList()
                             : deleteItems;
                         List<long> saveIds = new List<long>();
@@ -658,14 +666,15 @@ namespace BelraNo.Database.SqlSugarSupport
 
                         if (navigate.GetNavigateType() == NavigateType.ManyToMany)
                         {
-                            await InternalCallDeleteById(db, navigate.GetMappingType(), deleteItems.Select(item =>
-                            {
-                                return (string)Clay.Object(item)["Id"].ToString();
-                            }));
+                            if (deleteItems.Any())
+                                await InternalCallDeleteById(db, navigate.GetMappingType(), deleteItems.Select(item =>
+                                {
+                                    return (string)Clay.Object(item)["Id"].ToString();
+                                }));
                             // A link row is added only for saved ids that do not match any
-                            // existing link row's Id.
+                            // existing link row's child id.
                             await InternalCallSave(db, navigate.GetMappingType(), saveIds.Where(id => rawDataList.All(item =>
-                                    ((dynamic)item)["Id"]?.ToString() != id.ToString()))
+                                    ((dynamic)item)[mapFieldName]?.ToString() != id.ToString()))
                                 .Select(addId => new Dictionary<string, object?>()
                                 {
                                     [navigate.GetName2()] = addId,

@@ -25,7 +25,7 @@ public class DbDataServiceSaveFilter : ISaveFilter
             return;
         }
 
-        var userId = authenticationService.GetAuthUserId();
+        var userId = authenticationService.GetAuthUserId()?.ToString();
         // An empty or missing user id stores null for the user; a non-numeric id makes long.Parse
         // throw and the save fails.
         var modifier = string.IsNullOrEmpty(userId) ? (long?)null : long.Parse(userId);

@@ -14,7 +14,7 @@ public class DVDeleteAmbiguousDataException : DVDeleteException
 
     }
     public DVDeleteAmbiguousDataException()
-        : base(ErrorMessage)
+        : base(ErrorMessage, null)
     {
 
     }

@@ -14,7 +14,7 @@ public class DVDeleteNoDataException : DVDeleteException
 
     }
     public DVDeleteNoDataException()
-        : base(ErrorMessage)
+        : base(ErrorMessage, null)
     {
 
     }

@@ -14,7 +14,7 @@ public class DvDeletePresenceDependentDataException : DVDeleteException
 
     }
     public DvDeletePresenceDependentDataException()
-        : base(ErrorMessage)
+        : base(ErrorMessage, null)
     {
 
     }

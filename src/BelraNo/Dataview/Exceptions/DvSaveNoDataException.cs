@@ -14,7 +14,7 @@ public class DvSaveNoDataException : DVSaveException
 
     }
     public DvSaveNoDataException()
-        : base(ErrorMessage)
+        : base(ErrorMessage, null)
     {
 
     }

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.CodeAnalysis;
 using Microsoft.Extensions.DependencyInjection;
 using BelraNo.Database;
-using BelraNo.Models.Dto.Dataview;
 using BelraNo.SqlSugarSupport;
 using BelraNo.SqlSugarSupport.Filters;
 using SqlSugar;

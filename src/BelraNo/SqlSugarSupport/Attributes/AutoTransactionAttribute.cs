@@ -14,8 +14,13 @@ public class AutoTransactionAttribute(ISqlSugarClient sqlClient) : Attribute, IA
         {
             // Begins before the action runs so every query it issues joins this transaction.
             await SqlClient.Ado.BeginTranAsync();
-            await next();
-            // Reached only when the action completes without throwing.
+            // An exception of the action comes back in the executed context, not thrown.
+            var executedContext = await next();
+            if (executedContext.Exception != null && !executedContext.ExceptionHandled)
+            {
+                await SqlClient.Ado.RollbackTranAsync();
+                return;
+            }
             await SqlClient.Ado.CommitTranAsync();
         }
         catch

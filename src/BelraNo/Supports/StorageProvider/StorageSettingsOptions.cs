@@ -20,7 +20,7 @@ public class StorageSettingsOptions : IConfigurableOptionsListener<StorageSettin
     public string AccessRootPath { get; set; } = "";
 
     /// <summary>
-    /// 文件头文件参数
+    /// 允许的文件头：前两个字节的十进制值相连，如 "255216"（JPEG）、"13780"（PNG）
     /// </summary>
     public string[] FileTypes { get; set; } = new string[]
         {
@@ -54,6 +54,11 @@ public class StorageSettingsOptions : IConfigurableOptionsListener<StorageSettin
     /// S3 settings are given.
     /// </summary>
     public StorageS3Options? S3Options { get; set; }
+
+    /// <summary>
+    /// 允许上传的最大文件大小（字节），默认 10MB
+    /// </summary>
+    public long MaxSize { get; set; } = 10 * 1024 * 1024;
 
 
     /// <inheritdoc />

@@ -21,6 +21,8 @@ public static partial class AuthorizationServiceCollectionExtensions
             options.AddPolicy(AppAuthorizeAttribute.PolicyName, policy => policy.RequireClaim("ClientType", AppAuthorizeAttribute.PolicyName));
         });
 
+        services.AddSingleton<Microsoft.AspNetCore.Authorization.IAuthorizationHandler, BelraNoAuthorizeHandler>();
+
         var authenticationBuilder = services.AddAuthentication(options =>
         {
             // Both defaults point at the JWT scheme, so [Authorize] without a scheme both

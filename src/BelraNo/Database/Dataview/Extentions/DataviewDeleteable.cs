@@ -1,4 +1,5 @@
 using SqlSugar;
+using Swashbuckle.AspNetCore.SwaggerGen;
 using System.Collections;
 using System.Reflection;
 using BelraNo.App.Extensions;
@@ -104,11 +105,11 @@ namespace BelraNo.Database.Dataview.Extentions
                     // For many-to-many, the target keys are read from the second mapped name, and
                     // the link row's own Id is collected as well.
                     mapFieldName = navigate.GetName2();
-                    deleteDataQuery.Select("x", $"new (x.{"Id"},x.{navigate.GetName()},u.{mapFieldName})", typeof(Dictionary<string, object>));
+                    deleteDataQuery.Select("x", $"new (x.{"Id"},x.{navigate.GetName()},x.{mapFieldName})", typeof(Dictionary<string, object>));
                 }
                 else
                 {
-                    deleteDataQuery.Select("x", $"new (x.{navigate.GetName()},u.{mapFieldName})", typeof(Dictionary<string, object>));
+                    deleteDataQuery.Select("x", $"new (x.{navigate.GetName()},x.{mapFieldName})", typeof(Dictionary<string, object>));
                 }
                 var rawData = await deleteDataQuery.Where("it", $"it=>{ids}.Contains(it.{navigate.GetName()})").ToListAsync();
                 if (rawData is List<Dictionary<string, object>> rawDataList)

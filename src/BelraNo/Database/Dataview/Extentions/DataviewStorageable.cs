@@ -3,6 +3,7 @@ using BelraNo.Dataview;
 using BelraNo.Dataview.Extentions;
 using Newtonsoft.Json;
 using SqlSugar;
+using Swashbuckle.AspNetCore.SwaggerGen;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -61,14 +62,14 @@ namespace BelraNo.Database.Dataview.Extentions
                 // table, takes the update path.
                 if (data.Id == 0)   //新增数据
                 {
-                    var fieldInfo = dvType.GetField("Id");
+                    var fieldInfo = dvType.GetProperty("Id");
                     var idField = fieldInfo?.GetCustomAttribute<SugarColumn>();
 
                     // Id, Creator and CreatedAt are always left out here so the database or the id
                     // generator supplies them and callers cannot set them.
                     var addable = DbClient.Insertable(data).IgnoreColumns(InnerIgnoreColumns.ToArray()).IgnoreColumns(it => new { it.Id, it.Creator, it.CreatedAt });
                     // Only a SugarColumn that exists and has IsIdentity explicitly false uses a
-                    // snowflake id; a missing field or attribute falls through to the identity
+                    // snowflake id; a missing property or attribute falls through to the identity
                     // path.
                     data.Id = idField?.IsIdentity == false ? await addable.ExecuteReturnSnowflakeIdAsync() : await addable.ExecuteReturnBigIdentityAsync();
                     line = 1;
@@ -143,10 +144,10 @@ namespace BelraNo.Database.Dataview.Extentions
             var entityInstace = Activator.CreateInstance<T>();
             foreach (var item in data)
             {
-                // Keys are matched against public fields, first as given and then in upper camel
-                // case, so "name" finds a field Name; keys with no matching field are silently
+                // Keys are matched against public properties, first as given and then in upper camel
+                // case, so "name" finds a property Name; keys with no matching property are silently
                 // dropped.
-                var field = dvType.GetField(item.Key) ?? dvType.GetField(item.Key.ToUpperCamelCase());
+                var field = dvType.GetProperty(item.Key) ?? dvType.GetProperty(item.Key.ToUpperCamelCase());
                 field?.SetValue(entityInstace, item.Value);
             }
 
@@ -269,9 +270,9 @@ namespace BelraNo.Database.Dataview.Extentions
         /// <param name="rawDataList">里待保存的数据列表</param>
         internal static async Task<List<long>> InternalCallSave(ISqlSugarClient db, Type dvType, List<Dictionary<string, object>> rawDataList)
         {
-            // The instance is built through DataviewDeleteable<> for the given type so that Save
+            // The instance is built through DataviewStorageable<> for the given type so that Save
             // can be found by reflection without a compile-time T.
-            var storageableType = typeof(DataviewDeleteable<>).MakeGenericType(dvType);
+            var storageableType = typeof(DataviewStorageable<>).MakeGenericType(dvType);
             var storageableInstance = Activator.CreateInstance(storageableType, [db]);
 
             // The lookup must name the dictionary-list overload exactly, otherwise GetMethod
@@ -345,7 +346,7 @@ namespace BelraNo.Database.Dataview.Extentions
                     {
                         mapFieldName = navigate.GetName2();
                         rawData = await db.QueryableByObject(navigate.GetMappingType()!, "x")
-                            .Select("x", $"new (x.{nameof(IDataEntity.Id)}), x.{navigate.GetName()},u.{mapFieldName})", typeof(Dictionary<string, object>))
+                            .Select("x", $"new (x.{nameof(IDataEntity.Id)}, x.{navigate.GetName()},x.{mapFieldName})", typeof(Dictionary<string, object>))
                             .Where("it", $"it=>it.{navigate.GetName()}=={mainRecId}")
                             .ToListAsync();
                         detectDeleteDataFunc = (item, dataItem) => item[navigate.GetName()] == dataItem[navigate.GetName()] && item[mapFieldName] == dataItem[mapFieldName];

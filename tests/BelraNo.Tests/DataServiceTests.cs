@@ -1,0 +1,121 @@
+using BelraNo.Database;
+using BelraNo.Dataview;
+using BelraNo.Dataview.Options;
+using BelraNo.Dataview.Service;
+using Example.Entities;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using SqlSugar;
+using Xunit;
+
+namespace BelraNo.Tests;
+
+[Collection(ExampleHostCollection.Name)]
+public class DataServiceTests(ExampleHost host)
+{
+    private readonly string tag = Guid.NewGuid().ToString("N")[..8];
+
+    private IDataServiceProvider<T> Provider<T>() where T : class, IDataEntity, new() =>
+        host.Services.CreateScope().ServiceProvider.GetRequiredService<IDataServiceProvider<T>>();
+
+    /// <summary>Names of this test's employees matching the condition, and the total.</summary>
+    private async Task<(string Names, int Total)> Employees(string condition, string order = "[{\"f\":\"age\"}]", int pn = 1, int pc = 100)
+    {
+        var context = new DataServiceQueryContext
+        {
+            Condition = QueryConditionGroup.Parse($"[{{\"f\":\"name\",\"o\":\"like\",\"v\":\"{tag}\"}},\"and\",{condition}]"),
+            OrderBy = OrderByCondition.Parse(order), PageNo = pn, PageRecCount = pc
+        };
+        var rows = await Provider<Employee>().SelectList(context);
+        return (string.Concat(rows.Select(e => e.Name[0])), context.TotalRecCount);
+    }
+
+    [Fact]
+    public async Task J6_conditions_with_every_operator_order_and_paging_with_total()
+    {
+        await Provider<Employee>().SaveData(new[] { 10, 20, 30, 40 }.Select((age, i) =>
+            new Employee { Name = (char)('A' + i) + tag, Age = age, Email = age == 40 ? null : "e" }));
+        Assert.Equal("B", (await Employees("{\"f\":\"age\",\"v\":20}")).Names);
+        Assert.Equal("ACD", (await Employees("{\"f\":\"age\",\"o\":\"!=\",\"v\":20}")).Names);
+        Assert.Equal("CD", (await Employees("{\"f\":\"age\",\"o\":\">\",\"v\":20}")).Names);
+        Assert.Equal("BCD", (await Employees("{\"f\":\"age\",\"o\":\">=\",\"v\":20}")).Names);
+        Assert.Equal("A", (await Employees("{\"f\":\"age\",\"o\":\"<\",\"v\":20}")).Names);
+        Assert.Equal("AB", (await Employees("{\"f\":\"age\",\"o\":\"<=\",\"v\":20}")).Names);
+        Assert.Equal("AC", (await Employees("{\"f\":\"age\",\"o\":\"in\",\"v\":[10,30]}")).Names);
+        Assert.Equal("BD", (await Employees("{\"f\":\"age\",\"o\":\"not in\",\"v\":[10,30]}")).Names);
+        Assert.Equal("D", (await Employees("{\"f\":\"email\",\"o\":\"=\",\"v\":null}")).Names);
+        Assert.Equal("ABC", (await Employees("{\"f\":\"email\",\"o\":\"!=\",\"v\":null}")).Names);
+        Assert.Equal("AD", (await Employees("[{\"f\":\"age\",\"v\":10},\"or\",{\"f\":\"age\",\"v\":40}]")).Names);
+        Assert.Equal(("BA", 4), await Employees("{\"f\":\"age\",\"o\":\">\",\"v\":0}", "[{\"f\":\"age\",\"n\":\"desc\"}]", 2, 2));
+    }
+
+    [Fact]
+    public async Task Cascade_save_writes_children_and_links_removes_dropped_ones_and_cascade_delete_clears_them()
+    {
+        var project = new Project
+        {
+            Name = "P" + tag,
+            Tasks = [new ProjectTask { Title = "t1" }, new ProjectTask { Title = "t2" }],
+            Tags = [new Tag { Name = "g1" + tag }, new Tag { Name = "g2" + tag }],
+        };
+        var id = await Provider<Project>().SaveData(project);
+        var tasks = host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToList();
+        var links = host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList();
+        Assert.Equal(2, tasks.Count);
+        Assert.Equal(2, links.Count);
+
+        // Saved again with one task and one tag: the other task and link go.
+        var kept = host.Db.Queryable<Tag>().Where(t => t.Id == links[0].TagId).ToList().Single();
+        await Provider<Project>().SaveData(new Project { Id = id, Name = "P" + tag, Tasks = [tasks[0]], Tags = [kept] });
+        Assert.Equal(tasks[0].Id, host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToList().Single().Id);
+        Assert.Equal(kept.Id, host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList().Single().TagId);
+
+        Assert.True(await Provider<Project>().DeleteByRecId(id.ToString()));
+        Assert.Empty(host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToList());
+        Assert.Empty(host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList());
+        Assert.Empty(host.Db.Queryable<Project>().Where(p => p.Id == id).ToList());
+    }
+
+    [Fact]
+    public async Task Dictionary_save_writes_only_the_keys_given()
+    {
+        var id = await Provider<Employee>().SaveData(new Employee { Name = "K" + tag, Age = 33, Email = "kept" });
+        Assert.Equal(id, await Provider<Employee>().SaveData(new Dictionary<string, object> { ["id"] = id, ["age"] = 34 }));
+        var row = host.Db.Queryable<Employee>().Where(e => e.Id == id).ToList().Single();
+        Assert.Equal(("K" + tag, 34, "kept"), (row.Name, row.Age, row.Email));
+    }
+
+    [Fact]
+    public async Task Logical_delete_only_flags_the_row_and_hides_it_from_later_queries()
+    {
+        var id = await Provider<Note>().SaveData(new Note { Content = "N" + tag });
+        Assert.True(await Provider<Note>().DeleteByRecId(id.ToString()));
+        var context = new DataServiceQueryContext { Condition = QueryConditionGroup.Parse($"[{{\"f\":\"id\",\"v\":{id}}}]") };
+        Assert.Empty(await Provider<Note>().SelectList(context));
+        Assert.Equal(1L, Convert.ToInt64(host.Db.Ado.GetScalar("SELECT is_delete FROM ex_note WHERE id = @id", new SugarParameter("@id", id))));
+    }
+
+    [Fact]
+    public async Task Duplicate_key_and_stale_version_fail_the_save()
+    {
+        await Provider<Department>().SaveData(new Department { Name = "x", Code = "U" + tag });
+        var duplicate = await Assert.ThrowsAsync<DataviewStorageableException>(() => Provider<Department>().SaveData(new Department { Name = "y", Code = "U" + tag }));
+        Assert.Equal("保存失败！可能存在重复的数据 !", duplicate.Message);
+
+        var settings = host.Services.GetRequiredService<IOptions<DataviewSettingsOptions>>().Value;
+        var id = await Provider<Department>().SaveData(new Department { Name = "v", Code = "V" + tag });
+        settings.SaveApiIsEnableUpdateVersionValidation = true;
+        try
+        {
+            await Provider<Department>().SaveData(new Department { Id = id, Name = "v1", Code = "V" + tag, Version = 0 });
+            await Assert.ThrowsAsync<DataviewStorageableException>(() => Provider<Department>().SaveData(new Department { Id = id, Name = "v2", Code = "V" + tag, Version = 0 }));
+        }
+        finally
+        {
+            settings.SaveApiIsEnableUpdateVersionValidation = false;
+        }
+        // Without the validation the stale version is written over.
+        await Provider<Department>().SaveData(new Department { Id = id, Name = "v3", Code = "V" + tag, Version = 0 });
+        Assert.Equal("v3", host.Db.Queryable<Department>().Where(d => d.Id == id).ToList().Single().Name);
+    }
+}

@@ -1,0 +1,204 @@
+using System.Net;
+using BelraNo.BasicMs.Data.Entitys;
+using BelraNo.Database;
+using BelraNo.SqlSugarSupport;
+using BelraNo.SqlSugarSupport.Filters;
+using Example.Entities;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using SqlSugar;
+using Xunit;
+
+namespace BelraNo.Tests;
+
+/// <summary>J13 database registration, J14 migrations, J17 action transactions, J18 blob converters.</summary>
+[Collection(ExampleHostCollection.Name)]
+public class DatabaseTests(ExampleHost host)
+{
+    [Fact]
+    public void AddSqlSugar_TakesConnectionConfig_ThenDBConnectionOptions_ElseFails()
+    {
+        string ConnectionOf(Dictionary<string, string> settings)
+        {
+            var property = typeof(SysaLio).GetProperty(nameof(SysaLio.Configuration))!;
+            var saved = SysaLio.Configuration;
+            property.SetValue(null, new ConfigurationBuilder().AddInMemoryCollection(settings).Build());
+            try
+            {
+                var services = new ServiceCollection();
+                services.AddSqlSugar();
+                return services.BuildServiceProvider().GetRequiredService<ISqlSugarClient>().CurrentConnectionConfig.ConnectionString;
+            }
+            finally { property.SetValue(null, saved); }
+        }
+
+        Assert.Equal("Server=first", ConnectionOf(new() { ["ConnectionConfig:ConnectionString"] = "Server=first", ["DBConnectionOptions:ConnectionString"] = "Server=second" }));
+        Assert.Equal("Server=second", ConnectionOf(new() { ["DBConnectionOptions:ConnectionString"] = "Server=second" }));
+        Assert.Equal("未找到数据库连接配置", Assert.Throws<Exception>(() => ConnectionOf(new())).Message);
+    }
+
+    [Fact]
+    public async Task AppClient_NamesColumns_HidesDeletedInvalidAndAppFilteredRows_AndRunsSaveFilter()
+    {
+        // The app's own filter joins the built-in ones on clients made after it is added.
+        new ServiceCollection().AddSqlSugarQueryFilter(filters => filters.AddTableFilter<IHiddenRow>(it => it.Hidden == 0));
+        var db = host.Db;
+        db.Ado.ExecuteCommand("DROP TABLE IF EXISTS `test_db_rows`");
+        db.CodeFirst.InitTables(typeof(DbRow));
+        // SugarTable comes from the base class; unnamed columns get underscore names.
+        Assert.Equal("test_db_rows", db.EntityMaintenance.GetTableName<DbRow>());
+        Assert.Equal("row_name", db.EntityMaintenance.GetDbColumnName(nameof(DbRow.RowName), typeof(DbRow)));
+
+        await db.Insertable(new DbRow { RowName = "alive" }).ExecuteReturnBigIdentityAsync();
+        var deleted = await db.Insertable(new DbRow { RowName = "deleted" }).ExecuteReturnBigIdentityAsync();
+        var invalid = await db.Insertable(new DbRow { RowName = "invalid" }).ExecuteReturnBigIdentityAsync();
+        await db.Insertable(new DbRow { RowName = "hidden", Hidden = 1 }).ExecuteReturnBigIdentityAsync();
+        Assert.Equal(1, await db.Deleteable<DbRow>().In(new[] { deleted }).IsLogic().ExecuteCommandAsync(nameof(DbRow.IsDelete), 1));
+        await db.Ado.ExecuteCommandAsync("UPDATE `test_db_rows` SET `valid` = 0 WHERE `id` = @id", new SugarParameter("@id", invalid));
+
+        var rows = await db.Queryable<DbRow>().ToListAsync();
+        Assert.Equal(new[] { "alive" }, rows.Select(r => r.RowName));
+        // DbDataServiceSaveFilter, the app's ISaveFilter, stamped the insert.
+        Assert.NotNull(rows[0].CreatedAt);
+        Assert.Equal(4L, Convert.ToInt64(await db.Ado.GetScalarAsync("SELECT COUNT(*) FROM `test_db_rows`")));
+    }
+
+    [Fact]
+    public async Task SqlLogs_GoToInformationWarningAndErrorFiles()
+    {
+        var db = host.Db;
+        var marker = Guid.NewGuid().ToString("N");
+        await db.Ado.GetScalarAsync("SELECT @fast", new SugarParameter("@fast", "fast-" + marker));
+        await db.Ado.GetScalarAsync("SELECT SLEEP(1.1), @slow", new SugarParameter("@slow", "slow-" + marker));
+        var error = Assert.Throws<SqlSugarException>(() => db.Ado.ExecuteCommand($"SELECT * FROM `missing_{marker}`"));
+        Assert.Contains(marker, error.Sql);
+
+        var now = DateTime.UtcNow;
+        string Log(string level) => Path.GetFullPath($"logs/sql/{now:yyyy}-{now:MM}/{level}-{now:dd}.log");
+        await WaitFor(() => Read(Log("information")).Contains("'fast-" + marker + "'")
+                            && Read(Log("warning")).Contains("'slow-" + marker + "'")
+                            && Read(Log("error")).Contains("missing_" + marker));
+        Assert.DoesNotContain("slow-" + marker, Read(Log("information")));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Migration_CreatesSystemConfigTable_OnTheConfigHandedIn(bool sqlSugarDatabaseMigrations)
+    {
+        var db = host.Db;
+        var config = new ConnectionConfig { ConnectionString = ExampleHost.MySql };
+        void Migrate()
+        {
+            if (sqlSugarDatabaseMigrations)
+                SqlSugarDatabaseMigrations.Migration(config, m => m.CreateTablesByType(typeof(SystemConfigEntity)));
+            else
+                DatabaseMigrations.Migration(config, m => m.CreateTablesByType(typeof(SystemConfigEntity)));
+        }
+
+        db.Ado.ExecuteCommand("DROP TABLE IF EXISTS `mk_sys_cfgs`");
+        Migrate();
+        Assert.Equal("0:key", db.Ado.GetScalar("SELECT CONCAT(`NON_UNIQUE`, ':', `COLUMN_NAME`) FROM information_schema.`STATISTICS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `INDEX_NAME` = 'unique_mk_sys_cfgs_Key'"));
+        Assert.Equal("blob", db.Ado.GetScalar("SELECT `DATA_TYPE` FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'value'"));
+        Assert.Equal("PRI auto_increment", db.Ado.GetScalar("SELECT CONCAT(`COLUMN_KEY`, ' ', `EXTRA`) FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'Id'"));
+
+        // On an existing table a missing column is added back.
+        db.Ado.ExecuteCommand("ALTER TABLE `mk_sys_cfgs` DROP COLUMN `type`");
+        Migrate();
+        Assert.Equal(1L, Convert.ToInt64(db.Ado.GetScalar("SELECT COUNT(*) FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'type'")));
+    }
+
+    [Theory]
+    [InlineData("belrano")]
+    [InlineData("sqlsugar")]
+    public async Task AutoTransaction_CommitsWhenActionReturns_RollsBackWhenItThrows(string filter)
+    {
+        var kept = "kept-" + Guid.NewGuid().ToString("N");
+        var undone = "undone-" + Guid.NewGuid().ToString("N");
+        Assert.Equal(HttpStatusCode.OK, (await host.Client.PostAsync($"/api/transaction/{filter}/{kept}", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, (await host.Client.PostAsync($"/api/transaction/{filter}/{undone}?fail=true", null)).StatusCode);
+
+        long Count(string name) => Convert.ToInt64(host.Db.Ado.GetScalar("SELECT COUNT(*) FROM `example_transaction_rows` WHERE `name` = @name", new SugarParameter("@name", name)));
+        Assert.Equal(1L, Count(kept));
+        Assert.Equal(0L, Count(undone));
+    }
+
+    [Fact]
+    public async Task BlobConverters_RoundTripStringAndJson()
+    {
+        // BytesToStringConvert: SystemConfigEntity.Value, on the client and table of the migration.
+        var key = "cfg-" + Guid.NewGuid().ToString("N");
+        var value = "värde ✓ " + key;
+        SystemConfigEntity read = null;
+        host.Db.Ado.ExecuteCommand("DROP TABLE IF EXISTS `mk_sys_cfgs`");
+        SqlSugarDatabaseMigrations.Migration(new ConnectionConfig { ConnectionString = ExampleHost.MySql }, m =>
+        {
+            m.CreateTablesByType(typeof(SystemConfigEntity));
+            m.DbClient.Insertable(new SystemConfigEntity { Key = key, Value = value }).ExecuteCommand();
+            read = m.DbClient.Queryable<SystemConfigEntity>().Where(c => c.Key == key).ToList().Single();
+        });
+        Assert.Equal(value, read.Value);
+
+        // BytesToJson: an object stored as JSON text in a blob.
+        var db = host.Db;
+        db.CodeFirst.InitTables(typeof(JsonBlobRow));
+        var payload = new JsonPayload { Name = key, Numbers = new List<int> { 1, 2, 3 } };
+        var id = await db.Insertable(new JsonBlobRow { Data = payload }).ExecuteReturnBigIdentityAsync();
+        Assert.Equal(JsonConvert.SerializeObject(payload), db.Ado.GetScalar("SELECT CAST(`data` AS CHAR) FROM `test_db_json` WHERE `id` = @id", new SugarParameter("@id", id)));
+        var row = (await db.Queryable<JsonBlobRow>().Where(r => r.Id == id).ToListAsync()).Single();
+        Assert.Equal(key, row.Data.Name);
+        Assert.Equal(new[] { 1, 2, 3 }, row.Data.Numbers);
+    }
+
+    private static string Read(string path)
+    {
+        if (!File.Exists(path)) return "";
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    private static async Task WaitFor(Func<bool> condition)
+    {
+        for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition());
+    }
+}
+
+[SugarTable("test_db_rows")]
+public class DbRowBase : BaseEntity { }
+
+public interface IHiddenRow
+{
+    int Hidden { get; set; }
+}
+
+public class DbRow : DbRowBase, ILogicDeletedFilter, IValidDataFilter, IHiddenRow
+{
+    [SugarColumn(Length = 40)]
+    public string RowName { get; set; }
+
+    [SugarColumn(DefaultValue = "0")]
+    public int IsDelete { get; set; }
+
+    public int Valid { get; set; }
+
+    [SugarColumn(DefaultValue = "0")]
+    public int Hidden { get; set; }
+}
+
+[SugarTable("test_db_json")]
+public class JsonBlobRow
+{
+    [SugarColumn(ColumnName = "id", IsPrimaryKey = true, IsIdentity = true)]
+    public long Id { get; set; }
+
+    [SugarColumn(ColumnName = "data", ColumnDataType = "blob", SqlParameterDbType = typeof(BytesToJson))]
+    public JsonPayload Data { get; set; }
+}
+
+public class JsonPayload
+{
+    public string Name { get; set; }
+    public List<int> Numbers { get; set; }
+}

@@ -1,0 +1,189 @@
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using SqlSugar;
+using Xunit;
+
+namespace BelraNo.Tests;
+
+/// <summary>J15 (MkSqlFunc in query expressions) and the conditional-model rules of the queries.</summary>
+[Collection(ExampleHostCollection.Name)]
+public class QueryTests
+{
+    [SugarTable("qt_item")]
+    public class QtItem
+    {
+        [SugarColumn(IsPrimaryKey = true, IsIdentity = true)]
+        public long Id { get; set; }
+        [SugarColumn(Length = 40)]
+        public string Tag { get; set; }
+        [SugarColumn(Length = 40)]
+        public string Name { get; set; }
+        [SugarColumn(ColumnName = "name_2", Length = 40, IsNullable = true)]
+        public string Name2 { get; set; }
+        public int Age { get; set; }
+        [SugarColumn(Length = 40, IsNullable = true)]
+        public string Email { get; set; }
+        [SugarColumn(IsNullable = true)]
+        public long? Creator { get; set; }
+    }
+
+    [SugarTable("qt_dept")]
+    public class QtDept : BaseEntity
+    {
+        [SugarColumn(Length = 40)]
+        public string Name { get; set; }
+    }
+
+    [SugarTable("qt_employee")]
+    [BelraNo.Dataview.Dataview(Title = "qt", Alias = "u")]
+    [BelraNo.Dataview.LeftJoin(typeof(QtDept), "d", "u.DeptId == d.Id")]
+    public class QtEmployee : BaseEntity
+    {
+        [SugarColumn(Length = 40)]
+        public string Name { get; set; }
+        [SugarColumn(Length = 40, IsNullable = true)]
+        public string Email { get; set; }
+        [SugarColumn(IsNullable = true)]
+        public long? DeptId { get; set; }
+        [SugarColumn(IsIgnore = true)]
+        [BelraNo.Dataview.JoinColumn("d", nameof(QtDept.Name))]
+        public string DeptName { get; set; }
+    }
+
+    private readonly ExampleHost host;
+
+    public QueryTests(ExampleHost host)
+    {
+        this.host = host;
+        host.Db.CodeFirst.InitTables(typeof(QtItem), typeof(QtDept), typeof(QtEmployee));
+    }
+
+    /// <summary>Rows (name, name_2, age, email, creator) under a tag of their own.</summary>
+    private async Task<string> Seed(params (string Name, string Name2, int Age, string Email, long? Creator)[] rows)
+    {
+        var tag = Guid.NewGuid().ToString("N");
+        foreach (var row in rows)
+        {
+            await host.Db.Ado.ExecuteCommandAsync("INSERT INTO `qt_item` (`tag`,`name`,`name_2`,`age`,`email`,`creator`) VALUES (@t,@n,@n2,@a,@e,@c)",
+                new SugarParameter("@t", tag), new SugarParameter("@n", row.Name), new SugarParameter("@n2", row.Name2),
+                new SugarParameter("@a", row.Age), new SugarParameter("@e", row.Email), new SugarParameter("@c", row.Creator));
+        }
+        return tag;
+    }
+
+    [Fact]
+    public async Task MkLang_reads_the_language_column_with_the_default_as_fallback()
+    {
+        var tag = await Seed(("apple", "Apfel", 1, null, null), ("pear", null, 2, null, null));
+
+        var lang2 = await host.Db.Queryable<QtItem>().Where(x => x.Tag == tag).OrderBy(x => x.Age)
+            .Select<QtItem>((System.Linq.Expressions.Expression<Func<QtItem, QtItem>>)(x => new QtItem { Name = MkSqlFunc.MkLang(x.Name, 2) }))
+            .ToListAsync();
+        Assert.Equal(new[] { "Apfel", "pear" }, lang2.Select(x => x.Name));
+
+        var byLang = await host.Db.Queryable<QtItem>().Where(x => x.Tag == tag && MkSqlFunc.MkLang(x.Name, 2) == "Apfel").ToListAsync();
+        Assert.Equal("apple", Assert.Single(byLang).Name);
+
+        // Language 0 is the column itself.
+        var lang0 = await host.Db.Queryable<QtItem>().Where(x => x.Tag == tag && MkSqlFunc.MkLang(x.Name, 0) == "Apfel").ToListAsync();
+        Assert.Empty(lang0);
+
+        // Only MySql has the functions.
+        var functions = host.Db.CurrentConnectionConfig.ConfigureExternalServices.SqlFuncServices;
+        var other = new SqlSugarClient(new ConnectionConfig
+        {
+            DbType = SqlSugar.DbType.SqlServer,
+            ConnectionString = ExampleHost.MySql,
+            ConfigureExternalServices = new ConfigureExternalServices { SqlFuncServices = functions },
+        });
+        var error = Assert.Throws<Exception>(() => other.Queryable<QtItem>().Where(x => MkSqlFunc.MkLang(x.Name, 2) == "Apfel"));
+        Assert.Equal("未实现", error.Message);
+    }
+
+    [Fact]
+    public async Task AuthorizedUserDataExpr_keeps_the_signed_in_users_rows()
+    {
+        var userId = Random.Shared.NextInt64(1_000_000, 9_000_000);
+        var tag = await Seed(("mine", null, 1, null, userId), ("theirs", null, 2, null, userId + 1), ("nobody's", null, 3, null, null));
+        var response = await host.Client.PostAsJsonAsync("/account/signin", new { id = userId, account = "q" + userId, roleNames = Array.Empty<string>(), clientType = "App" });
+        var token = response.Headers.GetValues("access-token").Single();
+
+        // No signed-in user: no row.
+        Assert.Empty(await host.Db.Queryable<QtItem>().Where(x => x.Tag == tag && MkSqlFunc.AuthorizedUserDataExpr(x.Creator)).ToListAsync());
+
+        var accessor = host.Services.GetRequiredService<IHttpContextAccessor>();
+        var context = new DefaultHttpContext();
+        context.Request.Headers.Authorization = "Bearer " + token;
+        accessor.HttpContext = context;
+        try
+        {
+            var rows = await host.Db.Queryable<QtItem>().Where(x => x.Tag == tag && MkSqlFunc.AuthorizedUserDataExpr(x.Creator)).ToListAsync();
+            Assert.Equal("mine", Assert.Single(rows).Name);
+        }
+        finally
+        {
+            accessor.HttpContext = null;
+        }
+    }
+
+    private static JObject Condition(string field, object value, ConditionalType type, string cSharpType = "String", int key = -1) => new()
+    {
+        ["Key"] = key,
+        ["Value"] = new JObject { ["FieldName"] = field, ["FieldValue"] = value == null ? JValue.CreateNull() : JToken.FromObject(value), ["ConditionalType"] = (int)type, ["CSharpTypeName"] = cSharpType },
+    };
+
+    private static string Json(params JObject[] conditions) => new JArray(new JObject { ["ConditionalList"] = new JArray(conditions) }).ToString();
+
+    [Theory]
+    [InlineData("name", "beta", ConditionalType.NoEqual, "String", "alpha,gamma_x")]
+    [InlineData("age", "10", ConditionalType.GreaterThan, "Int32", "beta,gamma_x")]
+    [InlineData("name", "a_", ConditionalType.Like, "String", "gamma_x")]
+    [InlineData("name", "al", ConditionalType.LikeLeft, "String", "alpha")]
+    [InlineData("name", "ta", ConditionalType.LikeRight, "String", "beta")]
+    [InlineData("name", "mm", ConditionalType.NoLike, "String", "alpha,beta")]
+    [InlineData("name", "alpha','gamma_x", ConditionalType.In, "String", "alpha,gamma_x")]
+    [InlineData("age", "10,30", ConditionalType.In, "Int32", "alpha,gamma_x")]
+    [InlineData("name", "alpha", ConditionalType.NotIn, "String", "beta,gamma_x")]
+    [InlineData("email", null, ConditionalType.EqualNull, "String", "alpha")]
+    [InlineData("email", "g@x", ConditionalType.EqualNull, "String", "gamma_x")]
+    [InlineData("email", null, ConditionalType.IsNot, "String", "beta,gamma_x")]
+    [InlineData("email", null, ConditionalType.IsNullOrEmpty, "String", "alpha,beta")]
+    public async Task Conditional_models_give_the_sql_of_their_operator(string field, string? value, ConditionalType type, string cSharpType, string expected)
+    {
+        var tag = await Seed(("alpha", null, 10, null, null), ("beta", null, 20, "", null), ("gamma_x", null, 30, "g@x", null));
+        var models = host.Db.Utilities.JsonToConditionalModels(Json(Condition(field, value, type, cSharpType)));
+
+        var rows = await host.Db.Queryable<QtItem>().Where(x => x.Tag == tag).Where(models).OrderBy(x => x.Name).ToListAsync();
+
+        Assert.Equal(expected, string.Join(",", rows.Select(x => x.Name)));
+    }
+
+    [Fact]
+    public async Task Conditional_groups_join_with_and_or_on_the_dataview_projection()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..12];
+        await host.Db.Ado.ExecuteCommandAsync("INSERT INTO `qt_dept` (`name`) VALUES (@n)", new SugarParameter("@n", "dq" + tag));
+        var deptId = Convert.ToInt64(await host.Db.Ado.GetScalarAsync("SELECT `id` FROM `qt_dept` WHERE `name` = @n", new SugarParameter("@n", "dq" + tag)));
+        var other = deptId + 1_000_000;
+        foreach (var (name, email, dept) in new[] { ("e1" + tag, "a@x", (long?)deptId), ("e2" + tag, null, other), ("e3" + tag, "c@x", null), ("e4" + tag, "d@x", other) })
+        {
+            await host.Db.Ado.ExecuteCommandAsync("INSERT INTO `qt_employee` (`name`,`email`,`dept_id`) VALUES (@n,@e,@d)",
+                new SugarParameter("@n", name), new SugarParameter("@e", email), new SugarParameter("@d", dept));
+        }
+        // u.name in (…) and (d.name = dq… or u.email is null): fields named as the table columns.
+        var json = Json(
+            Condition("u.name", $"e1{tag}','e2{tag}','e3{tag}','e4{tag}", ConditionalType.In),
+            new JObject
+            {
+                ["Key"] = 0,
+                ["Value"] = JArray.Parse(Json(Condition("d.name", "dq" + tag, ConditionalType.Equal), Condition("u.email", null, ConditionalType.EqualNull, key: 1)))[0],
+            });
+
+        var rows = await host.Db.DataviewQueryable<QtEmployee>().Where(host.Db.Utilities.JsonToConditionalModels(json)).OrderBy(e => e.Name).ToListAsync();
+
+        Assert.Equal(new[] { "e1" + tag, "e2" + tag }, rows.Select(e => e.Name));
+        Assert.Equal("dq" + tag, rows[0].DeptName);
+    }
+}
