@@ -14,12 +14,15 @@ builder.Services.AddControllers().AddDataviewApiControllers();
 
 var app = builder.Build();
 
-// Creates the tables of the app's entities and of the library's system config.
-SqlSugarDatabaseMigrations.Migration(app.Configuration.GetSection("ConnectionConfig").Get<ConnectionConfig>(), m =>
+// Creates the tables of the library's system config, and those of the app's entities with the
+// app's own client, so that they get its column names.
+SqlSugarDatabaseMigrations.Migration(app.Configuration.GetSection("ConnectionConfig").Get<ConnectionConfig>(),
+    m => m.CreateTablesByType(typeof(BelraNo.BasicMs.Data.Entitys.SystemConfigEntity)));
+using (var scope = app.Services.CreateScope())
 {
-    m.CreateTablesByAssembly(typeof(Program).Assembly, ["Example.Entities"]);
-    m.CreateTablesByType(typeof(BelraNo.BasicMs.Data.Entitys.SystemConfigEntity));
-});
+    new SqlSugarDatabaseMigrations(scope.ServiceProvider.GetRequiredService<ISqlSugarClient>())
+        .CreateTablesByAssembly(typeof(Program).Assembly, ["Example.Entities"]);
+}
 
 app.UseStaticSubSite();
 app.UseStorageProvider();

@@ -14,12 +14,12 @@ namespace SqlSugar
         internal static List<string> GetNavigationPropertyNames(Type type, string context)
         {
             // Paths are comma-separated property names. A path that reaches five segments is
-            // returned as its segments, which caps the depth and ends recursion on navigations
-            // that loop back.
+            // returned as it is, which caps the depth and ends recursion on navigations that loop
+            // back.
             var list = context.Split(",");
             if (list.Length >= 5)
             {
-                return list.ToList();
+                return new List<string> { context };
             }
             // A List<> navigation is followed through its element type, so the element's
             // properties are searched rather than the list's.
@@ -31,9 +31,9 @@ namespace SqlSugar
             var listProp = type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy | BindingFlags.NonPublic).ToList();
             var navProps = listProp.Where(field => field.GetCustomAttribute<Navigate>() != null);
             // A type with no [Navigate] properties ends the path. For the root type this yields
-            // one empty string.
+            // one empty string. Each navigation of a nested type gives a path of its own.
             return navProps.Any()
-                 ? navProps.Select(field => string.Join(",", GetNavigationPropertyNames(field.PropertyType, (string.IsNullOrEmpty(context) ? "" : context + ",") + field.Name))).ToList()
+                 ? navProps.SelectMany(field => GetNavigationPropertyNames(field.PropertyType, (string.IsNullOrEmpty(context) ? "" : context + ",") + field.Name)).ToList()
                  : new List<string> { context };
         }
 

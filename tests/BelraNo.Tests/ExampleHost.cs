@@ -23,8 +23,8 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
 
     public HttpClient Client { get; }
 
-    /// <summary>A client as the app's container gives it.</summary>
-    public ISqlSugarClient Db => Services.GetRequiredService<ISqlSugarClient>();
+    /// <summary>A client as the app's container gives it, from a scope of its own.</summary>
+    public ISqlSugarClient Db => Services.CreateScope().ServiceProvider.GetRequiredService<ISqlSugarClient>();
 }
 
 [CollectionDefinition(Name)]

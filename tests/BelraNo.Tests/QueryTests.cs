@@ -92,7 +92,7 @@ public class QueryTests
 
         // Only MySql has the functions.
         var functions = host.Db.CurrentConnectionConfig.ConfigureExternalServices.SqlFuncServices;
-        var other = new SqlSugarClient(new ConnectionConfig
+        using var other = new SqlSugarClient(new ConnectionConfig
         {
             DbType = SqlSugar.DbType.SqlServer,
             ConnectionString = ExampleHost.MySql,

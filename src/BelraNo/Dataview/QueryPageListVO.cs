@@ -8,7 +8,7 @@ namespace BelraNo.Dataview
     /// <summary>
     /// 查询分页列表
     /// </summary>
-    public class QueryPageListVO : QueryListVO
+    public class QueryPageListVO : QueryListVO, IValidatableObject
     {
         /// <summary>
         /// 当前页码 1 开始

@@ -267,7 +267,7 @@ namespace BelraNo.SqlSugarSupport
             // config object.
             options = SettingConnectionConfig(options);
 
-            services.AddTransient<ISqlSugarClient>(s => new SqlSugarClient(options, GetSqlSugarConfig(configAction)));
+            services.AddScoped<ISqlSugarClient>(s => new SqlSugarClient(options, GetSqlSugarConfig(configAction)));
             services.AddDbDataServiceProvider();
         }
 
@@ -282,7 +282,7 @@ namespace BelraNo.SqlSugarSupport
         {
             options = options.Select(o => SettingConnectionConfig(o)).ToList();
 
-            services.AddTransient<ISqlSugarClient>(s => new SqlSugarClient(options, GetSqlSugarConfig(configAction)));
+            services.AddScoped<ISqlSugarClient>(s => new SqlSugarClient(options, GetSqlSugarConfig(configAction)));
             services.AddDbDataServiceProvider();
         }
 

@@ -353,6 +353,8 @@ namespace BelraNo.Database.Dataview.Extentions
                     }
                     else if (navigate.GetNavigateType() == NavigateType.OneToMany)
                     {
+                        // Every incoming child is pointed at the main row, whose id a new row only has now.
+                        modifyDataList.ForEach(item => item[navigate.GetName()] = mainRecId);
                         rawData = await db.QueryableByObject(actualType, "x")
                             .Select("x", $"new (x.{mapFieldName},x.{navigate.GetName()})", typeof(Dictionary<string, object>))
                             .Where("it", $"it=>it.{navigate.GetName()}=={mainRecId}")

@@ -1,0 +1,57 @@
+using BelraNo.Dataview;
+using Example.Entities;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BelraNo.Tests;
+
+[Collection(ExampleHostCollection.Name)]
+public class QueryConditionTests(ExampleHost _)
+{
+    private const string Condition = "[{\"f\":\"name\",\"o\":\"like\",\"v\":\"x\"},\"or\",[{\"f\":\"deptName\",\"v\":\"d\"},\"and\",{\"f\":\"id\",\"o\":\"in\",\"v\":[1,2]}]]";
+
+    [Fact]
+    public void J20_encrypted_conditions_become_conditional_models_in_both_versions()
+    {
+        var vo = new QueryListVO { Conditions = DataviewApiTests.Encrypt(Condition), OrderByConditions = DataviewApiTests.Encrypt("[{\"f\":\"age\",\"n\":\"desc\"}]") };
+        var group = vo.GetQueryCondition();
+        Assert.IsType<QueryConditionGroup>(group[2]);
+        Assert.Equal("desc", (string)vo.GetOrderByCondition()[0]["n"]);
+
+        var list = DbDataServiceConditionExtensions.ToConditionalJson<Employee>(group)[0]["ConditionalList"];
+        Assert.True(JToken.DeepEquals(JObject.Parse(
+            "{\"Key\":-1,\"Value\":{\"FieldName\":\"u.name\",\"FieldValue\":\"x\",\"ConditionalType\":1,\"CSharpTypeName\":\"String\"}}"), list[0]));
+        Assert.Equal(1, (int)list[1]["Key"]);
+        var nested = list[1]["Value"]["ConditionalList"];
+        Assert.Equal("d.name", (string)nested[0]["Value"]["FieldName"]);
+        Assert.True(JToken.DeepEquals(JObject.Parse(
+            "{\"Key\":0,\"Value\":{\"FieldName\":\"u.id\",\"FieldValue\":\"1','2\",\"ConditionalType\":6,\"CSharpTypeName\":\"Int64\"}}"), nested[1]));
+
+        // The other version keeps the in-list as an array.
+        var other = QueryConditionGroupExtensions.ToConditionalJson<Employee>(group)[0]["ConditionalList"];
+        Assert.Equal("u.name", (string)other[0]["Value"]["FieldName"]);
+        Assert.Equal(6, (int)other[1]["Value"]["ConditionalList"][1]["Value"]["ConditionalType"]);
+        Assert.Equal(new JArray(1, 2), other[1]["Value"]["ConditionalList"][1]["Value"]["FieldValue"]);
+    }
+
+    [Fact]
+    public void Null_operators_map_to_null_checks_and_unknown_fields_fail()
+    {
+        var list = DbDataServiceConditionExtensions.ToConditionalJson<Employee>(
+            QueryConditionGroup.Parse("[{\"f\":\"email\",\"v\":null},{\"f\":\"email\",\"o\":\"!=\",\"v\":null},{\"f\":\"email\",\"o\":\"is\",\"v\":null}]"))[0]["ConditionalList"];
+        Assert.Equal(new[] { 14, 12, 14 }, list.Select(c => (int)c["Value"]["ConditionalType"]));
+        var error = Assert.Throws<Exception>(() => DbDataServiceConditionExtensions.ToConditionalJson<Employee>(QueryConditionGroup.Parse("[{\"f\":\"nope\",\"v\":1}]")));
+        Assert.Contains("字段不存在", error.Message);
+    }
+
+    [Fact]
+    public void Empty_input_gives_null_and_bad_input_the_parse_message()
+    {
+        Assert.Null(new QueryListVO().GetQueryCondition());
+        Assert.Null(new QueryListVO().GetOrderByCondition());
+        Assert.Null(new QueryListVO { Conditions = DataviewApiTests.Encrypt("") }.GetQueryCondition());
+        Assert.Equal("查询条件解析失败！", Assert.Throws<Exception>(() => new QueryListVO { Conditions = "not-encrypted" }.GetQueryCondition()).Message);
+        Assert.Equal("查询条件解析失败！", Assert.Throws<Exception>(() => new QueryListVO { Conditions = DataviewApiTests.Encrypt("{\"f\":1}") }.GetQueryCondition()).Message);
+        Assert.Equal("排序条件解析失败！", Assert.Throws<Exception>(() => new QueryListVO { OrderByConditions = DataviewApiTests.Encrypt("[") }.GetOrderByCondition()).Message);
+    }
+}
