@@ -81,8 +81,8 @@ public static class SysaLio
     public static TOptions GetConfig<TOptions>(string path, bool loadPostConfigure = false)
     {
         var options = Configuration.GetSection(path).Get<TOptions>();
-        if (loadPostConfigure)
-            PostConfigure(options, Configuration.GetSection(path));
+        if (loadPostConfigure && options is IConfigurableOptions<TOptions> configurable)
+            configurable.PostConfigure(options, Configuration.GetSection(path));
         return options;
     }
 
@@ -97,16 +97,9 @@ public static class SysaLio
         var options = new TOptions();
         var section = Configuration?.GetSection(Microsoft.Extensions.DependencyInjection.BelraNoConfigurableOptionsServiceCollectionExtensions.GetSectionName(typeof(TOptions)));
         section?.Bind(options);
-        PostConfigure(options, section);
+        if (options is IConfigurableOptions<TOptions> configurable)
+            configurable.PostConfigure(options, section);
         return options;
-    }
-
-    /// <summary>Runs IConfigurableOptions&lt;T&gt;.PostConfigure when the options class has one.</summary>
-    private static void PostConfigure(object options, IConfiguration section)
-    {
-        var configurable = options?.GetType().GetInterfaces()
-            .FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConfigurableOptions<>));
-        configurable?.GetMethod("PostConfigure")!.Invoke(options, [options, section]);
     }
 
     internal static IEnumerable<Type> ScanTypes(params Assembly[] assemblies)

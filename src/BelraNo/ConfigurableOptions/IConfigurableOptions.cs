@@ -8,13 +8,13 @@ public interface IConfigurableOptions
 }
 
 /// <summary>Options with a step that runs after binding.</summary>
-public interface IConfigurableOptions<TOptions> : IConfigurableOptions where TOptions : class, IConfigurableOptions
+public interface IConfigurableOptions<TOptions> : IConfigurableOptions
 {
     void PostConfigure(TOptions options, IConfiguration configuration);
 }
 
 /// <summary>Options told of each reload of their section.</summary>
-public interface IConfigurableOptionsListener<TOptions> : IConfigurableOptions<TOptions> where TOptions : class, IConfigurableOptions
+public interface IConfigurableOptionsListener<TOptions> : IConfigurableOptions<TOptions>
 {
     void OnListener(TOptions options, IConfiguration configuration);
 }
