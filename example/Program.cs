@@ -9,6 +9,7 @@ builder.AddBelraNo();
 builder.Services.AddSqlSugar();
 builder.Services.AddStorageProvider();
 builder.Services.AddBelraNoAuthentication();
+builder.Services.AddBelraNoAuthorizationClient("Mobile");
 builder.Services.AddBelraNoAuthorizationService();
 builder.Services.AddControllers().AddDataviewApiControllers();
 
