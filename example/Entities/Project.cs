@@ -4,7 +4,7 @@ using SqlSugar;
 
 namespace Example.Entities;
 
-/// <summary>项目：任务一对多、标签多对多（经 ProjectTag），均级联保存与删除。</summary>
+/// <summary>项目：章程一对一、任务一对多、标签多对多（经 ProjectTag），均级联保存与删除。</summary>
 [SugarTable("ex_project")]
 [Dataview(Title = "项目", Alias = "p")]
 [CascadeSave(nameof(Tags))]
@@ -14,6 +14,11 @@ public class Project : BaseEntity
     [SugarColumn(Length = 50)]
     public string Name { get; set; }
 
+    [Navigate(NavigateType.OneToOne, nameof(ProjectCharter.ProjectId))]
+    [CascadeSave]
+    [CascadeDelete]
+    public ProjectCharter? Charter { get; set; }
+
     [Navigate(NavigateType.OneToMany, nameof(ProjectTask.ProjectId))]
     [CascadeSave]
     [CascadeDelete]
@@ -21,6 +26,17 @@ public class Project : BaseEntity
 
     [Navigate(typeof(ProjectTag), nameof(ProjectTag.ProjectId), nameof(ProjectTag.TagId))]
     public List<Tag>? Tags { get; set; }
+}
+
+/// <summary>项目的章程。</summary>
+[SugarTable("ex_project_charter")]
+public class ProjectCharter : BaseEntity
+{
+    [SugarColumn(ColumnName = "project_id")]
+    public long ProjectId { get; set; }
+
+    [SugarColumn(Length = 200)]
+    public string Text { get; set; }
 }
 
 /// <summary>项目的任务。</summary>

@@ -50,11 +50,12 @@ public class DataServiceTests(ExampleHost host)
     }
 
     [Fact]
-    public async Task Cascade_save_writes_children_and_links_removes_dropped_ones_and_cascade_delete_clears_them()
+    public async Task Cascade_save_writes_one_to_one_one_to_many_and_links_removes_dropped_ones_and_cascade_delete_clears_them()
     {
         var project = new Project
         {
             Name = "P" + tag,
+            Charter = new ProjectCharter { Text = "c" },
             Tasks = [new ProjectTask { Title = "t1" }, new ProjectTask { Title = "t2" }],
             Tags = [new Tag { Name = "g1" + tag }, new Tag { Name = "g2" + tag }],
         };
@@ -63,6 +64,7 @@ public class DataServiceTests(ExampleHost host)
         var links = host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList();
         Assert.Equal(2, tasks.Count);
         Assert.Equal(2, links.Count);
+        Assert.Single(host.Db.Queryable<ProjectCharter>().Where(c => c.ProjectId == id).ToList());
 
         // Saved again with one task and one tag: the other task and link go.
         var kept = host.Db.Queryable<Tag>().Where(t => t.Id == links[0].TagId).ToList().Single();
@@ -73,6 +75,7 @@ public class DataServiceTests(ExampleHost host)
         Assert.True(await Provider<Project>().DeleteByRecId(id.ToString()));
         Assert.Empty(host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToList());
         Assert.Empty(host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList());
+        Assert.Empty(host.Db.Queryable<ProjectCharter>().Where(c => c.ProjectId == id).ToList());
         Assert.Empty(host.Db.Queryable<Project>().Where(p => p.Id == id).ToList());
     }
 

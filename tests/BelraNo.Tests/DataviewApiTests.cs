@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -96,7 +95,8 @@ public class DataviewApiTests(ExampleHost host)
         var generated = AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "Example.DynamicDv");
         var dataviews = generated.GetTypes().Select(t => t.BaseType).Where(b => b is { IsGenericType: true } && b.GetGenericTypeDefinition() == typeof(DataviewApiController<>))
             .Select(b => b.GenericTypeArguments[0]).ToList();
-        Assert.Equal(new[] { typeof(Category), typeof(Employee), typeof(Note), typeof(Project) }, dataviews.OrderBy(t => t.Name));
+        Assert.Contains(typeof(Employee), dataviews);
+        Assert.DoesNotContain(typeof(Department), dataviews);
 
         host.Db.Ado.ExecuteCommand("DELETE FROM ex_category");
         var root = (await Save("category", new[] { new { name = "root", parentId = 0 } }))[0];

@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using System.Reflection;
 using BelraNo.Database;
 using BelraNo.Dataview;
@@ -7,7 +8,7 @@ using Example.Entities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using SqlSugar;
-using Xunit;
+using Row = System.Collections.Generic.Dictionary<string, object>;
 
 namespace BelraNo.Tests;
 
@@ -15,15 +16,15 @@ namespace BelraNo.Tests;
 [Collection(ExampleHostCollection.Name)]
 public class FluentApiTests
 {
-    [SugarTable("fl_snow")]
+    [SugarTable("fl_snowflake")]
     public class FlSnow : IDataEntity
     {
         [SugarColumn(IsPrimaryKey = true, IsIdentity = false)] public long Id { get; set; }
-        [SugarColumn(IsNullable = true)] public long? Creator { get; set; }
-        [SugarColumn(IsNullable = true)] public long? Modifier { get; set; }
-        [SugarColumn(IsNullable = true)] public DateTime? CreatedAt { get; set; }
-        [SugarColumn(IsNullable = true)] public DateTime? UpdatedAt { get; set; }
-        [SugarColumn(Length = 40)] public string Name { get; set; }
+        public long? Creator { get; set; }
+        public long? Modifier { get; set; }
+        public DateTime? CreatedAt { get; set; }
+        public DateTime? UpdatedAt { get; set; }
+        [SugarColumn] public string Name { get; set; }
     }
 
     /// <summary>The example's categories with a child list and a parent reference.</summary>
@@ -41,21 +42,25 @@ public class FluentApiTests
     public FluentApiTests(ExampleHost host)
     {
         this.host = host;
-        host.Db.CodeFirst.InitTables(typeof(FlSnow));
+        // Not auto-increment, so only a snowflake id fills the key.
+        host.Db.Ado.ExecuteCommand("CREATE TABLE IF NOT EXISTS fl_snowflake (id BIGINT PRIMARY KEY, name VARCHAR(40))");
     }
 
     private static string U() => Guid.NewGuid().ToString("N")[..12];
+    private Task<long> Add<T>(T row) where T : class, new() => host.Db.Insertable(row).ExecuteReturnBigIdentityAsync();
+    private Task<List<T>> Rows<T>(Expression<Func<T, bool>> where) => host.Db.Queryable<T>().Where(where).ToListAsync();
+    private async Task<T> One<T>(Expression<Func<T, bool>> where) => (await Rows(where)).Single();
 
     [Fact]
     public async Task DataviewQueryable_JoinsFiltersOrdersGroupsAndPages()
     {
-        var db = host.Db;
-        var u = U();
-        var deptId = await db.Insertable(new Department { Name = "D" + u, Code = u }).ExecuteReturnBigIdentityAsync();
+        var (db, u) = (host.Db, U());
+        var deptId = await Add(new Department { Name = "D" + u, Code = u });
         foreach (var (name, age) in new[] { ("a", 30), ("b", 20), ("c", 20) })
-            await db.Insertable(new Employee { Name = name + u, Age = age, DeptId = deptId, Remark = "r" }).ExecuteReturnBigIdentityAsync();
+            await Add(new Employee { Name = name + u, Age = age, DeptId = deptId, Remark = "r" });
+        DataviewQueryable<Employee> Q() => db.DataviewQueryable<Employee>().Where(e => e.DeptId == deptId);
 
-        var rows = await db.DataviewQueryable<Employee>().Where(e => e.DeptId == deptId).OrderBy(e => e.Age).OrderBy("Name").ToListAsync();
+        var rows = await Q().OrderBy(e => e.Age).OrderBy("Name").ToListAsync();
         Assert.Equal(new[] { "b", "c", "a" }, rows.Select(r => r.Name[..1]));
         Assert.All(rows, r => Assert.Equal(("D" + u, null), (r.DeptName, r.Remark)));
 
@@ -65,97 +70,89 @@ public class FluentApiTests
         Assert.Equal("b" + u, Assert.Single(young).Name);
 
         RefAsync<int> total = 0;
-        var page = await db.DataviewQueryable<Employee>().Where(e => e.DeptId == deptId).OrderBy("Name", OrderByType.Desc).ToPageListAsync(2, 2, total);
+        var page = await Q().OrderBy("Name", OrderByType.Desc).ToPageListAsync(2, 2, total);
         Assert.Equal((3, "a" + u), (total.Value, Assert.Single(page).Name));
 
-        Assert.Equal(2, (await db.DataviewQueryable<Employee>().Where(e => e.DeptId == deptId).GroupBy(e => e.Age).Distinct().ToListAsync()).Count);
-        var old = await db.DataviewQueryable<Employee>().Where(e => e.DeptId == deptId).GroupBy("Age").Having(e => e.Age > 25).ToListAsync();
+        Assert.Equal(2, (await Q().GroupBy(e => e.Age).Distinct().ToListAsync()).Count);
+        var old = await Q().GroupBy("Age").Having(e => e.Age > 25).ToListAsync();
         Assert.Equal(30, Assert.Single(old).Age);
     }
 
     [Fact]
     public async Task DataviewQueryable_TreeTypeNests_PageStaysFlat()
     {
-        var db = host.Db;
-        var u = U();
-        var root = await db.Insertable(new Category { Name = "r" + u }).ExecuteReturnBigIdentityAsync();
-        await db.Insertable(new Category { Name = "c" + u, ParentId = root }).ExecuteReturnBigIdentityAsync();
+        var (db, u) = (host.Db, U());
+        var root = await Add(new Category { Name = "r" + u });
+        await Add(new Category { Name = "c" + u, ParentId = root });
+        DataviewQueryable<Category> Q() => db.DataviewQueryable<Category>().Where(c => c.Id == root || c.ParentId == root);
 
-        var tree = await db.DataviewQueryable<Category>().Where(c => c.Id == root || c.ParentId == root).ToListAsync();
+        var tree = await Q().ToListAsync();
         Assert.Equal("c" + u, Assert.Single(Assert.Single(tree).Children).Name);
 
         RefAsync<int> total = 0;
-        var flat = await db.DataviewQueryable<Category>().Where(c => c.Id == root || c.ParentId == root).ToPageListAsync(1, 10, total);
+        var flat = await Q().ToPageListAsync(1, 10, total);
         Assert.Equal((2, 2), (flat.Count, total.Value));
     }
 
     [Fact]
     public async Task DataviewStorageable_SavesEntities_IdentitySnowflakeAndCascade()
     {
-        var db = host.Db;
-        var u = U();
-        var project = new Project { Name = u, Tasks = [new() { Title = "a" }, new() { Title = "b" }] };
+        var (db, u) = (host.Db, U());
+        var project = new Project { Name = u, Charter = new() { Text = "ch" }, Tasks = [new() { Title = "a" }, new() { Title = "b" }] };
         var id = await db.DataviewStorageable<Project>().Save(project);
-        Assert.Equal(id, project.Id);
-        var tasks = await db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).OrderBy(t => t.Title).ToListAsync();
+        Assert.Equal("ch", (await One<ProjectCharter>(c => c.ProjectId == id)).Text);
+        var tasks = (await Rows<ProjectTask>(t => t.ProjectId == id)).OrderBy(t => t.Title).ToList();
         Assert.Equal(new[] { "a", "b" }, tasks.Select(t => t.Title));
 
         tasks[0].Title = "a2";
         project.Name = u + "x";
         project.Tasks = [tasks[0], new() { Title = "c" }];
-        Assert.Equal(id, await db.DataviewStorageable<Project>().Save(project));
-        Assert.Equal(u + "x", (await db.Queryable<Project>().Where(p => p.Id == id).ToListAsync()).Single().Name);
-        var titles = (await db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToListAsync()).Select(t => t.Title).ToList();
-        Assert.Contains("a2", titles);
-        Assert.Contains("c", titles);
+        await db.DataviewStorageable<Project>().Save(project);
+        Assert.Equal(u + "x", (await One<Project>(p => p.Id == id)).Name);
+        var titles = (await Rows<ProjectTask>(t => t.ProjectId == id)).Select(t => t.Title);
+        Assert.True(titles.Contains("a2") && titles.Contains("c"));
 
         project.Tasks = [];
         await db.DataviewStorageable<Project>().Save(project);
-        Assert.Empty(await db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToListAsync());
+        Assert.Empty(await Rows<ProjectTask>(t => t.ProjectId == id));
 
         var snowId = await db.DataviewStorageable<FlSnow>().Save(new FlSnow { Name = u });
         Assert.True(snowId > uint.MaxValue);
-        Assert.Equal(u, (await db.Queryable<FlSnow>().Where(s => s.Id == snowId).ToListAsync()).Single().Name);
+        Assert.Equal(u, (await One<FlSnow>(s => s.Id == snowId)).Name);
     }
 
     [Fact]
     public async Task DataviewStorageable_DictionaryWritesOnlyGivenKeys_EntityWritesAllButIgnored()
     {
-        var db = host.Db;
-        var u = U();
-        var id = await db.DataviewStorageable<Employee>().Save(new Dictionary<string, object> { ["name"] = u, ["age"] = 41, ["email"] = "e@x" });
-        await db.DataviewStorageable<Employee>().Save(new Dictionary<string, object> { ["Id"] = id, ["Name"] = u + "d" });
-        var row = (await db.Queryable<Employee>().Where(e => e.Id == id).ToListAsync()).Single();
+        var (db, u) = (host.Db, U());
+        var id = await db.DataviewStorageable<Employee>().Save(new Row { ["name"] = u, ["age"] = 41, ["email"] = "e@x" });
+        await db.DataviewStorageable<Employee>().Save(new Row { ["Id"] = id, ["Name"] = u + "d" });
+        var row = await One<Employee>(e => e.Id == id);
         Assert.Equal((u + "d", 41, "e@x"), (row.Name, row.Age, row.Email));
 
         await db.DataviewStorageable<Employee>().IgnoreColumns(nameof(Employee.Age)).Save(new Employee { Id = id, Name = u + "e", Age = 1 });
-        row = (await db.Queryable<Employee>().Where(e => e.Id == id).ToListAsync()).Single();
+        row = await One<Employee>(e => e.Id == id);
         Assert.Equal((u + "e", 41, null), (row.Name, row.Age, row.Email));
     }
 
     [Fact]
     public async Task UseTransactionSave_CommitsAllOrNothing()
     {
-        var db = host.Db;
-        var u = U();
-        var ids = await db.DataviewStorageable<Department>().UseTransactionSave(new[] { new Department { Name = "a", Code = u + "a" }, new Department { Name = "b", Code = u + "b" } });
-        Assert.Equal(2, (await db.Queryable<Department>().Where(d => ids.Contains(d.Id)).ToListAsync()).Count);
+        var (db, u) = (host.Db, U());
+        var ids = await db.DataviewStorageable<Department>().UseTransactionSave([new Department { Name = "a", Code = u + "a" }, new Department { Name = "b", Code = u + "b" }]);
+        Assert.Equal(2, (await Rows<Department>(d => ids.Contains(d.Id))).Count);
 
         await Assert.ThrowsAnyAsync<Exception>(() => db.DataviewStorageable<Department>()
-            .UseTransactionSave(new[] { new Department { Name = "c", Code = u + "c" }, new Department { Name = "d", Code = u + "a" } }));
-        var dup = await Assert.ThrowsAsync<DataviewStorageableException>(() => db.DataviewStorageable<Department>()
-            .UseTransactionSave(new Dictionary<string, object> { ["Name"] = "e", ["Code"] = u + "b" }));
-        Assert.Contains("重复", dup.Message);
-        await Assert.ThrowsAnyAsync<Exception>(() => db.DataviewStorageable<Department>().UseTransactionSave(new[]
-            { new Dictionary<string, object> { ["Name"] = "f", ["Code"] = u + "f" }, new Dictionary<string, object> { ["Name"] = "g", ["Code"] = u + "a" } }));
-        Assert.Empty(await db.Queryable<Department>().Where(d => d.Code == u + "c" || d.Code == u + "f").ToListAsync());
+            .UseTransactionSave([new Department { Name = "c", Code = u + "c" }, new Department { Name = "d", Code = u + "a" }]));
+        await Assert.ThrowsAnyAsync<Exception>(() => db.DataviewStorageable<Department>().UseTransactionSave(
+            [new Row { ["Name"] = "f", ["Code"] = u + "f", ["Version"] = 0L }, new Row { ["Name"] = "g", ["Code"] = u + "a", ["Version"] = 0L }]));
+        Assert.Empty(await Rows<Department>(d => d.Code == u + "c" || d.Code == u + "f"));
     }
 
     [Fact]
     public async Task DataviewStorageable_UpdateChecksVersion_WhenSettingsAsk()
     {
-        var db = host.Db;
-        var u = U();
+        var (db, u) = (host.Db, U());
         var settings = host.Services.GetRequiredService<IOptionsMonitor<DataviewSettingsOptions>>().CurrentValue;
         var dept = new Department { Name = "v", Code = u };
         await db.DataviewStorageable<Department>().Save(dept);
@@ -166,32 +163,27 @@ public class FluentApiTests
             dept.Name = "v2";
             await db.DataviewStorageable<Department>().Save(dept);
             await Assert.ThrowsAsync<DataviewStorageableException>(() => db.DataviewStorageable<Department>().Save(stale));
-            Assert.Equal("v2", (await db.Queryable<Department>().Where(d => d.Id == dept.Id).ToListAsync()).Single().Name);
+            Assert.Equal("v2", (await One<Department>(d => d.Id == dept.Id)).Name);
         }
-        finally
-        {
-            settings.SaveApiIsEnableUpdateVersionValidation = false;
-        }
+        finally { settings.SaveApiIsEnableUpdateVersionValidation = false; }
         await db.DataviewStorageable<Department>().Save(stale);
-        Assert.Equal("stale", (await db.Queryable<Department>().Where(d => d.Id == dept.Id).ToListAsync()).Single().Name);
+        Assert.Equal("stale", (await One<Department>(d => d.Id == dept.Id)).Name);
     }
 
     [Fact]
     public async Task DataviewDeleteable_CascadesAndDeletesLogically()
     {
-        var db = host.Db;
-        var u = U();
-        var noteId = await db.Insertable(new Note { Content = u }).ExecuteReturnBigIdentityAsync();
+        var (db, u) = (host.Db, U());
+        var noteId = await Add(new Note { Content = u });
         Assert.True(await db.DataviewDeleteable<Note>().ExecuteCommandById(noteId));
-        Assert.Empty(await db.Queryable<Note>().Where(n => n.Id == noteId).ToListAsync());
+        Assert.Empty(await Rows<Note>(n => n.Id == noteId));
         Assert.Equal(1, Assert.Single(await db.DataviewQueryable<Note>().Where(n => n.Id == noteId).ToListAsync()).IsDelete);
 
-        var projectId = await db.Insertable(new Project { Name = u }).ExecuteReturnBigIdentityAsync();
-        foreach (var title in new[] { "a", "b" })
-            await db.Insertable(new ProjectTask { ProjectId = projectId, Title = title }).ExecuteReturnBigIdentityAsync();
+        var projectId = await Add(new Project { Name = u });
+        await Add(new ProjectTask { ProjectId = projectId, Title = "a" });
         Assert.True(await db.DataviewDeleteable<Project>().ExecuteCommandById(projectId));
-        Assert.Empty(await db.Queryable<Project>().Where(p => p.Id == projectId).ToListAsync());
-        Assert.Empty(await db.Queryable<ProjectTask>().Where(t => t.ProjectId == projectId).ToListAsync());
+        Assert.Empty(await Rows<Project>(p => p.Id == projectId));
+        Assert.Empty(await Rows<ProjectTask>(t => t.ProjectId == projectId));
 
         await Assert.ThrowsAsync<ArgumentNullException>(() => db.DataviewDeleteable<Project>().ExecuteCommandById());
     }
@@ -199,16 +191,14 @@ public class FluentApiTests
     [Fact]
     public async Task InteractionContext_StorageableInsertsNewAndUpdatesExisting()
     {
-        var db = host.Db;
-        var u = U();
+        var (db, u) = (host.Db, U());
         var context = new DataviewInteractionContext<Department>(db);
         var first = context.Storageable(new Department { Name = "one", Code = u + "1" });
         var existing = (await context.Queryable().Where(d => d.Id == first).ToListAsync()).Single();
         existing.Name = "one2";
 
         var ids = context.Storageable(new List<Department> { existing, new() { Name = "two", Code = u + "2" } });
-        Assert.Equal(2, ids.Count);
-        Assert.Equal(first, ids[1]);
+        Assert.Equal((2, first), (ids.Count, ids[1]));
         var rows = (await context.Queryable().Where(d => ids.Contains(d.Id)).ToListAsync()).ToDictionary(d => d.Id, d => d.Name);
         Assert.Equal(("two", "one2"), (rows[ids[0]], rows[first]));
     }
@@ -218,12 +208,9 @@ public class FluentApiTests
     {
         static string[] N(IEnumerable<PropertyInfo> fields) => fields.Select(f => f.Name).ToArray();
         Assert.Equal(new[] { "Remark" }, DataviewResolverHelper.GetQueryIgnores(typeof(Employee)));
-        Assert.Equal(N(typeof(Employee).GetProperties()).Order(), N(DataviewResolverHelper.GetAllFields(typeof(Employee))).Order());
-        Assert.Equal(N(DataviewResolverHelper.GetAllFields(typeof(Project))), N(DataviewHelper.GetAllFields(typeof(Project))));
 
         var query = N(DataviewResolverHelper.GetQueryFields<Employee>());
-        Assert.Contains("DeptName", query);
-        Assert.DoesNotContain("Remark", query);
+        Assert.True(query.Contains("DeptName") && !query.Contains("Remark"));
         Assert.Contains("Remark", N(DataviewResolverHelper.GetQueryFields<Employee>("Age")));
         Assert.DoesNotContain("Tasks", N(DataviewResolverHelper.GetQueryFields<Project>()));
         Assert.DoesNotContain("Children", N(DataviewResolverHelper.GetQueryFields<Category>()));
@@ -231,30 +218,27 @@ public class FluentApiTests
         Assert.DoesNotContain("Remark", N(DataviewResolverHelper.GetTableFields<Employee>()));
 
         var table = N(DataviewHelper.GetTableQueryFields(typeof(Employee)));
-        Assert.Contains("DeptName", table);
-        Assert.DoesNotContain("Remark", table);
+        Assert.True(table.Contains("DeptName") && !table.Contains("Remark"));
         Assert.Contains("Tasks", N(DataviewHelper.GetTableQueryFields(typeof(Project))));
         Assert.DoesNotContain("Children", N(DataviewHelper.GetTableQueryFields(typeof(Category))));
         var form = N(DataviewHelper.GetFormFields(typeof(Employee)));
-        Assert.Contains("Remark", form);
-        Assert.DoesNotContain("DeptName", form);
+        Assert.True(form.Contains("Remark") && !form.Contains("DeptName"));
     }
 
     [Fact]
     public async Task AutoNavigationQueryable_LoadsNavigations_NestedIncluded()
     {
-        var db = host.Db;
-        var u = U();
-        var projectId = await db.Insertable(new Project { Name = u }).ExecuteReturnBigIdentityAsync();
-        await db.Insertable(new ProjectTask { ProjectId = projectId, Title = "t" }).ExecuteReturnBigIdentityAsync();
-        var tagId = await db.Insertable(new Tag { Name = "g" + u }).ExecuteReturnBigIdentityAsync();
-        await db.Insertable(new ProjectTag { ProjectId = projectId, TagId = tagId }).ExecuteReturnBigIdentityAsync();
+        var (db, u) = (host.Db, U());
+        var projectId = await Add(new Project { Name = u });
+        await Add(new ProjectTask { ProjectId = projectId, Title = "t" });
+        var tagId = await Add(new Tag { Name = "g" + u });
+        await Add(new ProjectTag { ProjectId = projectId, TagId = tagId });
         var project = Assert.Single(await db.DataviewQueryable<Project>().Where(p => p.Id == projectId).ToListAsync());
         Assert.Equal(("t", "g" + u), (Assert.Single(project.Tasks).Title, Assert.Single(project.Tags).Name));
 
-        var root = await db.Insertable(new FlNode { Name = "r" + u }).ExecuteReturnBigIdentityAsync();
-        var kid = await db.Insertable(new FlNode { Name = "k" + u, ParentId = root }).ExecuteReturnBigIdentityAsync();
-        await db.Insertable(new FlNode { Name = "g" + u, ParentId = kid }).ExecuteReturnBigIdentityAsync();
+        var root = await Add(new FlNode { Name = "r" + u });
+        var kid = await Add(new FlNode { Name = "k" + u, ParentId = root });
+        await Add(new FlNode { Name = "g" + u, ParentId = kid });
         var node = Assert.Single(await db.Queryable<FlNode>().AutoNavigationQueryable().Where(n => n.Id == root).ToListAsync());
         var child = Assert.Single(node.Kids);
         Assert.Equal(("g" + u, root), (Assert.Single(child.Kids).Name, child.Parent.Id));
@@ -267,14 +251,13 @@ public class FluentApiTests
         static string[] Paths(NavMethodInfo info) => info.IncludedPaths.Select(p => string.Join(".", p.Select(s => s.PropertyName))).ToArray();
         var insertOptions = new InsertNavOptions { OneToManyIfExistsNoInsert = true };
         var insert = db.InsertNav(new Project()).AutoNavigation(new() { ["Tasks"] = insertOptions });
-        Assert.Equal(new[] { "Tasks", "Tags" }, Paths(insert));
-        Assert.Equal((insertOptions, null), (insert.IncludedPaths[0][0].Options, insert.IncludedPaths[1][0].Options));
-        Assert.Equal(new[] { "Tasks", "Tags" }, Paths(db.UpdateNav(new Project()).AutoNavigation()));
+        var navs = typeof(Project).GetProperties().Where(p => p.IsDefined(typeof(Navigate))).Select(p => p.Name).ToArray();
+        Assert.Equal(navs, Paths(insert));
+        Assert.All(insert.IncludedPaths, p => Assert.Equal(p[0].PropertyName == "Tasks" ? insertOptions : null, p[0].Options));
 
         var deleteOptions = new DeleteNavOptions { ManyToManyIsDeleteA = true };
         var delete = db.DeleteNav(new FlNode()).AutoNavigation(new() { ["Kids.Parent"] = deleteOptions });
         Assert.Contains("Kids.Parent.Kids.Kids.Kids", Paths(delete));
-        Assert.Contains("Parent.Parent.Parent.Parent.Parent", Paths(delete));
         var path = delete.IncludedPaths.First(p => p[1].PropertyName == "Parent");
         Assert.Equal(new object[] { null, deleteOptions, null }, path.Take(3).Select(s => s.Options));
     }

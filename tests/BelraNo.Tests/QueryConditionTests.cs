@@ -8,7 +8,7 @@ namespace BelraNo.Tests;
 [Collection(ExampleHostCollection.Name)]
 public class QueryConditionTests(ExampleHost _)
 {
-    private const string Condition = "[{\"f\":\"name\",\"o\":\"like\",\"v\":\"x\"},\"or\",[{\"f\":\"deptName\",\"v\":\"d\"},\"and\",{\"f\":\"id\",\"o\":\"in\",\"v\":[1,2]}]]";
+    private const string Condition = "[{\"f\":\"id\",\"o\":\"in\",\"v\":[1,2]},\"or\",[{\"f\":\"deptName\",\"v\":\"d\"},\"and\",{\"f\":\"name\",\"o\":\"like\",\"v\":\"x\"}]]";
 
     [Fact]
     public void J20_encrypted_conditions_become_conditional_models_in_both_versions()
@@ -20,18 +20,18 @@ public class QueryConditionTests(ExampleHost _)
 
         var list = DbDataServiceConditionExtensions.ToConditionalJson<Employee>(group)[0]["ConditionalList"];
         Assert.True(JToken.DeepEquals(JObject.Parse(
-            "{\"Key\":-1,\"Value\":{\"FieldName\":\"u.name\",\"FieldValue\":\"x\",\"ConditionalType\":1,\"CSharpTypeName\":\"String\"}}"), list[0]));
+            "{\"Key\":-1,\"Value\":{\"FieldName\":\"u.id\",\"FieldValue\":\"1','2\",\"ConditionalType\":6,\"CSharpTypeName\":\"Int64\"}}"), list[0]));
         Assert.Equal(1, (int)list[1]["Key"]);
         var nested = list[1]["Value"]["ConditionalList"];
         Assert.Equal("d.name", (string)nested[0]["Value"]["FieldName"]);
         Assert.True(JToken.DeepEquals(JObject.Parse(
-            "{\"Key\":0,\"Value\":{\"FieldName\":\"u.id\",\"FieldValue\":\"1','2\",\"ConditionalType\":6,\"CSharpTypeName\":\"Int64\"}}"), nested[1]));
+            "{\"Key\":0,\"Value\":{\"FieldName\":\"u.name\",\"FieldValue\":\"x\",\"ConditionalType\":1,\"CSharpTypeName\":\"String\"}}"), nested[1]));
 
-        // The other version keeps the in-list as an array.
+        // The other version keeps the in-list as an array and hands nested groups to the fuller one.
         var other = QueryConditionGroupExtensions.ToConditionalJson<Employee>(group)[0]["ConditionalList"];
-        Assert.Equal("u.name", (string)other[0]["Value"]["FieldName"]);
-        Assert.Equal(6, (int)other[1]["Value"]["ConditionalList"][1]["Value"]["ConditionalType"]);
-        Assert.Equal(new JArray(1, 2), other[1]["Value"]["ConditionalList"][1]["Value"]["FieldValue"]);
+        Assert.True(JToken.DeepEquals(JObject.Parse(
+            "{\"Key\":-1,\"Value\":{\"FieldName\":\"u.id\",\"FieldValue\":[1,2],\"ConditionalType\":6,\"CSharpTypeName\":\"Int64\"}}"), other[0]));
+        Assert.True(JToken.DeepEquals(list[1], other[1]));
     }
 
     [Fact]

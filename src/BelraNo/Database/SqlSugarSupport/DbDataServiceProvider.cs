@@ -583,13 +583,13 @@ namespace BelraNo.Database.SqlSugarSupport
                 if (navigateData != null)
                 {
                     // The child is sent through JSON into a dictionary so it goes through the
-                    // dictionary save path. Its Id decides whether it is inserted or updated.
+                    // dictionary save path. Its Id decides whether it is inserted or updated, and
+                    // it is pointed at the main row as one-to-many children are.
+                    var child = JsonConvert.DeserializeObject<Dictionary<string, object>>(
+                        JsonConvert.SerializeObject(navigateData));
+                    child[navigate.GetName()] = mainRecId;
                     await InternalCallSave(db, field.PropertyType,
-                        new List<Dictionary<string, object?>>(1)
-                        {
-                            JsonConvert.DeserializeObject<Dictionary<string, object>>(
-                                JsonConvert.SerializeObject(navigateData))
-                        });
+                        new List<Dictionary<string, object?>>(1) { child });
                 }
                 else
                 {

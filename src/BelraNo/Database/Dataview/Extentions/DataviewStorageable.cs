@@ -314,6 +314,8 @@ namespace BelraNo.Database.Dataview.Extentions
                 }
                 else
                 {
+                    // The child is pointed at the main row, whose id a new row only has now.
+                    field.PropertyType.GetProperty(navigate.GetName())!.SetValue(navigateData, mainRecId);
                     // The child is round-tripped through JSON into a dictionary so the key/value
                     // Save path writes only the properties that were present.
                     await InternalCallSave(db, field.PropertyType, [JsonConvert.DeserializeObject<Dictionary<string, object>>(JsonConvert.SerializeObject(navigateData))!]);
