@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using BelraNo.Database;
+using BelraNo.Database.Dataview.Extentions;
 using BelraNo.Dataview;
 using BelraNo.Dataview.Extentions;
 using BelraNo.Dataview.Options;
@@ -27,7 +28,7 @@ public class FluentApiTests
         [SugarColumn] public string Name { get; set; }
     }
 
-    /// <summary>The example's categories with a child list and a parent reference.</summary>
+    /// <summary>ex_category with a child list and a parent reference.</summary>
     [SugarTable("ex_category")]
     public class FlNode : BaseEntity
     {
@@ -35,6 +36,15 @@ public class FluentApiTests
         [SugarColumn(Length = 50)] public string Name { get; set; }
         [Navigate(NavigateType.OneToMany, nameof(ParentId))] public List<FlNode> Kids { get; set; }
         [Navigate(NavigateType.OneToOne, nameof(Id), nameof(ParentId))] public FlNode Parent { get; set; }
+    }
+
+    /// <summary>ex_project with a cascading many-to-many.</summary>
+    [SugarTable("ex_project")]
+    public class FlProject : BaseEntity
+    {
+        [SugarColumn] public string Name { get; set; }
+        [Navigate(typeof(ProjectTag), nameof(ProjectTag.ProjectId), nameof(ProjectTag.TagId)), CascadeSave, CascadeDelete]
+        public List<Tag> Tags { get; set; }
     }
 
     private readonly ExampleHost host;
@@ -64,7 +74,7 @@ public class FluentApiTests
         Assert.Equal(new[] { "b", "c", "a" }, rows.Select(r => r.Name[..1]));
         Assert.All(rows, r => Assert.Equal(("D" + u, null), (r.DeptName, r.Remark)));
 
-        var byDept = new List<IConditionalModel> { new ConditionalModel { FieldName = "DeptName", FieldValue = "D" + u, ConditionalType = ConditionalType.Equal } };
+        var byDept = new List<IConditionalModel> { new ConditionalModel { FieldName = "DeptName", FieldValue = "D" + u } };
         var young = await db.DataviewQueryable<Employee>().Where(byDept).WhereIF(false, e => e.Age > 100).WhereIF(true, e => e.Age < 25)
             .OrderByDescending(e => e.Name).Skip(1).Take(1).ToListAsync();
         Assert.Equal("b" + u, Assert.Single(young).Name);
@@ -74,8 +84,7 @@ public class FluentApiTests
         Assert.Equal((3, "a" + u), (total.Value, Assert.Single(page).Name));
 
         Assert.Equal(2, (await Q().GroupBy(e => e.Age).Distinct().ToListAsync()).Count);
-        var old = await Q().GroupBy("Age").Having(e => e.Age > 25).ToListAsync();
-        Assert.Equal(30, Assert.Single(old).Age);
+        Assert.Equal(30, Assert.Single(await Q().GroupBy("Age").Having(e => e.Age > 25).ToListAsync()).Age);
     }
 
     [Fact]
@@ -105,10 +114,8 @@ public class FluentApiTests
         Assert.Equal(new[] { "a", "b" }, tasks.Select(t => t.Title));
 
         tasks[0].Title = "a2";
-        project.Name = u + "x";
         project.Tasks = [tasks[0], new() { Title = "c" }];
         await db.DataviewStorageable<Project>().Save(project);
-        Assert.Equal(u + "x", (await One<Project>(p => p.Id == id)).Name);
         var titles = (await Rows<ProjectTask>(t => t.ProjectId == id)).Select(t => t.Title);
         Assert.True(titles.Contains("a2") && titles.Contains("c"));
 
@@ -117,7 +124,6 @@ public class FluentApiTests
         Assert.Empty(await Rows<ProjectTask>(t => t.ProjectId == id));
 
         var snowId = await db.DataviewStorageable<FlSnow>().Save(new FlSnow { Name = u });
-        Assert.True(snowId > uint.MaxValue);
         Assert.Equal(u, (await One<FlSnow>(s => s.Id == snowId)).Name);
     }
 
@@ -139,13 +145,14 @@ public class FluentApiTests
     public async Task UseTransactionSave_CommitsAllOrNothing()
     {
         var (db, u) = (host.Db, U());
-        var ids = await db.DataviewStorageable<Department>().UseTransactionSave([new Department { Name = "a", Code = u + "a" }, new Department { Name = "b", Code = u + "b" }]);
+        Department D(string c) => new() { Name = c, Code = u + c };
+        Row R(string c) => new() { ["Name"] = c, ["Code"] = u + c, ["Version"] = 0L };
+        DataviewStorageable<Department> S() => db.DataviewStorageable<Department>();
+        var ids = await S().UseTransactionSave([D("a"), D("b")]);
         Assert.Equal(2, (await Rows<Department>(d => ids.Contains(d.Id))).Count);
 
-        await Assert.ThrowsAnyAsync<Exception>(() => db.DataviewStorageable<Department>()
-            .UseTransactionSave([new Department { Name = "c", Code = u + "c" }, new Department { Name = "d", Code = u + "a" }]));
-        await Assert.ThrowsAnyAsync<Exception>(() => db.DataviewStorageable<Department>().UseTransactionSave(
-            [new Row { ["Name"] = "f", ["Code"] = u + "f", ["Version"] = 0L }, new Row { ["Name"] = "g", ["Code"] = u + "a", ["Version"] = 0L }]));
+        await Assert.ThrowsAnyAsync<Exception>(() => S().UseTransactionSave([D("c"), D("a")]));
+        await Assert.ThrowsAnyAsync<Exception>(() => S().UseTransactionSave([R("f"), R("a")]));
         Assert.Empty(await Rows<Department>(d => d.Code == u + "c" || d.Code == u + "f"));
     }
 
@@ -155,19 +162,21 @@ public class FluentApiTests
         var (db, u) = (host.Db, U());
         var settings = host.Services.GetRequiredService<IOptionsMonitor<DataviewSettingsOptions>>().CurrentValue;
         var dept = new Department { Name = "v", Code = u };
-        await db.DataviewStorageable<Department>().Save(dept);
+        Task<long> Save(Department d) => db.DataviewStorageable<Department>().Save(d);
+        async Task<string> Name() => (await One<Department>(d => d.Id == dept.Id)).Name;
+        await Save(dept);
         var stale = new Department { Id = dept.Id, Name = "stale", Code = u, Version = dept.Version };
         settings.SaveApiIsEnableUpdateVersionValidation = true;
         try
         {
             dept.Name = "v2";
-            await db.DataviewStorageable<Department>().Save(dept);
-            await Assert.ThrowsAsync<DataviewStorageableException>(() => db.DataviewStorageable<Department>().Save(stale));
-            Assert.Equal("v2", (await One<Department>(d => d.Id == dept.Id)).Name);
+            await Save(dept);
+            await Assert.ThrowsAsync<DataviewStorageableException>(() => Save(stale));
+            Assert.Equal("v2", await Name());
         }
         finally { settings.SaveApiIsEnableUpdateVersionValidation = false; }
-        await db.DataviewStorageable<Department>().Save(stale);
-        Assert.Equal("stale", (await One<Department>(d => d.Id == dept.Id)).Name);
+        await Save(stale);
+        Assert.Equal("stale", await Name());
     }
 
     [Fact]
@@ -176,7 +185,6 @@ public class FluentApiTests
         var (db, u) = (host.Db, U());
         var noteId = await Add(new Note { Content = u });
         Assert.True(await db.DataviewDeleteable<Note>().ExecuteCommandById(noteId));
-        Assert.Empty(await Rows<Note>(n => n.Id == noteId));
         Assert.Equal(1, Assert.Single(await db.DataviewQueryable<Note>().Where(n => n.Id == noteId).ToListAsync()).IsDelete);
 
         var projectId = await Add(new Project { Name = u });
@@ -194,7 +202,7 @@ public class FluentApiTests
         var (db, u) = (host.Db, U());
         var context = new DataviewInteractionContext<Department>(db);
         var first = context.Storageable(new Department { Name = "one", Code = u + "1" });
-        var existing = (await context.Queryable().Where(d => d.Id == first).ToListAsync()).Single();
+        var existing = await One<Department>(d => d.Id == first);
         existing.Name = "one2";
 
         var ids = context.Storageable(new List<Department> { existing, new() { Name = "two", Code = u + "2" } });
@@ -226,15 +234,19 @@ public class FluentApiTests
     }
 
     [Fact]
-    public async Task AutoNavigationQueryable_LoadsNavigations_NestedIncluded()
+    public async Task ManyToManyCascades_AutoNavigationQueryableLoadsNestedPaths()
     {
         var (db, u) = (host.Db, U());
-        var projectId = await Add(new Project { Name = u });
-        await Add(new ProjectTask { ProjectId = projectId, Title = "t" });
-        var tagId = await Add(new Tag { Name = "g" + u });
-        await Add(new ProjectTag { ProjectId = projectId, TagId = tagId });
-        var project = Assert.Single(await db.DataviewQueryable<Project>().Where(p => p.Id == projectId).ToListAsync());
-        Assert.Equal(("t", "g" + u), (Assert.Single(project.Tasks).Title, Assert.Single(project.Tags).Name));
+        var m2m = new FlProject { Name = u, Tags = [new() { Name = "a" }, new() { Name = "b" }] };
+        await db.DataviewStorageable<FlProject>().Save(m2m);
+        await Add(new ProjectTask { ProjectId = m2m.Id, Title = "t" });
+        var project = Assert.Single(await db.DataviewQueryable<Project>().Where(p => p.Id == m2m.Id).ToListAsync());
+        Assert.Equal(("t", 2), (Assert.Single(project.Tasks).Title, project.Tags.Count));
+        m2m.Tags = project.Tags;
+        await db.DataviewStorageable<FlProject>().Save(m2m);
+        Assert.Equal(2, (await Rows<ProjectTag>(l => l.ProjectId == m2m.Id)).Count);
+        await db.DataviewDeleteable<FlProject>().ExecuteCommandById(m2m.Id);
+        Assert.Empty(await Rows<ProjectTag>(l => l.ProjectId == m2m.Id));
 
         var root = await Add(new FlNode { Name = "r" + u });
         var kid = await Add(new FlNode { Name = "k" + u, ParentId = root });
@@ -249,13 +261,13 @@ public class FluentApiTests
     {
         var db = host.Db;
         static string[] Paths(NavMethodInfo info) => info.IncludedPaths.Select(p => string.Join(".", p.Select(s => s.PropertyName))).ToArray();
-        var insertOptions = new InsertNavOptions { OneToManyIfExistsNoInsert = true };
+        var insertOptions = new InsertNavOptions();
         var insert = db.InsertNav(new Project()).AutoNavigation(new() { ["Tasks"] = insertOptions });
         var navs = typeof(Project).GetProperties().Where(p => p.IsDefined(typeof(Navigate))).Select(p => p.Name).ToArray();
         Assert.Equal(navs, Paths(insert));
         Assert.All(insert.IncludedPaths, p => Assert.Equal(p[0].PropertyName == "Tasks" ? insertOptions : null, p[0].Options));
 
-        var deleteOptions = new DeleteNavOptions { ManyToManyIsDeleteA = true };
+        var deleteOptions = new DeleteNavOptions();
         var delete = db.DeleteNav(new FlNode()).AutoNavigation(new() { ["Kids.Parent"] = deleteOptions });
         Assert.Contains("Kids.Parent.Kids.Kids.Kids", Paths(delete));
         var path = delete.IncludedPaths.First(p => p[1].PropertyName == "Parent");

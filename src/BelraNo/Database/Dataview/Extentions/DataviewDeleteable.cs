@@ -98,7 +98,8 @@ namespace BelraNo.Database.Dataview.Extentions
                     // entity that gets deleted.
                     navigateEntityType = field.PropertyType.GetGenericArguments()[0];
                 }
-                var deleteDataQuery = db.QueryableByObject(navigateEntityType, "x");
+                // A many-to-many's keys are read from its mapping rows.
+                var deleteDataQuery = db.QueryableByObject(navigate.GetNavigateType() == NavigateType.ManyToMany ? navigate.GetMappingType()! : navigateEntityType, "x");
                 // 是否语出多对多
                 if (navigate.GetNavigateType() == NavigateType.ManyToMany)
                 {
@@ -120,7 +121,7 @@ namespace BelraNo.Database.Dataview.Extentions
                         await DataviewModify.InternalCallDeleteById(db, navigateEntityType, rawDataList.Select(item => item[mapFieldName].ToString()!));
                     }
                     // 多对多清空关系表
-                    if (navigate.GetNavigateType() == NavigateType.ManyToMany)
+                    if (rawDataList.Count > 0 && navigate.GetNavigateType() == NavigateType.ManyToMany)
                     {
                         // 调用删除方法
                         await DataviewModify.InternalCallDeleteById(db, navigate.GetMappingType()!, rawDataList.Select(item => item["Id"].ToString()!));

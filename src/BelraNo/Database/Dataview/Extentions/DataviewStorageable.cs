@@ -351,7 +351,8 @@ namespace BelraNo.Database.Dataview.Extentions
                             .Select("x", $"new (x.{nameof(IDataEntity.Id)}, x.{navigate.GetName()},x.{mapFieldName})", typeof(Dictionary<string, object>))
                             .Where("it", $"it=>it.{navigate.GetName()}=={mainRecId}")
                             .ToListAsync();
-                        detectDeleteDataFunc = (item, dataItem) => item[navigate.GetName()] == dataItem[navigate.GetName()] && item[mapFieldName] == dataItem[mapFieldName];
+                        // The incoming items are rows of the other side, which may hold neither mapping column.
+                        detectDeleteDataFunc = (item, dataItem) => item[navigate.GetName()] == dataItem.GetValueOrDefault(navigate.GetName()) && item[mapFieldName] == dataItem.GetValueOrDefault(mapFieldName);
                     }
                     else if (navigate.GetNavigateType() == NavigateType.OneToMany)
                     {
@@ -396,11 +397,14 @@ namespace BelraNo.Database.Dataview.Extentions
                             // For many-to-many, the mapping rows of removed items are deleted too,
                             // and new mapping rows are written only for saved ids not already in
                             // the existing rows.
-                            await InternalCallDeleteById(db, navigate.GetMappingType()!, haveModifyList.Select(item => item[nameof(IDataEntity.Id)].ToString()));
+                            if (haveModifyList.Any())
+                                await InternalCallDeleteById(db, navigate.GetMappingType()!, haveModifyList.Select(item => item[nameof(IDataEntity.Id)].ToString()));
                             // 将添加/修改后的数据ID写入关联里
-                            await InternalCallSave(db, navigate.GetMappingType()!, modifyDataResult.Where(oo => rawDataList.All(item => item[nameof(IDataEntity.Id)]?.ToString() != oo.ToString()))
+                            var addLinks = modifyDataResult.Where(oo => rawDataList.All(item => item[mapFieldName]?.ToString() != oo.ToString()))
                                 .Select(addId => new Dictionary<string, object> { { navigate.GetName2()!, addId }, { navigate.GetName()!, mainRecId } })
-                                .ToList());
+                                .ToList();
+                            if (addLinks.Any())
+                                await InternalCallSave(db, navigate.GetMappingType()!, addLinks);
                         }
                     }
                 }
