@@ -17,7 +17,6 @@ public class SugarTable : Attribute
 {
     public SugarTable(string tableName) { TableName = tableName; }
     public string TableName { get; set; }
-    public string TableDescription { get; set; }
     public bool IsDisabledUpdateAll { get; set; }
 }
 
@@ -33,7 +32,6 @@ public class SugarColumn : Attribute
     public int DecimalDigits { get; set; }
     public string ColumnDataType { get; set; }
     public string DefaultValue { get; set; }
-    public string ColumnDescription { get; set; }
     public bool IsOnlyIgnoreInsert { get; set; }
     public bool IsOnlyIgnoreUpdate { get; set; }
     /// <summary>Marks the version column that ExecuteCommandWithOptLock checks.</summary>

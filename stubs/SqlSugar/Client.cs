@@ -7,7 +7,6 @@ namespace SqlSugar;
 
 public class ConnectionConfig
 {
-    public string ConfigId { get; set; }
     public DbType DbType { get; set; } = DbType.MySql;
     public string ConnectionString { get; set; }
     public bool IsAutoCloseConnection { get; set; }
@@ -91,8 +90,6 @@ public class DataFilterModel
     public DataFilterType OperationType { get; set; }
     public EntityColumnInfo EntityColumnInfo { get; set; }
     public object EntityValue { get; set; }
-    public string PropertyName => EntityColumnInfo?.PropertyName;
-    public object EntityColumnValue => EntityColumnInfo?.PropertyInfo?.GetValue(EntityValue);
 }
 
 public class DataAfterModel
@@ -101,20 +98,18 @@ public class DataAfterModel
     public object EntityValue { get; set; }
 }
 
-public enum DiffType { insert, update, delete }
-
+/// <summary>What a write asked to log its difference (EnableDiffLogEvent) changed: its rows before and after.</summary>
 public class DiffLogModel
 {
-    public DiffType DiffType { get; set; }
     public string Sql { get; set; }
     public SugarParameter[] Parameters { get; set; }
     public object BusinessData { get; set; }
-    public TimeSpan? Time { get; set; }
+    public List<Dictionary<string, object>> BeforeData { get; set; }
+    public List<Dictionary<string, object>> AfterData { get; set; }
 }
 
 public class AopProvider
 {
-    public Action<string, SugarParameter[]> OnLogExecuting { get; set; }
     public Action<string, SugarParameter[]> OnLogExecuted { get; set; }
     public Action<SqlSugarException> OnError { get; set; }
     public Action<object, DataFilterModel> DataExecuting { get; set; }

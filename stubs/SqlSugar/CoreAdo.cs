@@ -106,7 +106,6 @@ internal sealed class AdoProvider : IAdo, ITenant, IDisposable
         MySqlConnection ownConnection = null;
         try
         {
-            context.Aop.OnLogExecuting?.Invoke(sql, pars.ToArray());
             var connection = tranConnection;
             if (connection == null)
             {

@@ -3,9 +3,9 @@
 // library's callers read; running the cascading write itself is not rebuilt here.
 namespace SqlSugar;
 
-public class InsertNavOptions { public bool OneToManyIfExistsNoInsert { get; set; } public bool ManyToManyIsUpdateB { get; set; } }
-public class UpdateNavOptions { public bool ManyToManyIsUpdateA { get; set; } public bool ManyToManyIsUpdateB { get; set; } public bool OneToManyInsertOrUpdate { get; set; } }
-public class DeleteNavOptions { public bool ManyToManyIsDeleteA { get; set; } public bool ManyToManyIsDeleteB { get; set; } }
+public class InsertNavOptions { }
+public class UpdateNavOptions { }
+public class DeleteNavOptions { }
 
 /// <summary>One navigation step of an included path, with the options given for it.</summary>
 public class NavPathStep

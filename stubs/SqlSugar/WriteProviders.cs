@@ -149,6 +149,8 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
     private readonly HashSet<string> ignores = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> wheres = new();
     private readonly List<SugarParameter> wherePars = new();
+    private bool diffLog;
+    private object diffLogData;
 
     public UpdateableProvider(SqlSugarClient db, List<T> items)
     {
@@ -184,6 +186,25 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
         return this;
     }
 
+    /// <summary>Raises Aop.OnDiffLogEvent with the rows before and after each update.</summary>
+    public IUpdateable<T> EnableDiffLogEvent(object businessData = null)
+    {
+        diffLog = true;
+        diffLogData = businessData;
+        return this;
+    }
+
+    private string WhereOf(EntityInfo info, T item, List<SugarParameter> pars) =>
+        wheres.Count > 0 ? string.Join(" AND ", wheres.Select(w => $"({w})")) : KeyCondition(info, item, pars);
+
+    /// <summary>The rows that the update of item touches, as they are now.</summary>
+    private Task<List<Dictionary<string, object>>> RowsOf(T item)
+    {
+        var info = db.EntityMaintenance.GetEntityInfo(typeof(T));
+        var pars = new List<SugarParameter>(wherePars);
+        return db.QueryListAsync<Dictionary<string, object>>($"SELECT * FROM {WriteHelper.Quote(info.DbTableName)} WHERE {WhereOf(info, item, pars)}", pars);
+    }
+
     /// <summary>The UPDATE of one item, or null when it has no column to set; with a version column the WHERE
     /// also holds its old value and the SET writes <paramref name="newVersion"/>.</summary>
     private (string Sql, List<SugarParameter> Pars)? Build(T item, EntityColumnInfo versionColumn, object newVersion)
@@ -200,7 +221,7 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
             sets.Add($"{WriteHelper.Quote(versionColumn.DbColumnName)} = @newVersion");
         }
         if (sets.Count == 0) return null;
-        var where = wheres.Count > 0 ? string.Join(" AND ", wheres.Select(w => $"({w})")) : KeyCondition(info, item, pars);
+        var where = WhereOf(info, item, pars);
         if (versionColumn != null)
         {
             pars.Add(new SugarParameter("@oldVersion", versionColumn.PropertyInfo.GetValue(item)));
@@ -228,7 +249,11 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
         foreach (var item in items)
         {
             var command = Build(item, null, null);
-            if (command != null) count += await db.ExecuteAsync(command.Value.Sql, command.Value.Pars);
+            if (command == null) continue;
+            var before = diffLog ? await RowsOf(item) : null;
+            count += await db.ExecuteAsync(command.Value.Sql, command.Value.Pars);
+            if (diffLog)
+                db.Aop.OnDiffLogEvent?.Invoke(new DiffLogModel { Sql = command.Value.Sql, Parameters = command.Value.Pars.ToArray(), BusinessData = diffLogData, BeforeData = before, AfterData = await RowsOf(item) });
         }
         return count;
     }

@@ -24,6 +24,7 @@ public interface IUpdateable<T>
     IUpdateable<T> IgnoreColumns(Expression<Func<T, object>> columns);
     IUpdateable<T> SetColumns(Expression<Func<T, T>> columns);
     IUpdateable<T> Where(Expression<Func<T, bool>> expression);
+    IUpdateable<T> EnableDiffLogEvent(object businessData = null);
     int ExecuteCommand();
     Task<int> ExecuteCommandAsync();
     Task<int> ExecuteCommandWithOptLockAsync(bool isThrowError = false);

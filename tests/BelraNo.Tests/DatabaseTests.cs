@@ -82,6 +82,27 @@ public class DatabaseTests(ExampleHost host)
         Assert.DoesNotContain("slow-" + marker, Read(Log("information")));
     }
 
+    [Fact]
+    public async Task DeleteQueryAndDiffLogFilters_AreCalledAtTheirEvents()
+    {
+        var recorder = host.Services.GetRequiredService<DataFilterRecorder>();
+        var db = host.Db;
+        db.CodeFirst.InitTables(typeof(DbRow));
+        var id = await db.Insertable(new DbRow { RowName = "before" }).ExecuteReturnBigIdentityAsync();
+        var row = (await db.Queryable<DbRow>().Where(r => r.Id == id).ToListAsync()).Single();
+        Assert.Contains(recorder.Read, value => value is DbRow read && read.Id == id);
+
+        row.RowName = "after";
+        var mark = Guid.NewGuid().ToString("N");
+        await db.Updateable(row).EnableDiffLogEvent(mark).ExecuteCommandAsync();
+        var diff = Assert.Single(recorder.Diffs, d => Equals(d.BusinessData, mark));
+        Assert.Equal("before", diff.BeforeData.Single()["row_name"]);
+        Assert.Equal("after", diff.AfterData.Single()["row_name"]);
+
+        await db.Deleteable<DbRow>().In(new[] { id }).ExecuteCommandAsync();
+        Assert.Contains(recorder.Deleted, value => Equals(value, id));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -163,6 +184,17 @@ public class DatabaseTests(ExampleHost host)
         for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
         Assert.True(condition());
     }
+}
+
+public sealed class DataFilterRecorder : IDeleteFilter, IQueryExecutedFilter, IDataOperationFilter
+{
+    public System.Collections.Concurrent.ConcurrentQueue<object> Deleted { get; } = new();
+    public System.Collections.Concurrent.ConcurrentQueue<object> Read { get; } = new();
+    public System.Collections.Concurrent.ConcurrentQueue<DiffLogModel> Diffs { get; } = new();
+
+    public void Handler(SqlSugarClient client, object value, DataFilterModel model) => Deleted.Enqueue(value);
+    public void Handler(SqlSugarClient client, object value, DataAfterModel model) => Read.Enqueue(value);
+    public void Handler(SqlSugarClient client, DiffLogModel model) => Diffs.Enqueue(model);
 }
 
 [SugarTable("test_db_rows")]

@@ -1,4 +1,7 @@
+using BelraNo.SqlSugarSupport;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using SqlSugar;
 
@@ -22,6 +25,15 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
     }
 
     public HttpClient Client { get; }
+
+    /// <summary>The app's data filters, as an app registers them, record what they are handed.</summary>
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.ConfigureTestServices(services =>
+    {
+        services.AddSingleton<DataFilterRecorder>();
+        services.AddSingleton<IDeleteFilter>(s => s.GetRequiredService<DataFilterRecorder>());
+        services.AddSingleton<IQueryExecutedFilter>(s => s.GetRequiredService<DataFilterRecorder>());
+        services.AddSingleton<IDataOperationFilter>(s => s.GetRequiredService<DataFilterRecorder>());
+    });
 
     /// <summary>A client as the app's container gives it, from a scope of its own.</summary>
     public ISqlSugarClient Db => Services.CreateScope().ServiceProvider.GetRequiredService<ISqlSugarClient>();
