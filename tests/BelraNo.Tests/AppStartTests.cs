@@ -33,12 +33,33 @@ public class AppStartTests
     }
 
     [Fact]
+    public void Configurable_options_are_bound_post_configured_and_told_of_a_reload()
+    {
+        var options = host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<BelraNo.Supports.StorageProvider.StorageSettingsOptions>>().Value;
+        Assert.Equal(10485760, options.MaxSize);
+        Assert.Contains("13780", options.FileTypes);
+        try
+        {
+            Environment.SetEnvironmentVariable("StorageSettings__AccessRootPath", "/reloaded");
+            ((IConfigurationRoot)SysaLio.Configuration).Reload();
+            // The value served through IOptions is the one OnListener updated.
+            Assert.Equal("/reloaded", options.AccessRootPath);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("StorageSettings__AccessRootPath", null);
+            ((IConfigurationRoot)SysaLio.Configuration).Reload();
+        }
+        Assert.Equal("/uploads", options.AccessRootPath);
+    }
+
+    [Fact]
     public void A_query_writes_the_sql_information_log_with_its_trace_id()
     {
         var mark = Guid.NewGuid().ToString("N");
         using (var activity = new Activity("sql-log").Start())
         {
-            host.Db.Ado.GetScalar($"SELECT '{mark}'");
+            host.Db.Ado.GetScalar("SELECT @mark", new SqlSugar.SugarParameter("@mark", mark));
             var now = DateTime.UtcNow;
             var file = Path.Combine(Directory.GetCurrentDirectory(), "logs", "sql", now.ToString("yyyy-MM"), $"information-{now:dd}.log");
             var text = File.ReadAllText(file);
