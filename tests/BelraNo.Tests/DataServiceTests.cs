@@ -46,6 +46,9 @@ public class DataServiceTests(ExampleHost host)
         Assert.Equal("D", (await Employees("{\"f\":\"email\",\"o\":\"=\",\"v\":null}")).Names);
         Assert.Equal("ABC", (await Employees("{\"f\":\"email\",\"o\":\"!=\",\"v\":null}")).Names);
         Assert.Equal("AD", (await Employees("[{\"f\":\"age\",\"v\":10},\"or\",{\"f\":\"age\",\"v\":40}]")).Names);
+        Assert.Equal("B", (await Employees($"{{\"f\":\"name\",\"o\":\"likeleft\",\"v\":\"B\"}}")).Names);
+        Assert.Equal("A", (await Employees($"{{\"f\":\"name\",\"o\":\"likeright\",\"v\":\"A{tag}\"}}")).Names);
+        Assert.Equal("ABD", (await Employees($"{{\"f\":\"name\",\"o\":\"not like\",\"v\":\"C{tag}\"}}")).Names);
         Assert.Equal(("BA", 4), await Employees("{\"f\":\"age\",\"o\":\">\",\"v\":0}", "[{\"f\":\"age\",\"n\":\"desc\"}]", 2, 2));
     }
 

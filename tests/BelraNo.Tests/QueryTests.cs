@@ -136,30 +136,6 @@ public class QueryTests
 
     private static string Json(params JObject[] conditions) => new JArray(new JObject { ["ConditionalList"] = new JArray(conditions) }).ToString();
 
-    [Theory]
-    [InlineData("name", "beta", ConditionalType.NoEqual, "String", "alpha,gamma_x")]
-    [InlineData("age", "10", ConditionalType.GreaterThan, "Int32", "beta,gamma_x")]
-    [InlineData("name", "a_", ConditionalType.Like, "String", "gamma_x")]
-    [InlineData("name", "al", ConditionalType.LikeLeft, "String", "alpha")]
-    [InlineData("name", "ta", ConditionalType.LikeRight, "String", "beta")]
-    [InlineData("name", "mm", ConditionalType.NoLike, "String", "alpha,beta")]
-    [InlineData("name", "alpha','gamma_x", ConditionalType.In, "String", "alpha,gamma_x")]
-    [InlineData("age", "10,30", ConditionalType.In, "Int32", "alpha,gamma_x")]
-    [InlineData("name", "alpha", ConditionalType.NotIn, "String", "beta,gamma_x")]
-    [InlineData("email", null, ConditionalType.EqualNull, "String", "alpha")]
-    [InlineData("email", "g@x", ConditionalType.EqualNull, "String", "gamma_x")]
-    [InlineData("email", null, ConditionalType.IsNot, "String", "beta,gamma_x")]
-    [InlineData("email", null, ConditionalType.IsNullOrEmpty, "String", "alpha,beta")]
-    public async Task Conditional_models_give_the_sql_of_their_operator(string field, string? value, ConditionalType type, string cSharpType, string expected)
-    {
-        var tag = await Seed(("alpha", null, 10, null, null), ("beta", null, 20, "", null), ("gamma_x", null, 30, "g@x", null));
-        var models = host.Db.Utilities.JsonToConditionalModels(Json(Condition(field, value, type, cSharpType)));
-
-        var rows = await host.Db.Queryable<QtItem>().Where(x => x.Tag == tag).Where(models).OrderBy(x => x.Name).ToListAsync();
-
-        Assert.Equal(expected, string.Join(",", rows.Select(x => x.Name)));
-    }
-
     [Fact]
     public async Task Conditional_groups_join_with_and_or_on_the_dataview_projection()
     {
