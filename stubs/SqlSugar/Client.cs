@@ -1,5 +1,5 @@
 // Stand-in for SqlSugar (not served by any registry here): the client, its configuration,
-// ADO access over MySqlConnector/Dapper, AOP events and entity metadata.
+// ADO access over MySqlConnector, AOP events and entity metadata.
 using System.Data;
 using System.Reflection;
 
