@@ -111,9 +111,12 @@ public class StorageTests
         Assert.Equal($"{Today}/{a.FileName}", storage.GetRelativeSaveRootPath($"/Uploads/{Today}/{a.FileName}"));
         Assert.Equal("/other/x.png", storage.GetRelativeSaveRootPath("other/x.png"));
 
+        var change = storage.Watch(a.RelativePath.TrimStart('/', '\\'));
         Assert.True(await ((AbsStorageProvider)storage).Remove(a.SavePath));
         Assert.False(File.Exists(a.SavePath));
         Assert.False(storage.GetFileInfo(a.RelativePath).Exists);
+        for (var i = 0; i < 50 && !change.HasChanged; i++) await Task.Delay(100);
+        Assert.True(change.HasChanged);
     }
 
     private static S3StorageProvider S3(string saveRootPath) => new(Options.Create(new StorageSettingsOptions
