@@ -117,17 +117,12 @@ public class AopProvider
     public Action<DiffLogModel> OnDiffLogEvent { get; set; }
 }
 
-public interface IAdo
+/// <summary>Commands and the transaction of one client; AsTenant() gives the same transaction.</summary>
+public interface IAdo : ITenant
 {
     int CommandTimeOut { get; set; }
     TimeSpan SqlExecutionTime { get; }
     StackTraceInfo SqlStackTrace { get; }
-    void BeginTran();
-    void CommitTran();
-    void RollbackTran();
-    Task BeginTranAsync();
-    Task CommitTranAsync();
-    Task RollbackTranAsync();
     int ExecuteCommand(string sql, params SugarParameter[] parameters);
     Task<int> ExecuteCommandAsync(string sql, params SugarParameter[] parameters);
     object GetScalar(string sql, params SugarParameter[] parameters);

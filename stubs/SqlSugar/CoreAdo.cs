@@ -9,7 +9,7 @@ namespace SqlSugar;
 /// they all use its connection. Nested BeginTran calls are counted: only the outermost commit commits,
 /// and a rollback at any depth rolls back the whole transaction (later commits of it do nothing).
 /// </summary>
-internal sealed class AdoProvider : IAdo, ITenant, IDisposable
+internal sealed class AdoProvider : IAdo, IDisposable
 {
     private readonly SqlSugarClient context;
     private readonly SemaphoreSlim gate = new(1, 1);
