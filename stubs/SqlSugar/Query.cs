@@ -91,11 +91,9 @@ public class QueryFilterProvider
     internal List<(Type Type, LambdaExpression Expression)> Filters { get; } = new();
 }
 
+/// <summary>Database functions for query text; the library names only the type.</summary>
 public static class SqlFunc
 {
-    public static bool Contains(string thisValue, string parameterValue) => throw new NotSupportedException("Can only be used in expressions");
-    public static bool StartsWith(string thisValue, string parameterValue) => throw new NotSupportedException("Can only be used in expressions");
-    public static bool IsNullOrEmpty(object thisValue) => throw new NotSupportedException("Can only be used in expressions");
 }
 
 public class ExpressionContext { }

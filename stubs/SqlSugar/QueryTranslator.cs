@@ -185,12 +185,10 @@ internal sealed class SqlTranslator
             return external.MethodValue(model, Db.CurrentConnectionConfig.DbType, new ExpressionContext());
         }
         var name = call.Method.Name;
-        // string.Contains/StartsWith/EndsWith and the SqlFunc forms of them.
+        // string.Contains/StartsWith/EndsWith.
         if (call.Method.DeclaringType == typeof(string) && call.Object != null && call.Arguments.Count >= 1 && name is "Contains" or "StartsWith" or "EndsWith")
             return Like(call.Object, call.Arguments[0], name);
-        if (call.Method.DeclaringType == typeof(SqlFunc) && name is "Contains" or "StartsWith")
-            return Like(call.Arguments[0], call.Arguments[1], name);
-        if (name == "IsNullOrEmpty" && (call.Method.DeclaringType == typeof(string) || call.Method.DeclaringType == typeof(SqlFunc)))
+        if (name == "IsNullOrEmpty" && call.Method.DeclaringType == typeof(string))
         {
             var value = Value(call.Arguments[0]);
             return $"({value} IS NULL OR {value} = '')";
@@ -281,7 +279,7 @@ internal sealed class SqlTranslator
 
         protected override Expression VisitMethodCall(MethodCallExpression node)
         {
-            if (node.Method.DeclaringType == typeof(SqlFunc) || owner.FindExternal(node) != null) Found = true;
+            if (owner.FindExternal(node) != null) Found = true;
             return Found ? node : base.VisitMethodCall(node);
         }
     }
