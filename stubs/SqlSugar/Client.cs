@@ -249,7 +249,6 @@ public class EntityMaintenance
     internal SqlSugarClient Context { get; }
     private readonly System.Collections.Concurrent.ConcurrentDictionary<Type, EntityInfo> cache = new();
     public EntityInfo GetEntityInfo(Type type) => cache.GetOrAdd(type, t => EntityMapping.BuildEntityInfo(Context, t));
-    public EntityInfo GetEntityInfo<T>() => GetEntityInfo(typeof(T));
     public string GetTableName(Type entityType) => GetEntityInfo(entityType).DbTableName;
     public string GetTableName<T>() => GetTableName(typeof(T));
     public string GetDbColumnName(string propertyName, Type entityType)

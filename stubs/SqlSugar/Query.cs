@@ -152,7 +152,6 @@ public interface ISugarQueryable<T>
     ISugarQueryable<T> GroupBy(string groupFileds);
     ISugarQueryable<T> Having(Expression<Func<T, bool>> expression);
     ISugarQueryable<T> MergeTable();
-    ISugarQueryable<T> OrderBy(string orderByFields);
     ISugarQueryable<T> OrderBy(Expression<Func<T, object>> expression, OrderByType type = OrderByType.Asc);
     ISugarQueryable<T> OrderByDescending(Expression<Func<T, object>> expression);
     ISugarQueryable<T> OrderByPropertyName(string orderPropertyName, OrderByType? orderByType = null);
@@ -169,7 +168,6 @@ public interface ISugarQueryable<T>
     Task<List<T>> ToListAsync();
     Task<List<T>> ToPageListAsync(int pageNumber, int pageSize, RefAsync<int> totalNumber);
     Task<List<T>> ToTreeAsync(string childPropertyName, string parentIdPropertyName, object rootValue, string primaryKeyPropertyName);
-    Task<int> CountAsync();
     string ToSqlString();
 }
 

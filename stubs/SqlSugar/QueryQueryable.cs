@@ -54,12 +54,6 @@ internal sealed class SugarQueryable<T> : ISugarQueryable<T>
 
     public ISugarQueryable<T> MergeTable() => new SugarQueryable<T>(Builder.Merge());
 
-    public ISugarQueryable<T> OrderBy(string orderByFields)
-    {
-        Builder.OrderBys.Add(orderByFields);
-        return this;
-    }
-
     public ISugarQueryable<T> OrderBy(Expression<Func<T, object>> expression, OrderByType type = OrderByType.Asc)
     {
         Builder.OrderBys.Add(Builder.Columns(expression) + (type == OrderByType.Desc ? " DESC" : " ASC"));
@@ -171,7 +165,6 @@ internal sealed class SugarQueryable<T> : ISugarQueryable<T>
         return roots;
     }
 
-    public Task<int> CountAsync() => Builder.CountAsync();
 
     public string ToSqlString() => Builder.ToSqlString();
 

@@ -45,7 +45,6 @@ public class LogicDeleteProvider<T>
     private Func<string, object, Task<int>> Execute { get; }
     /// <summary>Sets the column (property or column name) to the value (true when none) on the rows instead of deleting them.</summary>
     public Task<int> ExecuteCommandAsync(string logicFieldName = "IsDeleted", object deleteValue = null) => Execute(logicFieldName, deleteValue ?? true);
-    public int ExecuteCommand(string logicFieldName = "IsDeleted", object deleteValue = null) => ExecuteCommandAsync(logicFieldName, deleteValue).GetAwaiter().GetResult();
 }
 
 public interface IStorageable<T> where T : class, new()
