@@ -38,22 +38,16 @@ internal sealed class FileLoggerProvider : ILoggerProvider
                     _stream = null;
                     _currentPath = path;
                 }
-                if (_stream != null && _options.FileSizeLimitBytes > 0 && _stream.Length > 0 && _stream.Length + bytes.Length > _options.FileSizeLimitBytes)
-                {
-                    _stream.Dispose();
-                    _stream = null;
-                    Roll(path);
-                }
                 if (_stream == null)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                    _stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
-                    if (_options.FileSizeLimitBytes > 0 && _stream.Length > 0 && _stream.Length + bytes.Length > _options.FileSizeLimitBytes)
-                    {
-                        _stream.Dispose();
-                        Roll(path);
-                        _stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
-                    }
+                    _stream = Open(path);
+                }
+                if (_options.FileSizeLimitBytes > 0 && _stream.Length > 0 && _stream.Length + bytes.Length > _options.FileSizeLimitBytes)
+                {
+                    _stream.Dispose();
+                    Roll(path);
+                    _stream = Open(path);
                 }
                 _stream.Write(bytes);
                 _stream.Flush();
@@ -68,6 +62,8 @@ internal sealed class FileLoggerProvider : ILoggerProvider
         }
     }
 
+    private static FileStream Open(string path) => new(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+
     /// <summary>Hands a failed write to HandleWriteError and writes to the rollback file it names.</summary>
     private void WriteRollback(string path, byte[] bytes, Exception exception)
     {
@@ -78,7 +74,7 @@ internal sealed class FileLoggerProvider : ILoggerProvider
         {
             var rollbackPath = Path.Combine(Path.GetDirectoryName(path)!, error.RollbackFileName);
             Directory.CreateDirectory(Path.GetDirectoryName(rollbackPath)!);
-            using var stream = new FileStream(rollbackPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+            using var stream = Open(rollbackPath);
             stream.Write(bytes);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
