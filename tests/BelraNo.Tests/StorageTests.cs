@@ -154,6 +154,23 @@ public class StorageTests
     }
 
     [Fact]
+    public async Task S3_lists_a_folder_of_more_than_one_page()
+    {
+        // S3 answers a listing in pages of 1,000 objects.
+        var s3 = S3($"run-{Guid.NewGuid():N}");
+        var saved = new StorageResult[1001];
+        await Parallel.ForAsync(0, saved.Length, async (i, _) => saved[i] = await s3.Save(new MemoryStream(Png), $"{i}.png"));
+        try
+        {
+            Assert.Equal(saved.Length, s3.GetDirectoryContents(Today).Count());
+        }
+        finally
+        {
+            await Parallel.ForEachAsync(saved, async (file, _) => await s3.Remove(file.SavePath));
+        }
+    }
+
+    [Fact]
     public async Task S3_refuses_missing_settings_and_names_without_a_file()
     {
         var missing = Assert.ThrowsAny<Exception>(() => new S3StorageProvider(Options.Create(new StorageSettingsOptions())));

@@ -263,7 +263,7 @@ namespace BelraNo.SqlSugarSupport
         /// <exception cref="System.Exception"></exception>
         public static void AddSqlSugar(this IServiceCollection services, ConnectionConfig options, Action<SqlSugarClient> configAction = null)
         {
-            // Settings are applied once at registration. Every transient client shares this same
+            // Settings are applied once at registration. Every scoped client shares this same
             // config object.
             options = SettingConnectionConfig(options);
 

@@ -108,7 +108,7 @@ public class S3StorageProvider : AbsStorageProvider
         try
         {
             var fileInfos = new List<IFileInfo>();
-            ListObjectsV2Response response;
+            ListObjectsV2Response response = null;
             do
             {
                 var saveRootPath = this.GetSaveRootPath();
@@ -118,7 +118,7 @@ public class S3StorageProvider : AbsStorageProvider
                     ? dirPath
                     : $"{saveRootPath}{dirPath}/".ToWebAccessPath();
                 // 获取保存目录下的所有文件
-                response = this.S3Storage.GetList(filePath);
+                response = this.S3Storage.GetList(filePath, response?.ContinuationToken);
                 foreach (var obj in response.S3Objects)
                 {
                     // Skips the key equal to dirPath itself and any key made only of slashes.

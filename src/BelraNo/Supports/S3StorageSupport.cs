@@ -75,10 +75,11 @@ public class S3StorageSupport
     /// 获取指定前缀下的对象列表
     /// </summary>
     /// <param name="dirPath">目录路径（对象键前缀）</param>
+    /// <param name="continuationToken">上一页返回的 ContinuationToken</param>
     /// <returns></returns>
-    public ListObjectsV2Response GetList(string dirPath)
+    public ListObjectsV2Response GetList(string dirPath, string continuationToken = null)
     {
-        var response = Client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = BucketName, Prefix = ToKey(dirPath) })
+        var response = Client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = BucketName, Prefix = ToKey(dirPath), ContinuationToken = continuationToken })
             .GetAwaiter().GetResult();
         // AWSSDK.S3 4 leaves the list null when nothing matches.
         response.S3Objects ??= [];

@@ -25,7 +25,7 @@ public class AutoTransactionAttribute(ISqlSugarClient sqlClient) : Attribute, IA
         }
         catch
         {
-            // Any exception from begin, the action or commit undoes the action's writes.
+            // An exception from begin or commit undoes the action's writes.
             await SqlClient.Ado.RollbackTranAsync();
         }
     }
