@@ -48,6 +48,9 @@ public class ProjectTask : BaseEntity
 
     [SugarColumn(Length = 50)]
     public string Title { get; set; }
+
+    [SugarColumn]
+    public int Priority { get; set; }
 }
 
 /// <summary>标签。</summary>

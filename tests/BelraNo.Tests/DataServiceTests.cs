@@ -59,13 +59,13 @@ public class DataServiceTests(ExampleHost host)
         {
             Name = "P" + tag,
             Charter = new ProjectCharter { Text = "c" },
-            Tasks = [new ProjectTask { Title = "t1" }, new ProjectTask { Title = "t2" }],
+            Tasks = [new ProjectTask { Title = "t1", Priority = 3 }, new ProjectTask { Title = "t2" }],
             Tags = [new Tag { Name = "g1" + tag }, new Tag { Name = "g2" + tag }],
         };
         var id = await Provider<Project>().SaveData(project);
         var tasks = host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToList();
         var links = host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList();
-        Assert.Equal(2, tasks.Count);
+        Assert.Equal(new[] { 0, 3 }, tasks.Select(t => t.Priority).Order());
         Assert.Equal(2, links.Count);
         Assert.Single(host.Db.Queryable<ProjectCharter>().Where(c => c.ProjectId == id).ToList());
 

@@ -107,17 +107,27 @@ public class FluentApiTests
     public async Task DataviewStorageable_SavesEntities_IdentitySnowflakeAndCascade()
     {
         var (db, u) = (host.Db, U());
-        var project = new Project { Name = u, Charter = new() { Text = "ch" }, Tasks = [new() { Title = "a" }, new() { Title = "b" }] };
+        var project = new Project { Name = u, Charter = new() { Text = "ch" }, Tasks = [new() { Title = "a", Priority = 2 }, new() { Title = "b" }] };
         var id = await db.DataviewStorageable<Project>().Save(project);
         Assert.Equal("ch", (await One<ProjectCharter>(c => c.ProjectId == id)).Text);
         var tasks = (await Rows<ProjectTask>(t => t.ProjectId == id)).OrderBy(t => t.Title).ToList();
-        Assert.Equal(new[] { "a", "b" }, tasks.Select(t => t.Title));
+        Assert.Equal(new[] { ("a", 2), ("b", 0) }, tasks.Select(t => (t.Title, t.Priority)));
 
         tasks[0].Title = "a2";
         project.Tasks = [tasks[0], new() { Title = "c" }];
         await db.DataviewStorageable<Project>().Save(project);
-        var titles = (await Rows<ProjectTask>(t => t.ProjectId == id)).Select(t => t.Title);
-        Assert.True(titles.Contains("a2") && titles.Contains("c"));
+        Assert.Equal(new[] { "a2", "c" }, (await Rows<ProjectTask>(t => t.ProjectId == id)).Select(t => t.Title).OrderBy(t => t));
+
+        // A tag left out of the list loses its link; a new one gets one.
+        var m2m = new FlProject { Name = u, Tags = [new() { Name = "g5" }, new() { Name = "g6" }] };
+        await db.DataviewStorageable<FlProject>().Save(m2m);
+        var links = await Rows<ProjectTag>(l => l.ProjectId == m2m.Id);
+        m2m.Tags = [await One<Tag>(t => t.Id == links[0].TagId), new() { Name = "g7" }];
+        await db.DataviewStorageable<FlProject>().Save(m2m);
+        var linked = (await Rows<ProjectTag>(l => l.ProjectId == m2m.Id)).Select(l => l.TagId).ToList();
+        Assert.Equal(2, linked.Count);
+        Assert.Contains(links[0].TagId, linked);
+        Assert.DoesNotContain(links[1].TagId, linked);
 
         project.Tasks = [];
         await db.DataviewStorageable<Project>().Save(project);
@@ -135,6 +145,11 @@ public class FluentApiTests
         await db.DataviewStorageable<Employee>().Save(new Row { ["Id"] = id, ["Name"] = u + "d" });
         var row = await One<Employee>(e => e.Id == id);
         Assert.Equal((u + "d", 41, "e@x"), (row.Name, row.Age, row.Email));
+
+        // Each dictionary of a list writes its own keys.
+        var ids = await db.DataviewStorageable<Employee>().Save(new Row[] { new() { ["Name"] = u + "h1", ["Age"] = 50 }, new() { ["Name"] = u + "h2", ["Age"] = 51, ["Email"] = "h2@x" } });
+        var h2 = await One<Employee>(e => e.Id == ids[1]);
+        Assert.Equal((51, "h2@x"), (h2.Age, h2.Email));
 
         await db.DataviewStorageable<Employee>().IgnoreColumns(nameof(Employee.Age)).Save(new Employee { Id = id, Name = u + "e", Age = 1 });
         row = await One<Employee>(e => e.Id == id);

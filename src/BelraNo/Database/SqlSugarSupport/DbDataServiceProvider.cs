@@ -410,10 +410,10 @@ namespace BelraNo.Database.SqlSugarSupport
                 foreach (var item in saveTarget)
                 {
                     // A key matches a property by its exact name or in UpperCamelCase. Keys with
-                    // no matching property are dropped. Values are assigned without conversion, so
-                    // a value of the wrong type makes SetValue throw.
+                    // no matching property are dropped. A value of another type, such as the long or
+                    // JArray a JSON round trip gives, is converted to the property's type.
                     var field = dvType.GetProperty(item.Key) ?? dvType.GetProperty(item.Key.ToUpperCamelCase());
-                    field?.SetValue(entityInstace, item.Value);
+                    field?.SetValue(entityInstace, item.Value == null || field.PropertyType.IsInstanceOfType(item.Value) ? item.Value : JToken.FromObject(item.Value).ToObject(field.PropertyType));
                 }
 
                 var result = await SingleSave(entityInstace, ignoreColumns.ToList());
@@ -441,7 +441,7 @@ namespace BelraNo.Database.SqlSugarSupport
                 foreach (var item in dataItem)
                 {
                     var field = dvType.GetProperty(item.Key) ?? dvType.GetProperty(item.Key.ToUpperCamelCase());
-                    field?.SetValue(entityInstace, item.Value);
+                    field?.SetValue(entityInstace, item.Value == null || field.PropertyType.IsInstanceOfType(item.Value) ? item.Value : JToken.FromObject(item.Value).ToObject(field.PropertyType));
                 }
 
                 // Per item, properties absent from the dictionary, under either name form, are
@@ -582,14 +582,16 @@ namespace BelraNo.Database.SqlSugarSupport
             {
                 if (navigateData != null)
                 {
+                    // The child is pointed at the main row, whose id a new row only has now.
+                    field.PropertyType.GetProperty(navigate.GetName())!.SetValue(navigateData, mainRecId);
                     // The child is sent through JSON into a dictionary so it goes through the
-                    // dictionary save path. Its Id decides whether it is inserted or updated, and
-                    // it is pointed at the main row as one-to-many children are.
-                    var child = JsonConvert.DeserializeObject<Dictionary<string, object>>(
-                        JsonConvert.SerializeObject(navigateData));
-                    child[navigate.GetName()] = mainRecId;
+                    // dictionary save path. Its Id decides whether it is inserted or updated.
                     await InternalCallSave(db, field.PropertyType,
-                        new List<Dictionary<string, object?>>(1) { child });
+                        new List<Dictionary<string, object?>>(1)
+                        {
+                            JsonConvert.DeserializeObject<Dictionary<string, object>>(
+                                JsonConvert.SerializeObject(navigateData))
+                        });
                 }
                 else
                 {

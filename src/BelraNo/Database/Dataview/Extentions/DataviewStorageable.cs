@@ -2,6 +2,7 @@ using BelraNo.App.Extensions;
 using BelraNo.Dataview;
 using BelraNo.Dataview.Extentions;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SqlSugar;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System;
@@ -146,9 +147,9 @@ namespace BelraNo.Database.Dataview.Extentions
             {
                 // Keys are matched against public properties, first as given and then in upper camel
                 // case, so "name" finds a property Name; keys with no matching property are silently
-                // dropped.
+                // dropped. A value of another type is converted to the property's type.
                 var field = dvType.GetProperty(item.Key) ?? dvType.GetProperty(item.Key.ToUpperCamelCase());
-                field?.SetValue(entityInstace, item.Value);
+                field?.SetValue(entityInstace, item.Value == null || field.PropertyType.IsInstanceOfType(item.Value) ? item.Value : JToken.FromObject(item.Value).ToObject(field.PropertyType));
             }
 
             #endregion
@@ -163,9 +164,7 @@ namespace BelraNo.Database.Dataview.Extentions
         /// <exception cref="DataviewStorageableException">保存失败抛出的异常类型</exception>
         public async Task<List<long>> Save(IEnumerable<IDictionary<string, object>> dataList)
         {
-            // One new storageable is created and shared by every dictionary in the list, so the
-            // ignore columns added for one item apply to all the others.
-            return await new TaskFactory().ContinueWhenAll(dataList.Select(new DataviewStorageable<T>(DbClient).Save).ToArray(), list => list.Select(item => item.Result).ToList());
+            return await new TaskFactory().ContinueWhenAll(dataList.Select(item => new DataviewStorageable<T>(DbClient).Save(item)).ToArray(), list => list.Select(item => item.Result).ToList());
         }
 
         #region 启用事务保存数据方法单独封装一层
@@ -341,8 +340,8 @@ namespace BelraNo.Database.Dataview.Extentions
                     object? rawData = null;
 
                     var mapFieldName = nameof(IDataEntity.Id);
-                    // The default detector matches everything, so with an unrecognized navigate
-                    // type every existing row would count as matched.
+                    // The detector tells whether an incoming item keeps an existing row. The default
+                    // keeps everything, so with an unrecognized navigate type nothing is deleted.
                     Func<Dictionary<string, object>, Dictionary<string, object>, bool> detectDeleteDataFunc = (item, _) => true;
                     if (navigate.GetNavigateType() == NavigateType.ManyToMany)
                     {
@@ -351,8 +350,8 @@ namespace BelraNo.Database.Dataview.Extentions
                             .Select("x", $"new (x.{nameof(IDataEntity.Id)}, x.{navigate.GetName()},x.{mapFieldName})", typeof(Dictionary<string, object>))
                             .Where("it", $"it=>it.{navigate.GetName()}=={mainRecId}")
                             .ToListAsync();
-                        // The incoming items are rows of the other side, which may hold neither mapping column.
-                        detectDeleteDataFunc = (item, dataItem) => item[navigate.GetName()] == dataItem.GetValueOrDefault(navigate.GetName()) && item[mapFieldName] == dataItem.GetValueOrDefault(mapFieldName);
+                        // The incoming items are rows of the other side: the link's child id is compared with the item's Id.
+                        detectDeleteDataFunc = (item, dataItem) => Convert.ToString(item[mapFieldName]) == Convert.ToString(dataItem.GetValueOrDefault(nameof(IDataEntity.Id)));
                     }
                     else if (navigate.GetNavigateType() == NavigateType.OneToMany)
                     {
@@ -362,17 +361,17 @@ namespace BelraNo.Database.Dataview.Extentions
                             .Select("x", $"new (x.{mapFieldName},x.{navigate.GetName()})", typeof(Dictionary<string, object>))
                             .Where("it", $"it=>it.{navigate.GetName()}=={mainRecId}")
                             .ToListAsync();
-                        detectDeleteDataFunc = (item, dataItem) => item[navigate.GetName()] == dataItem[navigate.GetName()];
+                        detectDeleteDataFunc = (item, dataItem) => Convert.ToString(item[mapFieldName]) == Convert.ToString(dataItem.GetValueOrDefault(nameof(IDataEntity.Id)));
                     }
 
                     var rawDataList = rawData as List<Dictionary<string, object>>;
                     if (rawDataList != null)
                     {
-                        // 检查当前数据库里的记录是否有需要修改的数据
-                        //      如果 modifyDataList.Count > 0 说明是有需要修改的数据返回是相同的数据列表
+                        // 检查当前数据库里的记录是否有需要删除的数据
+                        //      如果 modifyDataList.Count > 0 说明是有需要修改的数据，返回没有被传入数据保留的记录
                         //      反之 modifyDataList.Count == 0 说明用户想清空里面可能为空的数据
                         haveModifyList = rawDataList.Count > 0
-                            ? (modifyDataList.Count > 0 ? rawDataList.Where(item => modifyDataList.Any(dataItem => detectDeleteDataFunc.Invoke(item, dataItem))).ToList() : rawDataList.ToList())
+                            ? (modifyDataList.Count > 0 ? rawDataList.Where(item => !modifyDataList.Any(dataItem => detectDeleteDataFunc.Invoke(item, dataItem))).ToList() : rawDataList.ToList())
                             : haveModifyList;
 
                         // 修改并保存数据
