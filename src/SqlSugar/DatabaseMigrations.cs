@@ -51,8 +51,8 @@ public class DatabaseMigrations{
 	/// <param name="action">迁移执行内容，主动迁移的执行逻辑访问 DatabaseMigrations 类。</param>
 	public static void Migration(ConnectionConfig config, Action<DatabaseMigrations> action) {
 		SqlSugarScope client = new(new ConnectionConfig() {
-			ConnectionString = config?.ConnectionString
-			, DbType = config?.DbType ?? SqlSugar.DbType.MySql
+			ConnectionString = config.ConnectionString
+			, DbType = config.DbType
 			, IsAutoCloseConnection = true
 		}, db => {
 			/*
