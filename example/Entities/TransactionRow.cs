@@ -2,13 +2,13 @@ using SqlSugar;
 
 namespace Example.Entities;
 
-/// <summary>A row written by TransactionController.</summary>
-[SugarTable("example_transaction_rows")]
+/// <summary>事务行：由 TransactionController 在事务过滤器下写入。</summary>
+[SugarTable("ex_transaction_row")]
 public class TransactionRow
 {
-    [SugarColumn(ColumnName = "id", IsPrimaryKey = true, IsIdentity = true)]
+    [SugarColumn(IsPrimaryKey = true, IsIdentity = true)]
     public long Id { get; set; }
 
-    [SugarColumn(ColumnName = "name", Length = 64)]
+    [SugarColumn(Length = 64)]
     public string Name { get; set; }
 }

@@ -140,7 +140,7 @@ public class DatabaseTests(ExampleHost host)
         Assert.Equal(HttpStatusCode.OK, (await host.Client.PostAsync($"/api/transaction/{filter}/{kept}", null)).StatusCode);
         Assert.Equal(HttpStatusCode.InternalServerError, (await host.Client.PostAsync($"/api/transaction/{filter}/{undone}?fail=true", null)).StatusCode);
 
-        long Count(string name) => Convert.ToInt64(host.Db.Ado.GetScalar("SELECT COUNT(*) FROM `example_transaction_rows` WHERE `name` = @name", new SugarParameter("@name", name)));
+        long Count(string name) => Convert.ToInt64(host.Db.Ado.GetScalar("SELECT COUNT(*) FROM `ex_transaction_row` WHERE `name` = @name", new SugarParameter("@name", name)));
         Assert.Equal(1L, Count(kept));
         Assert.Equal(0L, Count(undone));
     }

@@ -301,8 +301,7 @@ namespace BelraNo.Authorization
         }
 
         /// <summary>
-        /// 验证并交换令牌: the principal of the token exchanged for the expired one, carrying that
-        /// token as its BootstrapContext; null when refused.
+        /// 验证并交换令牌，返回以过期令牌换得的新令牌的身份（新令牌存于其 BootstrapContext），拒绝时返回 null
         /// </summary>
         /// <param name="user"></param>
         /// <param name="expiredToken"></param>
@@ -318,8 +317,7 @@ namespace BelraNo.Authorization
         }
 
         /// <summary>
-        /// 刷新认证令牌: writes the token that Validate exchanged, with a new refresh token; a token
-        /// that was still valid is left as it is.
+        /// 刷新认证令牌，写入 Validate 换得的令牌及新的刷新令牌；仍然有效的令牌保持不变
         /// </summary>
         /// <param name="httpContext"></param>
         /// <param name="principal"></param>

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Authorization;
 namespace BelraNo.Authorization;
 
 /// <summary>
-/// 应用授权: the "App" policy, a "ClientType" claim equal to PolicyName.
+/// 应用授权，即 "App" 策略：要求 "ClientType" 声明等于 PolicyName
 /// </summary>
 public class AppAuthorizeAttribute : AuthorizeAttribute
 {

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Http;
 namespace BelraNo.Authorization;
 
 /// <summary>
-/// 认证服务提供者: signs users in and out and reads their tokens and identity from the request.
+/// 认证服务提供者，负责用户登录、注销，并从请求中读取令牌和身份
 /// </summary>
 public interface IAuthenticationServiceProvider
 {

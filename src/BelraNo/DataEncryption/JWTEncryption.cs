@@ -10,32 +10,31 @@ using Newtonsoft.Json.Linq;
 namespace BelraNo.DataEncryption;
 
 /// <summary>
-/// JWT 加解密: HMAC-SHA256 access tokens, and refresh tokens bound to them.
+/// JWT 加解密：HMAC-SHA256 访问令牌，以及与其绑定的刷新令牌
 /// </summary>
 public static class JWTEncryption
 {
     /// <summary>Cache key prefix of the refresh tokens already exchanged.</summary>
     private const string USED_REFRESH_TOKEN_KEY = "MK:APP:AUTH:REFRESH:USED:";
 
-    private static JWTSettingsOptions _defaultSettings;
+    private static JWTSettingsOptions DefaultSettings;
 
     /// <summary>The settings set at start, else the app's "JWTSettings".</summary>
-    private static JWTSettingsOptions Settings => _defaultSettings ?? SysaLio.GetOptions<JWTSettingsOptions>();
+    private static JWTSettingsOptions Settings => DefaultSettings ?? SysaLio.GetOptions<JWTSettingsOptions>();
 
     /// <summary>
     /// 设置默认 JWT 配置
     /// </summary>
     public static void SetDefaultJwtSettings(JWTSettingsOptions options)
     {
-        _defaultSettings = options;
+        DefaultSettings = options;
     }
 
     /// <summary>
-    /// 生成访问令牌: a string[] value gives one claim per item (so IsInRole sees each role), other
-    /// values their string form; null values are left out.
+    /// 生成访问令牌：string[] 值的每一项生成一个声明（IsInRole 可识别每个角色），其他值取其字符串形式，null 值忽略
     /// </summary>
     /// <param name="payload"></param>
-    /// <param name="expiredTime">lifetime in minutes (the settings' ExpiredTime, else 20)</param>
+    /// <param name="expiredTime">有效期（分钟），默认取配置的 ExpiredTime，否则为 20</param>
     public static string Encrypt(IDictionary<string, object> payload, long? expiredTime = null)
     {
         JObject claims = new();
@@ -50,7 +49,7 @@ public static class JWTEncryption
     }
 
     /// <summary>
-    /// 验证令牌 (signature, issuer, audience and lifetime)
+    /// 验证令牌（签名、签发者、受众和有效期）
     /// </summary>
     public static async Task<(bool IsValid, JsonWebToken Token, TokenValidationResult ValidationResult)> Validate(string accessToken)
     {
@@ -59,7 +58,7 @@ public static class JWTEncryption
     }
 
     /// <summary>
-    /// 读取令牌, unverified; null when it is not a JWT.
+    /// 读取令牌（不验证），不是 JWT 时返回 null
     /// </summary>
     public static JsonWebToken ReadJwtToken(string accessToken)
     {
@@ -77,9 +76,8 @@ public static class JWTEncryption
     }
 
     /// <summary>
-    /// 生成刷新令牌, bound to its access token: "f" and "e" bound a random slice of the access token's
-    /// signature, "s" is that slice, "l" the access token's length, "k" this refresh token's own key.
-    /// The authorization handlers refuse a principal carrying all five, so it can't serve as an access token.
+    /// 生成与访问令牌绑定的刷新令牌："f" 和 "e" 为访问令牌签名中随机片段的起止位置，"s" 为该片段，
+    /// "l" 为访问令牌的长度，"k" 为刷新令牌自身的键。授权处理器拒绝同时带有这五项的身份，因此它不能当作访问令牌使用
     /// </summary>
     /// <param name="accessToken"></param>
     /// <param name="expiredTime">lifetime in minutes</param>
@@ -100,10 +98,9 @@ public static class JWTEncryption
     }
 
     /// <summary>
-    /// 交换令牌: a new access token with the claims of the expired one, for a valid refresh token bound
-    /// to it; each refresh token is exchanged once. Null when refused.
+    /// 交换令牌：凭与过期令牌绑定的有效刷新令牌，生成带有过期令牌声明的新访问令牌；每个刷新令牌只能交换一次，拒绝时返回 null
     /// </summary>
-    /// <param name="cache">remembers the refresh tokens exchanged until they expire</param>
+    /// <param name="cache">记录已交换的刷新令牌，直到其过期</param>
     /// <param name="expiredToken">an access token signed here; its own lifetime doesn't matter</param>
     /// <param name="refreshToken"></param>
     /// <param name="expiredTime">the new token's lifetime in minutes</param>

@@ -7,19 +7,18 @@ namespace BelraNo.Logging;
 /// <summary>Writes log entries to files named by a pattern and FileLoggerOptions.</summary>
 internal sealed class FileLoggerProvider : ILoggerProvider
 {
-    private readonly string _fileName;
-    private readonly FileLoggerOptions _options;
-    private readonly object _lock = new();
-    private string _currentPath;
-    private FileStream _stream;
+    private readonly string FileName;
+    private readonly object WriteLock = new();
+    private string CurrentPath;
+    private FileStream Stream;
 
     public FileLoggerProvider(string fileName, FileLoggerOptions options)
     {
-        _fileName = fileName;
-        _options = options;
+        FileName = fileName;
+        Options = options;
     }
 
-    public FileLoggerOptions Options => _options;
+    public FileLoggerOptions Options { get; }
 
     public ILogger CreateLogger(string categoryName) => new FileLogger(categoryName, this);
 
@@ -27,36 +26,36 @@ internal sealed class FileLoggerProvider : ILoggerProvider
     internal void Write(string entry)
     {
         var bytes = Encoding.UTF8.GetBytes(entry);
-        lock (_lock)
+        lock (WriteLock)
         {
-            var path = Path.GetFullPath(_options.FileNameRule?.Invoke(_fileName) ?? _fileName);
+            var path = Path.GetFullPath(Options.FileNameRule?.Invoke(FileName) ?? FileName);
             try
             {
-                if (path != _currentPath)
+                if (path != CurrentPath)
                 {
-                    _stream?.Dispose();
-                    _stream = null;
-                    _currentPath = path;
+                    Stream?.Dispose();
+                    Stream = null;
+                    CurrentPath = path;
                 }
-                if (_stream == null)
+                if (Stream == null)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                    _stream = Open(path);
+                    Stream = Open(path);
                 }
-                if (_options.FileSizeLimitBytes > 0 && _stream.Length > 0 && _stream.Length + bytes.Length > _options.FileSizeLimitBytes)
+                if (Options.FileSizeLimitBytes > 0 && Stream.Length > 0 && Stream.Length + bytes.Length > Options.FileSizeLimitBytes)
                 {
-                    _stream.Dispose();
+                    Stream.Dispose();
                     Roll(path);
-                    _stream = Open(path);
+                    Stream = Open(path);
                 }
-                _stream.Write(bytes);
-                _stream.Flush();
+                Stream.Write(bytes);
+                Stream.Flush();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                _stream?.Dispose();
-                _stream = null;
-                _currentPath = null;
+                Stream?.Dispose();
+                Stream = null;
+                CurrentPath = null;
                 WriteRollback(path, bytes, ex);
             }
         }
@@ -68,7 +67,7 @@ internal sealed class FileLoggerProvider : ILoggerProvider
     private void WriteRollback(string path, byte[] bytes, Exception exception)
     {
         var error = new FileWriteError(path, exception);
-        _options.HandleWriteError?.Invoke(error);
+        Options.HandleWriteError?.Invoke(error);
         if (string.IsNullOrEmpty(error.RollbackFileName)) return;
         try
         {
@@ -93,9 +92,9 @@ internal sealed class FileLoggerProvider : ILoggerProvider
 
         var free = 1;
         while (File.Exists(numbered(free))) free++;
-        if (_options.MaxRollingFiles > 0 && free > _options.MaxRollingFiles - 1)
+        if (Options.MaxRollingFiles > 0 && free > Options.MaxRollingFiles - 1)
         {
-            free = _options.MaxRollingFiles - 1;
+            free = Options.MaxRollingFiles - 1;
             if (free < 1)
             {
                 File.Delete(path);
@@ -110,10 +109,10 @@ internal sealed class FileLoggerProvider : ILoggerProvider
 
     public void Dispose()
     {
-        lock (_lock)
+        lock (WriteLock)
         {
-            _stream?.Dispose();
-            _stream = null;
+            Stream?.Dispose();
+            Stream = null;
         }
     }
 }
@@ -121,13 +120,13 @@ internal sealed class FileLoggerProvider : ILoggerProvider
 /// <summary>A category's logger over a FileLoggerProvider.</summary>
 internal sealed class FileLogger : ILogger
 {
-    private readonly string _name;
-    private readonly FileLoggerProvider _provider;
+    private readonly string Name;
+    private readonly FileLoggerProvider Provider;
 
     public FileLogger(string name, FileLoggerProvider provider)
     {
-        _name = name;
-        _provider = provider;
+        Name = name;
+        Provider = provider;
     }
 
     public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
@@ -137,11 +136,11 @@ internal sealed class FileLogger : ILogger
     public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
     {
         if (!IsEnabled(logLevel)) return;
-        var options = _provider.Options;
+        var options = Provider.Options;
         var message = new LogMessage
         {
             LogLevel = logLevel,
-            LogName = _name,
+            LogName = Name,
             EventId = eventId,
             Message = formatter(state, exception),
             Exception = exception,
@@ -152,7 +151,7 @@ internal sealed class FileLogger : ILogger
 
         var entry = new StringBuilder();
         entry.Append(message.LogDateTime.ToString(options.DateFormat)).Append(' ')
-            .Append(LevelName(logLevel)).Append(": ").Append(_name).Append('[').Append(eventId.Id).Append(']');
+            .Append(LevelName(logLevel)).Append(": ").Append(Name).Append('[').Append(eventId.Id).Append(']');
         if (options.WithTraceId && message.TraceId != null)
             entry.Append(" trace-id: ").Append(message.TraceId);
         if (options.WithStackFrame)
@@ -161,7 +160,7 @@ internal sealed class FileLogger : ILogger
         entry.Append("      ").AppendLine(message.Message);
         if (exception != null)
             entry.AppendLine(exception.ToString());
-        _provider.Write(entry.ToString());
+        Provider.Write(entry.ToString());
     }
 
     private static string LevelName(LogLevel logLevel) => logLevel switch
