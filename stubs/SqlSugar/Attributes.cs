@@ -2,15 +2,15 @@
 // that the library's entities and queries use.
 namespace SqlSugar;
 
-public enum DbType { MySql, SqlServer, Sqlite, PostgreSQL, Oracle }
+public enum DbType { MySql }
 
-public enum InitKeyType { Attribute, SystemTable }
+public enum InitKeyType { Attribute }
 
 public enum OrderByType { Asc, Desc }
 
 public enum JoinType { Inner, Left, Right, Full, Cross }
 
-public enum NavigateType { OneToOne, OneToMany, ManyToOne, ManyToMany, Dynamic }
+public enum NavigateType { OneToOne, OneToMany, ManyToMany }
 
 [AttributeUsage(AttributeTargets.Class, Inherited = true)]
 public class SugarTable : Attribute

@@ -23,8 +23,6 @@ public class ConfigureExternalServices
 
 public class EntityInfo
 {
-    public Type Type { get; set; }
-    public string EntityName { get; set; }
     public string DbTableName { get; set; }
     public List<EntityColumnInfo> Columns { get; set; } = new();
 }
@@ -34,8 +32,6 @@ public class EntityColumnInfo
     public PropertyInfo PropertyInfo { get; set; }
     public string PropertyName { get; set; }
     public string DbColumnName { get; set; }
-    public string DbTableName { get; set; }
-    public Type EntityType { get; set; }
     public bool IsPrimarykey { get; set; }
     public bool IsIdentity { get; set; }
     public bool IsNullable { get; set; }
@@ -60,7 +56,6 @@ public class SugarParameter
     }
     public string ParameterName { get; set; }
     public object Value { get; set; }
-    public System.Data.DbType DbType { get; set; }
 }
 
 public class SqlSugarException : Exception
@@ -92,17 +87,11 @@ public class DataFilterModel
     public object EntityValue { get; set; }
 }
 
-public class DataAfterModel
-{
-    public List<EntityColumnInfo> EntityColumnInfos { get; set; }
-    public object EntityValue { get; set; }
-}
+public class DataAfterModel { }
 
 /// <summary>What a write asked to log its difference (EnableDiffLogEvent) changed: its rows before and after.</summary>
 public class DiffLogModel
 {
-    public string Sql { get; set; }
-    public SugarParameter[] Parameters { get; set; }
     public object BusinessData { get; set; }
     public List<Dictionary<string, object>> BeforeData { get; set; }
     public List<Dictionary<string, object>> AfterData { get; set; }
@@ -131,9 +120,6 @@ public interface IAdo : ITenant
 
 public interface ITenant
 {
-    void BeginTran();
-    void CommitTran();
-    void RollbackTran();
     Task BeginTranAsync();
     Task CommitTranAsync();
     Task RollbackTranAsync();
@@ -154,13 +140,12 @@ public interface ISugarDataConverter
 public static class SnowFlakeSingle
 {
     public static int WorkId { get; set; } = 1;
-    public static int DatacenterId { get; set; } = 1;
     private static readonly DateTime Epoch = new(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private static readonly object Gate = new();
     private static long lastTimestamp = -1;
     private static long sequence;
 
-    /// <summary>The next id of this process (41-bit ms time, worker and datacenter, sequence).</summary>
+    /// <summary>The next id of this process (41-bit ms time, worker, sequence).</summary>
     public static long NextId()
     {
         lock (Gate)
@@ -181,7 +166,7 @@ public static class SnowFlakeSingle
                 sequence = 0;
             }
             lastTimestamp = timestamp;
-            return ((timestamp & 0x1FFFFFFFFFFL) << 22) | ((long)(DatacenterId & 0x1F) << 17) | ((long)(WorkId & 0x1F) << 12) | sequence;
+            return ((timestamp & 0x1FFFFFFFFFFL) << 22) | ((long)(WorkId & 0x1F) << 12) | sequence;
         }
     }
 }

@@ -87,10 +87,6 @@ internal sealed class AdoProvider : IAdo, IDisposable
         tranConnection = null;
     }
 
-    public void BeginTran() => BeginTranAsync().GetAwaiter().GetResult();
-    public void CommitTran() => CommitTranAsync().GetAwaiter().GetResult();
-    public void RollbackTran() => RollbackTranAsync().GetAwaiter().GetResult();
-
     public int ExecuteCommand(string sql, params SugarParameter[] parameters) => ExecuteCommandAsync(sql, parameters).GetAwaiter().GetResult();
     public Task<int> ExecuteCommandAsync(string sql, params SugarParameter[] parameters) => context.ExecuteAsync(sql, parameters?.ToList() ?? new());
     public object GetScalar(string sql, params SugarParameter[] parameters) => GetScalarAsync(sql, parameters).GetAwaiter().GetResult();
@@ -150,7 +146,7 @@ internal sealed class AdoProvider : IAdo, IDisposable
         });
         if (reader.EntityInfo != null && context.Aop.DataExecuted != null)
             foreach (var row in rows)
-                context.Aop.DataExecuted(row, new DataAfterModel { EntityColumnInfos = reader.EntityInfo.Columns, EntityValue = row });
+                context.Aop.DataExecuted(row, new DataAfterModel());
         return rows;
     }
 

@@ -18,8 +18,6 @@ internal static class EntityMapping
         var services = context.CurrentConnectionConfig.ConfigureExternalServices;
         var info = new EntityInfo
         {
-            Type = type,
-            EntityName = type.Name,
             DbTableName = type.GetCustomAttribute<SugarTable>(false)?.TableName ?? type.Name,
         };
         services?.EntityNameService?.Invoke(type, info);
@@ -38,8 +36,6 @@ internal static class EntityMapping
                 PropertyInfo = property,
                 PropertyName = property.Name,
                 DbColumnName = string.IsNullOrEmpty(attr?.ColumnName) ? property.Name : attr.ColumnName,
-                DbTableName = info.DbTableName,
-                EntityType = type,
                 IsPrimarykey = attr?.IsPrimaryKey ?? false,
                 IsIdentity = attr?.IsIdentity ?? false,
                 IsIgnore = attr?.IsIgnore ?? false,

@@ -7,12 +7,10 @@ namespace SqlSugar;
 
 public class RefAsync<T>
 {
-    public RefAsync() { }
     public RefAsync(T value) { Value = value; }
     public T Value { get; set; }
     public static implicit operator RefAsync<T>(T value) => new(value);
     public static implicit operator T(RefAsync<T> value) => value.Value;
-    public override string ToString() => Value?.ToString();
 }
 
 public class SelectModel
@@ -40,7 +38,6 @@ public enum ConditionalType
     LikeLeft = 8,
     LikeRight = 9,
     NoEqual = 10,
-    IsNullOrEmpty = 11,
     IsNot = 12,
     NoLike = 13,
     EqualNull = 14,
@@ -100,14 +97,12 @@ public class ExpressionContext { }
 
 public class MethodCallExpressionArgs
 {
-    public bool IsMember { get; set; }
     public object MemberName { get; set; }
     public object MemberValue { get; set; }
 }
 
 public class MethodCallExpressionModel
 {
-    public string Name { get; set; }
     public List<MethodCallExpressionArgs> Args { get; set; } = new();
 }
 

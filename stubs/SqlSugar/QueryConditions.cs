@@ -107,7 +107,6 @@ internal static class ConditionalSql
             case ConditionalType.NotIn:
                 var notInList = In();
                 return notInList.Length == 0 ? "1=1" : $"{field} NOT IN ({notInList})";
-            case ConditionalType.IsNullOrEmpty: return $"({field} IS NULL OR {field} = '')";
             case ConditionalType.EqualNull:
                 return string.IsNullOrEmpty(text) ? $"{field} IS NULL" : $"{field} = {Par(ToValue(text, model.CSharpTypeName))}";
             case ConditionalType.IsNot:

@@ -24,13 +24,6 @@ internal sealed class SqlTranslator
         return Predicate(lambda.Body);
     }
 
-    /// <summary>SQL of the value a lambda gives (an order or group column, a function).</summary>
-    internal string TranslateValue(LambdaExpression lambda, params string[] aliases)
-    {
-        Bind(lambda, aliases);
-        return Value(lambda.Body);
-    }
-
     /// <summary>
     /// Name and SQL of each member of a projection: new { a.X, Y = b.Z }, a dynamic-LINQ new (...), or one member.
     /// [Navigate] properties are no columns: includes fill them, so they are left out.
@@ -175,12 +168,12 @@ internal sealed class SqlTranslator
         var external = FindExternal(call);
         if (external != null)
         {
-            var model = new MethodCallExpressionModel { Name = call.Method.Name };
+            var model = new MethodCallExpressionModel();
             foreach (var argument in call.Arguments)
             {
                 model.Args.Add(IsEvaluable(argument)
-                    ? new MethodCallExpressionArgs { IsMember = false, MemberValue = Evaluate(argument) }
-                    : new MethodCallExpressionArgs { IsMember = true, MemberName = Value(argument) });
+                    ? new MethodCallExpressionArgs { MemberValue = Evaluate(argument) }
+                    : new MethodCallExpressionArgs { MemberName = Value(argument) });
             }
             return external.MethodValue(model, Db.CurrentConnectionConfig.DbType, new ExpressionContext());
         }

@@ -104,9 +104,6 @@ internal sealed class InsertableProvider<T> : IInsertable<T> where T : class, ne
         return count;
     }
 
-    public int ExecuteReturnIdentity() => (int)ExecuteReturnBigIdentity();
-    public long ExecuteReturnBigIdentity() => ExecuteReturnBigIdentityAsync().GetAwaiter().GetResult();
-
     /// <summary>Inserts the items and gives the identity (LAST_INSERT_ID) of the last one.</summary>
     public async Task<long> ExecuteReturnBigIdentityAsync()
     {
@@ -118,8 +115,6 @@ internal sealed class InsertableProvider<T> : IInsertable<T> where T : class, ne
         }
         return id;
     }
-
-    public long ExecuteReturnSnowflakeId() => ExecuteReturnSnowflakeIdAsync().GetAwaiter().GetResult();
 
     /// <summary>Inserts the items with snowflake keys and gives the key of the last one.</summary>
     public async Task<long> ExecuteReturnSnowflakeIdAsync()
@@ -147,8 +142,6 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
     private readonly SqlSugarClient db;
     private readonly List<T> items;
     private readonly HashSet<string> ignores = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<string> wheres = new();
-    private readonly List<SugarParameter> wherePars = new();
     private bool diffLog;
     private object diffLogData;
 
@@ -179,13 +172,6 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
         return this;
     }
 
-    /// <summary>Rows to update instead of the one with the entity's key.</summary>
-    public IUpdateable<T> Where(Expression<Func<T, bool>> expression)
-    {
-        wheres.Add(new SqlTranslator(db, wherePars).Translate(expression, (string)null));
-        return this;
-    }
-
     /// <summary>Raises Aop.OnDiffLogEvent with the rows before and after each update.</summary>
     public IUpdateable<T> EnableDiffLogEvent(object businessData = null)
     {
@@ -194,15 +180,12 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
         return this;
     }
 
-    private string WhereOf(EntityInfo info, T item, List<SugarParameter> pars) =>
-        wheres.Count > 0 ? string.Join(" AND ", wheres.Select(w => $"({w})")) : KeyCondition(info, item, pars);
-
     /// <summary>The rows that the update of item touches, as they are now.</summary>
     private Task<List<Dictionary<string, object>>> RowsOf(T item)
     {
         var info = db.EntityMaintenance.GetEntityInfo(typeof(T));
-        var pars = new List<SugarParameter>(wherePars);
-        return db.QueryListAsync<Dictionary<string, object>>($"SELECT * FROM {WriteHelper.Quote(info.DbTableName)} WHERE {WhereOf(info, item, pars)}", pars);
+        var pars = new List<SugarParameter>();
+        return db.QueryListAsync<Dictionary<string, object>>($"SELECT * FROM {WriteHelper.Quote(info.DbTableName)} WHERE {KeyCondition(info, item, pars)}", pars);
     }
 
     /// <summary>The UPDATE of one item, or null when it has no column to set; with a version column the WHERE
@@ -213,7 +196,7 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
         WriteHelper.FireDataExecuting(db, info, item, DataFilterType.UpdateByObject);
         var columns = info.Columns.Where(c => !c.IsIgnore && !c.IsOnlyIgnoreUpdate && !c.IsPrimarykey && !c.IsIdentity
                                               && c != versionColumn && !WriteHelper.IsIgnored(c, ignores)).ToList();
-        var pars = new List<SugarParameter>(wherePars);
+        var pars = new List<SugarParameter>();
         var sets = columns.Select((c, i) => $"{WriteHelper.Quote(c.DbColumnName)} = {WriteHelper.AddParameter(pars, c, c.PropertyInfo.GetValue(item), "@u" + i, i)}").ToList();
         if (versionColumn != null)
         {
@@ -221,7 +204,7 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
             sets.Add($"{WriteHelper.Quote(versionColumn.DbColumnName)} = @newVersion");
         }
         if (sets.Count == 0) return null;
-        var where = WhereOf(info, item, pars);
+        var where = KeyCondition(info, item, pars);
         if (versionColumn != null)
         {
             pars.Add(new SugarParameter("@oldVersion", versionColumn.PropertyInfo.GetValue(item)));
@@ -253,7 +236,7 @@ internal sealed class UpdateableProvider<T> : IUpdateable<T> where T : class, ne
             var before = diffLog ? await RowsOf(item) : null;
             count += await db.ExecuteAsync(command.Value.Sql, command.Value.Pars);
             if (diffLog)
-                db.Aop.OnDiffLogEvent?.Invoke(new DiffLogModel { Sql = command.Value.Sql, Parameters = command.Value.Pars.ToArray(), BusinessData = diffLogData, BeforeData = before, AfterData = await RowsOf(item) });
+                db.Aop.OnDiffLogEvent?.Invoke(new DiffLogModel { BusinessData = diffLogData, BeforeData = before, AfterData = await RowsOf(item) });
         }
         return count;
     }
@@ -341,8 +324,6 @@ internal sealed class DeleteableProvider<T> : IDeleteable<T> where T : class, ne
         }
     }
 
-    public int ExecuteCommand() => ExecuteCommandAsync().GetAwaiter().GetResult();
-
     public Task<int> ExecuteCommandAsync()
     {
         var info = db.EntityMaintenance.GetEntityInfo(typeof(T));
@@ -404,7 +385,7 @@ internal sealed class StorageableProvider<T> : IStorageable<T> where T : class, 
         foreach (var item in items)
         {
             var value = key?.PropertyInfo.GetValue(item);
-            var itemInfo = new StorageableInfo<T> { Item = item, Exists = value != null && existing.Contains(EntityMapping.ChangeType(value, key!.UnderType)) };
+            var itemInfo = new StorageableInfo<T> { Exists = value != null && existing.Contains(EntityMapping.ChangeType(value, key!.UnderType)) };
             foreach (var split in splits)
             {
                 if (!split.Condition(itemInfo)) continue;

@@ -10,10 +10,7 @@ public interface IInsertable<T>
     IInsertable<T> IgnoreColumns(Expression<Func<T, object>> columns);
     int ExecuteCommand();
     Task<int> ExecuteCommandAsync();
-    int ExecuteReturnIdentity();
-    long ExecuteReturnBigIdentity();
     Task<long> ExecuteReturnBigIdentityAsync();
-    long ExecuteReturnSnowflakeId();
     Task<long> ExecuteReturnSnowflakeIdAsync();
     List<TPk> ExecuteReturnPkList<TPk>();
 }
@@ -23,7 +20,6 @@ public interface IUpdateable<T>
     IUpdateable<T> IgnoreColumns(params string[] columns);
     IUpdateable<T> IgnoreColumns(Expression<Func<T, object>> columns);
     IUpdateable<T> SetColumns(Expression<Func<T, T>> columns);
-    IUpdateable<T> Where(Expression<Func<T, bool>> expression);
     IUpdateable<T> EnableDiffLogEvent(object businessData = null);
     int ExecuteCommand();
     Task<int> ExecuteCommandAsync();
@@ -35,7 +31,6 @@ public interface IDeleteable<T>
     IDeleteable<T> In<PkType>(PkType[] primaryKeyValues);
     IDeleteable<T> Where(Expression<Func<T, bool>> expression);
     LogicDeleteProvider<T> IsLogic();
-    int ExecuteCommand();
     Task<int> ExecuteCommandAsync();
 }
 
@@ -56,7 +51,6 @@ public interface IStorageable<T> where T : class, new()
 
 public class StorageableInfo<T>
 {
-    public T Item { get; set; }
     internal bool Exists { get; set; }
     /// <summary>True when a row with this item's primary key is already in the table.</summary>
     public bool Any() => Exists;

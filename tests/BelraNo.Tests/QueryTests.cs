@@ -89,17 +89,6 @@ public class QueryTests
         // Language 0 is the column itself.
         var lang0 = await host.Db.Queryable<QtItem>().Where(x => x.Tag == tag && MkSqlFunc.MkLang(x.Name, 0) == "Apfel").ToListAsync();
         Assert.Empty(lang0);
-
-        // Only MySql has the functions.
-        var functions = host.Db.CurrentConnectionConfig.ConfigureExternalServices.SqlFuncServices;
-        using var other = new SqlSugarClient(new ConnectionConfig
-        {
-            DbType = SqlSugar.DbType.SqlServer,
-            ConnectionString = ExampleHost.MySql,
-            ConfigureExternalServices = new ConfigureExternalServices { SqlFuncServices = functions },
-        });
-        var error = Assert.Throws<Exception>(() => other.Queryable<QtItem>().Where(x => MkSqlFunc.MkLang(x.Name, 2) == "Apfel"));
-        Assert.Equal("未实现", error.Message);
     }
 
     [Fact]
