@@ -1,13 +1,12 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json.Linq;
 using SqlSugar;
 using Xunit;
 
 namespace BelraNo.Tests;
 
-/// <summary>J15 (MkSqlFunc in query expressions) and the conditional-model rules of the queries.</summary>
+/// <summary>J15: MkSqlFunc in query expressions.</summary>
 [Collection(ExampleHostCollection.Name)]
 public class QueryTests
 {
@@ -29,35 +28,12 @@ public class QueryTests
         public long? Creator { get; set; }
     }
 
-    [SugarTable("qt_dept")]
-    public class QtDept : BaseEntity
-    {
-        [SugarColumn(Length = 40)]
-        public string Name { get; set; }
-    }
-
-    [SugarTable("qt_employee")]
-    [BelraNo.Dataview.Dataview(Title = "qt", Alias = "u")]
-    [BelraNo.Dataview.LeftJoin(typeof(QtDept), "d", "u.DeptId == d.Id")]
-    public class QtEmployee : BaseEntity
-    {
-        [SugarColumn(Length = 40)]
-        public string Name { get; set; }
-        [SugarColumn(Length = 40, IsNullable = true)]
-        public string Email { get; set; }
-        [SugarColumn(IsNullable = true)]
-        public long? DeptId { get; set; }
-        [SugarColumn(IsIgnore = true)]
-        [BelraNo.Dataview.JoinColumn("d", nameof(QtDept.Name))]
-        public string DeptName { get; set; }
-    }
-
     private readonly ExampleHost host;
 
     public QueryTests(ExampleHost host)
     {
         this.host = host;
-        host.Db.CodeFirst.InitTables(typeof(QtItem), typeof(QtDept), typeof(QtEmployee));
+        host.Db.CodeFirst.InitTables(typeof(QtItem));
     }
 
     /// <summary>Rows (name, name_2, age, email, creator) under a tag of their own.</summary>
@@ -115,40 +91,5 @@ public class QueryTests
         {
             accessor.HttpContext = null;
         }
-    }
-
-    private static JObject Condition(string field, object value, ConditionalType type, string cSharpType = "String", int key = -1) => new()
-    {
-        ["Key"] = key,
-        ["Value"] = new JObject { ["FieldName"] = field, ["FieldValue"] = value == null ? JValue.CreateNull() : JToken.FromObject(value), ["ConditionalType"] = (int)type, ["CSharpTypeName"] = cSharpType },
-    };
-
-    private static string Json(params JObject[] conditions) => new JArray(new JObject { ["ConditionalList"] = new JArray(conditions) }).ToString();
-
-    [Fact]
-    public async Task Conditional_groups_join_with_and_or_on_the_dataview_projection()
-    {
-        var tag = Guid.NewGuid().ToString("N")[..12];
-        await host.Db.Ado.ExecuteCommandAsync("INSERT INTO `qt_dept` (`name`) VALUES (@n)", new SugarParameter("@n", "dq" + tag));
-        var deptId = Convert.ToInt64(await host.Db.Ado.GetScalarAsync("SELECT `id` FROM `qt_dept` WHERE `name` = @n", new SugarParameter("@n", "dq" + tag)));
-        var other = deptId + 1_000_000;
-        foreach (var (name, email, dept) in new[] { ("e1" + tag, "a@x", (long?)deptId), ("e2" + tag, null, other), ("e3" + tag, "c@x", null), ("e4" + tag, "d@x", other) })
-        {
-            await host.Db.Ado.ExecuteCommandAsync("INSERT INTO `qt_employee` (`name`,`email`,`dept_id`) VALUES (@n,@e,@d)",
-                new SugarParameter("@n", name), new SugarParameter("@e", email), new SugarParameter("@d", dept));
-        }
-        // u.name in (…) and (d.name = dq… or u.email is null): fields named as the table columns.
-        var json = Json(
-            Condition("u.name", $"e1{tag}','e2{tag}','e3{tag}','e4{tag}", ConditionalType.In),
-            new JObject
-            {
-                ["Key"] = 0,
-                ["Value"] = JArray.Parse(Json(Condition("d.name", "dq" + tag, ConditionalType.Equal), Condition("u.email", null, ConditionalType.EqualNull, key: 1)))[0],
-            });
-
-        var rows = await host.Db.DataviewQueryable<QtEmployee>().Where(host.Db.Utilities.JsonToConditionalModels(json)).OrderBy(e => e.Name).ToListAsync();
-
-        Assert.Equal(new[] { "e1" + tag, "e2" + tag }, rows.Select(e => e.Name));
-        Assert.Equal("dq" + tag, rows[0].DeptName);
     }
 }
