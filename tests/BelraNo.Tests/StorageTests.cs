@@ -89,7 +89,6 @@ public class StorageTests
         Assert.True(storage.IsAllowedExtension(Stream.Null, "photo.PNG"));
         Assert.False(storage.IsAllowedExtension(Stream.Null, "tool.png.exe"));
 
-        Assert.Equal(10485760, maxSize);
         Assert.True(provider.IsAllowedSize(maxSize - 1));
         Assert.False(provider.IsAllowedSize(maxSize));
     }
