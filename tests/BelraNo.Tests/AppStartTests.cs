@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using BelraNo.DependencyInjection;
 using BelraNo.Logging;
 using Example;
@@ -49,21 +48,6 @@ public class AppStartTests
             ((IConfigurationRoot)SysaLio.Configuration).Reload();
         }
         Assert.Equal("/uploads", options.AccessRootPath);
-    }
-
-    [Fact]
-    public void A_query_writes_the_sql_information_log_with_its_trace_id()
-    {
-        var mark = Guid.NewGuid().ToString("N");
-        using (var activity = new Activity("sql-log").Start())
-        {
-            host.Db.Ado.GetScalar("SELECT @mark", new SqlSugar.SugarParameter("@mark", mark));
-            var now = DateTime.UtcNow;
-            var file = Path.Combine(Directory.GetCurrentDirectory(), "logs", "sql", now.ToString("yyyy-MM"), $"information-{now:dd}.log");
-            var text = File.ReadAllText(file);
-            var entry = text[text.LastIndexOf(activity.TraceId.ToString())..];
-            Assert.Contains(mark, entry);
-        }
     }
 
     [Fact]

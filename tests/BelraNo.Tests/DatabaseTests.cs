@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using BelraNo.BasicMs.Data.Entitys;
 using BelraNo.Database;
@@ -69,7 +70,12 @@ public class DatabaseTests(ExampleHost host)
     {
         var db = host.Db;
         var marker = Guid.NewGuid().ToString("N");
-        await db.Ado.GetScalarAsync("SELECT @fast", new SugarParameter("@fast", "fast-" + marker));
+        string traceId;
+        using (var activity = new Activity("sql-log").Start())
+        {
+            traceId = activity.TraceId.ToString();
+            await db.Ado.GetScalarAsync("SELECT @fast", new SugarParameter("@fast", "fast-" + marker));
+        }
         await db.Ado.GetScalarAsync("SELECT SLEEP(1.1), @slow", new SugarParameter("@slow", "slow-" + marker));
         var error = Assert.Throws<SqlSugarException>(() => db.Ado.ExecuteCommand($"SELECT * FROM `missing_{marker}`"));
         Assert.Contains(marker, error.Sql);
@@ -79,7 +85,10 @@ public class DatabaseTests(ExampleHost host)
         await WaitFor(() => Read(Log("information")).Contains("'fast-" + marker + "'")
                             && Read(Log("warning")).Contains("'slow-" + marker + "'")
                             && Read(Log("error")).Contains("missing_" + marker));
-        Assert.DoesNotContain("slow-" + marker, Read(Log("information")));
+        var information = Read(Log("information"));
+        Assert.DoesNotContain("slow-" + marker, information);
+        // An entry written inside an activity carries its trace id.
+        Assert.Contains("'fast-" + marker + "'", information[information.LastIndexOf("trace-id: " + traceId)..]);
     }
 
     [Fact]
