@@ -6,7 +6,7 @@ using Xunit;
 namespace BelraNo.Tests;
 
 [Collection(ExampleHostCollection.Name)]
-public class QueryConditionTests(ExampleHost _)
+public class QueryConditionTests
 {
     private const string Condition = "[{\"f\":\"id\",\"o\":\"in\",\"v\":[1,2]},\"or\",[{\"f\":\"deptName\",\"v\":\"d\"},\"and\",{\"f\":\"name\",\"o\":\"like\",\"v\":\"x\"}]]";
 
