@@ -63,23 +63,23 @@ public class DataServiceTests(ExampleHost host)
             Tags = [new Tag { Name = "g1" + tag }, new Tag { Name = "g2" + tag }],
         };
         var id = await Provider<Project>().SaveData(project);
-        var tasks = host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToList();
-        var links = host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList();
+        var tasks = await host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToListAsync();
+        var links = await host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToListAsync();
         Assert.Equal(2, tasks.Count);
         Assert.Equal(2, links.Count);
-        Assert.Single(host.Db.Queryable<ProjectCharter>().Where(c => c.ProjectId == id).ToList());
+        Assert.Single(await host.Db.Queryable<ProjectCharter>().Where(c => c.ProjectId == id).ToListAsync());
 
         // Saved again with one task and one tag: the other task and link go.
-        var kept = host.Db.Queryable<Tag>().Where(t => t.Id == links[0].TagId).ToList().Single();
+        var kept = (await host.Db.Queryable<Tag>().Where(t => t.Id == links[0].TagId).ToListAsync()).Single();
         await Provider<Project>().SaveData(new Project { Id = id, Name = "P" + tag, Tasks = [tasks[0]], Tags = [kept] });
-        Assert.Equal(tasks[0].Id, host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToList().Single().Id);
-        Assert.Equal(kept.Id, host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList().Single().TagId);
+        Assert.Equal(tasks[0].Id, (await host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToListAsync()).Single().Id);
+        Assert.Equal(kept.Id, (await host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToListAsync()).Single().TagId);
 
         Assert.True(await Provider<Project>().DeleteByRecId(id.ToString()));
-        Assert.Empty(host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToList());
-        Assert.Empty(host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToList());
-        Assert.Empty(host.Db.Queryable<ProjectCharter>().Where(c => c.ProjectId == id).ToList());
-        Assert.Empty(host.Db.Queryable<Project>().Where(p => p.Id == id).ToList());
+        Assert.Empty(await host.Db.Queryable<ProjectTask>().Where(t => t.ProjectId == id).ToListAsync());
+        Assert.Empty(await host.Db.Queryable<ProjectTag>().Where(l => l.ProjectId == id).ToListAsync());
+        Assert.Empty(await host.Db.Queryable<ProjectCharter>().Where(c => c.ProjectId == id).ToListAsync());
+        Assert.Empty(await host.Db.Queryable<Project>().Where(p => p.Id == id).ToListAsync());
     }
 
     [Fact]
@@ -87,7 +87,7 @@ public class DataServiceTests(ExampleHost host)
     {
         var id = await Provider<Employee>().SaveData(new Employee { Name = "K" + tag, Age = 33, Email = "kept" });
         Assert.Equal(id, await Provider<Employee>().SaveData(new Dictionary<string, object> { ["id"] = id, ["age"] = 34 }));
-        var row = host.Db.Queryable<Employee>().Where(e => e.Id == id).ToList().Single();
+        var row = (await host.Db.Queryable<Employee>().Where(e => e.Id == id).ToListAsync()).Single();
         Assert.Equal(("K" + tag, 34, "kept"), (row.Name, row.Age, row.Email));
     }
 
@@ -98,7 +98,7 @@ public class DataServiceTests(ExampleHost host)
         Assert.True(await Provider<Note>().DeleteByRecId(id.ToString()));
         var context = new DataServiceQueryContext { Condition = QueryConditionGroup.Parse($"[{{\"f\":\"id\",\"v\":{id}}}]") };
         Assert.Empty(await Provider<Note>().SelectList(context));
-        Assert.Equal(1L, Convert.ToInt64(host.Db.Ado.GetScalar("SELECT is_delete FROM ex_note WHERE id = @id", new SugarParameter("@id", id))));
+        Assert.Equal(1, (await host.Db.Queryable<Note>().ClearFilter<ILogicDeletedFilter>().Where(n => n.Id == id).ToListAsync()).Single().IsDelete);
     }
 
     [Fact]
@@ -122,6 +122,6 @@ public class DataServiceTests(ExampleHost host)
         }
         // Without the validation the stale version is written over.
         await Provider<Department>().SaveData(new Department { Id = id, Name = "v3", Code = "V" + tag, Version = 0 });
-        Assert.Equal("v3", host.Db.Queryable<Department>().Where(d => d.Id == id).ToList().Single().Name);
+        Assert.Equal("v3", (await host.Db.Queryable<Department>().Where(d => d.Id == id).ToListAsync()).Single().Name);
     }
 }

@@ -45,10 +45,10 @@ public class DatabaseTests(ExampleHost host)
         // The app's own filter joins the built-in ones on clients made after it is added.
         new ServiceCollection().AddSqlSugarQueryFilter(filters => filters.AddTableFilter<IHiddenRow>(it => it.Hidden == 0));
         var db = host.Db;
-        db.Ado.ExecuteCommand("DROP TABLE IF EXISTS `test_db_rows`");
+        ExampleHost.Sql("DROP TABLE IF EXISTS `test_db_rows`");
         db.CodeFirst.InitTables(typeof(DbRow));
         // SugarTable comes from the base class; unnamed columns get underscore names.
-        Assert.Equal("test_db_rows", db.EntityMaintenance.GetTableName<DbRow>());
+        Assert.Equal("test_db_rows", db.EntityMaintenance.GetTableName(typeof(DbRow)));
         Assert.Equal("row_name", db.EntityMaintenance.GetDbColumnName(nameof(DbRow.RowName), typeof(DbRow)));
 
         await db.Insertable(new DbRow { RowName = "alive" }).ExecuteReturnBigIdentityAsync();
@@ -56,13 +56,13 @@ public class DatabaseTests(ExampleHost host)
         var invalid = await db.Insertable(new DbRow { RowName = "invalid" }).ExecuteReturnBigIdentityAsync();
         await db.Insertable(new DbRow { RowName = "hidden", Hidden = 1 }).ExecuteReturnBigIdentityAsync();
         Assert.Equal(1, await db.Deleteable<DbRow>().In(new[] { deleted }).IsLogic().ExecuteCommandAsync(nameof(DbRow.IsDelete), 1));
-        await db.Ado.ExecuteCommandAsync("UPDATE `test_db_rows` SET `valid` = 0 WHERE `id` = @id", new SugarParameter("@id", invalid));
+        await db.Updateable(new DbRow { Id = invalid, RowName = "invalid", Valid = 0 }).ExecuteCommandAsync();
 
         var rows = await db.Queryable<DbRow>().ToListAsync();
         Assert.Equal(new[] { "alive" }, rows.Select(r => r.RowName));
         // DbDataServiceSaveFilter, the app's ISaveFilter, stamped the insert.
         Assert.NotNull(rows[0].CreatedAt);
-        Assert.Equal(4L, Convert.ToInt64(await db.Ado.GetScalarAsync("SELECT COUNT(*) FROM `test_db_rows`")));
+        Assert.Equal(4, (await db.Queryable<DbRow>().ClearFilter<ILogicDeletedFilter>().ClearFilter<IValidDataFilter>().ClearFilter<IHiddenRow>().ToListAsync()).Count);
     }
 
     [Fact]
@@ -74,10 +74,11 @@ public class DatabaseTests(ExampleHost host)
         using (var activity = new Activity("sql-log").Start())
         {
             traceId = activity.TraceId.ToString();
-            await db.Ado.GetScalarAsync("SELECT @fast", new SugarParameter("@fast", "fast-" + marker));
+            // The value goes as a parameter, which the log writes in.
+            await db.Queryable<Department>().Where(d => d.Name == "fast-" + marker).ToListAsync();
         }
-        await db.Ado.GetScalarAsync("SELECT SLEEP(1.1), @slow", new SugarParameter("@slow", "slow-" + marker));
-        var error = Assert.Throws<SqlSugarException>(() => db.Ado.ExecuteCommand($"SELECT * FROM `missing_{marker}`"));
+        await db.SqlQueryable<object>($"SELECT SLEEP(1.1) AS `s`, 'slow-{marker}' AS `m`").ToListAsync();
+        var error = await Assert.ThrowsAsync<SqlSugarException>(() => db.SqlQueryable<object>($"SELECT * FROM `missing_{marker}`").ToListAsync());
         Assert.Contains(marker, error.Sql);
 
         var now = DateTime.UtcNow;
@@ -117,7 +118,6 @@ public class DatabaseTests(ExampleHost host)
     [InlineData(true)]
     public void Migration_CreatesSystemConfigTable_OnTheConfigHandedIn(bool sqlSugarDatabaseMigrations)
     {
-        var db = host.Db;
         var config = new ConnectionConfig { ConnectionString = ExampleHost.MySql };
         void Migrate()
         {
@@ -127,16 +127,16 @@ public class DatabaseTests(ExampleHost host)
                 DatabaseMigrations.Migration(config, m => m.CreateTablesByType(typeof(SystemConfigEntity)));
         }
 
-        db.Ado.ExecuteCommand("DROP TABLE IF EXISTS `mk_sys_cfgs`");
+        ExampleHost.Sql("DROP TABLE IF EXISTS `mk_sys_cfgs`");
         Migrate();
-        Assert.Equal("0:key", db.Ado.GetScalar("SELECT CONCAT(`NON_UNIQUE`, ':', `COLUMN_NAME`) FROM information_schema.`STATISTICS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `INDEX_NAME` = 'unique_mk_sys_cfgs_Key'"));
-        Assert.Equal("blob", db.Ado.GetScalar("SELECT `DATA_TYPE` FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'value'"));
-        Assert.Equal("PRI auto_increment", db.Ado.GetScalar("SELECT CONCAT(`COLUMN_KEY`, ' ', `EXTRA`) FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'Id'"));
+        Assert.Equal("0:key", ExampleHost.Sql("SELECT CONCAT(`NON_UNIQUE`, ':', `COLUMN_NAME`) FROM information_schema.`STATISTICS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `INDEX_NAME` = 'unique_mk_sys_cfgs_Key'"));
+        Assert.Equal("blob", ExampleHost.Sql("SELECT `DATA_TYPE` FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'value'"));
+        Assert.Equal("PRI auto_increment", ExampleHost.Sql("SELECT CONCAT(`COLUMN_KEY`, ' ', `EXTRA`) FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'Id'"));
 
         // On an existing table a missing column is added back.
-        db.Ado.ExecuteCommand("ALTER TABLE `mk_sys_cfgs` DROP COLUMN `type`");
+        ExampleHost.Sql("ALTER TABLE `mk_sys_cfgs` DROP COLUMN `type`");
         Migrate();
-        Assert.Equal(1L, Convert.ToInt64(db.Ado.GetScalar("SELECT COUNT(*) FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'type'")));
+        Assert.Equal(1L, Convert.ToInt64(ExampleHost.Sql("SELECT COUNT(*) FROM information_schema.`COLUMNS` WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = 'mk_sys_cfgs' AND `COLUMN_NAME` = 'type'")));
     }
 
     [Theory]
@@ -149,9 +149,9 @@ public class DatabaseTests(ExampleHost host)
         Assert.Equal(HttpStatusCode.OK, (await host.Client.PostAsync($"/api/transaction/{filter}/{kept}", null)).StatusCode);
         Assert.Equal(HttpStatusCode.InternalServerError, (await host.Client.PostAsync($"/api/transaction/{filter}/{undone}?fail=true", null)).StatusCode);
 
-        long Count(string name) => Convert.ToInt64(host.Db.Ado.GetScalar("SELECT COUNT(*) FROM `example_transaction_rows` WHERE `name` = @name", new SugarParameter("@name", name)));
-        Assert.Equal(1L, Count(kept));
-        Assert.Equal(0L, Count(undone));
+        async Task<int> Count(string name) => (await host.Db.Queryable<TransactionRow>().Where(r => r.Name == name).ToListAsync()).Count;
+        Assert.Equal(1, await Count(kept));
+        Assert.Equal(0, await Count(undone));
     }
 
     [Fact]
@@ -160,14 +160,15 @@ public class DatabaseTests(ExampleHost host)
         // BytesToStringConvert: SystemConfigEntity.Value, on the client and table of the migration.
         var key = "cfg-" + Guid.NewGuid().ToString("N");
         var value = "värde ✓ " + key;
-        SystemConfigEntity read = null;
-        host.Db.Ado.ExecuteCommand("DROP TABLE IF EXISTS `mk_sys_cfgs`");
+        ISqlSugarClient migrationClient = null;
+        ExampleHost.Sql("DROP TABLE IF EXISTS `mk_sys_cfgs`");
         SqlSugarDatabaseMigrations.Migration(new ConnectionConfig { ConnectionString = ExampleHost.MySql }, m =>
         {
             m.CreateTablesByType(typeof(SystemConfigEntity));
-            m.DbClient.Insertable(new SystemConfigEntity { Key = key, Value = value }).ExecuteCommand();
-            read = m.DbClient.Queryable<SystemConfigEntity>().Where(c => c.Key == key).ToList().Single();
+            migrationClient = m.DbClient;
         });
+        await migrationClient.Insertable(new SystemConfigEntity { Key = key, Value = value }).ExecuteCommandAsync();
+        var read = (await migrationClient.Queryable<SystemConfigEntity>().Where(c => c.Key == key).ToListAsync()).Single();
         Assert.Equal(value, read.Value);
 
         // BytesToJson: an object stored as JSON text in a blob.
@@ -175,7 +176,7 @@ public class DatabaseTests(ExampleHost host)
         db.CodeFirst.InitTables(typeof(JsonBlobRow));
         var payload = new JsonPayload { Name = key, Numbers = new List<int> { 1, 2, 3 } };
         var id = await db.Insertable(new JsonBlobRow { Data = payload }).ExecuteReturnBigIdentityAsync();
-        Assert.Equal(JsonConvert.SerializeObject(payload), db.Ado.GetScalar("SELECT CAST(`data` AS CHAR) FROM `test_db_json` WHERE `id` = @id", new SugarParameter("@id", id)));
+        Assert.Equal(JsonConvert.SerializeObject(payload), ExampleHost.Sql($"SELECT CAST(`data` AS CHAR) FROM `test_db_json` WHERE `id` = {id}"));
         var row = (await db.Queryable<JsonBlobRow>().Where(r => r.Id == id).ToListAsync()).Single();
         Assert.Equal(key, row.Data.Name);
         Assert.Equal(new[] { 1, 2, 3 }, row.Data.Numbers);

@@ -61,7 +61,7 @@ public class DataviewApiTests(ExampleHost host)
 
         // An id given means update of that row.
         Assert.Equal(new[] { ids[1] }, await Save("employee", new[] { new { id = ids[1], name = "B" + tag, age = 21 } }));
-        Assert.Equal(21, host.Db.Queryable<Employee>().Where(e => e.Id == ids[1]).ToList().Single().Age);
+        Assert.Equal(21, (await host.Db.Queryable<Employee>().Where(e => e.Id == ids[1]).ToListAsync()).Single().Age);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await Post("employee/list", new { pn = 0, pc = 10 })).Status);
     }
@@ -76,15 +76,15 @@ public class DataviewApiTests(ExampleHost host)
         // A row another table references through a foreign key.
         var tag = Guid.NewGuid().ToString("N")[..8];
         var deptId = (await Save("department", new[] { new { name = "F" + tag, code = "F" + tag } }))[0];
-        host.Db.Ado.ExecuteCommand("CREATE TABLE IF NOT EXISTS ex_dept_ref (id BIGINT AUTO_INCREMENT PRIMARY KEY, dept_id BIGINT, FOREIGN KEY (dept_id) REFERENCES ex_department(id))");
-        host.Db.Ado.ExecuteCommand($"INSERT INTO ex_dept_ref (dept_id) VALUES ({deptId})");
+        ExampleHost.Sql("CREATE TABLE IF NOT EXISTS ex_dept_ref (id BIGINT AUTO_INCREMENT PRIMARY KEY, dept_id BIGINT, FOREIGN KEY (dept_id) REFERENCES ex_department(id))");
+        ExampleHost.Sql($"INSERT INTO ex_dept_ref (dept_id) VALUES ({deptId})");
         try
         {
             Assert.Contains("DvDeletePresenceDependentDataException", (await Post("department/delete", new { recId = deptId.ToString() })).Body);
         }
         finally
         {
-            host.Db.Ado.ExecuteCommand("DROP TABLE ex_dept_ref");
+            ExampleHost.Sql("DROP TABLE ex_dept_ref");
         }
         Assert.Contains("true", (await Post("department/delete", new { recId = deptId.ToString() })).Body);
     }
@@ -98,7 +98,7 @@ public class DataviewApiTests(ExampleHost host)
         Assert.Contains(typeof(Employee), dataviews);
         Assert.DoesNotContain(typeof(Department), dataviews);
 
-        host.Db.Ado.ExecuteCommand("DELETE FROM ex_category");
+        await host.Db.Deleteable<Category>().ExecuteCommandAsync();
         var root = (await Save("category", new[] { new { name = "root", parentId = 0 } }))[0];
         await Save("category", new[] { new { name = "leaf", parentId = root } });
         var tree = JsonDocument.Parse(await host.Client.GetStringAsync("/api/example/category/allList")).RootElement;
@@ -113,7 +113,7 @@ public class DataviewApiTests(ExampleHost host)
         var signIn = await host.Client.PostAsJsonAsync("/account/signin", new { id = 4242, account = "auditor", roleNames = Array.Empty<string>(), clientType = "App" });
         var token = signIn.Headers.GetValues("access-token").Single();
         var id = (await Save("note", new[] { new { content = "audited" } }, token))[0];
-        var note = host.Db.Queryable<Note>().Where(n => n.Id == id).ToList().Single();
+        var note = (await host.Db.Queryable<Note>().Where(n => n.Id == id).ToListAsync()).Single();
         Assert.Equal(4242, note.Creator);
         Assert.Equal(4242, note.Modifier);
         Assert.NotNull(note.CreatedAt);

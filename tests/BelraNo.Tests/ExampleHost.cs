@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
 using SqlSugar;
 
 namespace BelraNo.Tests;
@@ -37,6 +38,16 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
 
     /// <summary>A client as the app's container gives it, from a scope of its own.</summary>
     public ISqlSugarClient Db => Services.CreateScope().ServiceProvider.GetRequiredService<ISqlSugarClient>();
+
+    /// <summary>Runs SQL straight on the test database, past the app's client (tables a test makes, alters or
+    /// drops; information_schema; stored bytes): the first column of the first row, if any.</summary>
+    public static object Sql(string sql)
+    {
+        using var connection = new MySqlConnection(MySql);
+        connection.Open();
+        using var command = new MySqlCommand(sql, connection);
+        return command.ExecuteScalar();
+    }
 }
 
 [CollectionDefinition(Name)]

@@ -53,7 +53,7 @@ public class FluentApiTests
     {
         this.host = host;
         // Not auto-increment, so only a snowflake id fills the key.
-        host.Db.Ado.ExecuteCommand("CREATE TABLE IF NOT EXISTS fl_snowflake (id BIGINT PRIMARY KEY, name VARCHAR(40))");
+        ExampleHost.Sql("CREATE TABLE IF NOT EXISTS fl_snowflake (id BIGINT PRIMARY KEY, name VARCHAR(40))");
     }
 
     private static string U() => Guid.NewGuid().ToString("N")[..12];

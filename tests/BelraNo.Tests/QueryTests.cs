@@ -42,9 +42,7 @@ public class QueryTests
         var tag = Guid.NewGuid().ToString("N");
         foreach (var row in rows)
         {
-            await host.Db.Ado.ExecuteCommandAsync("INSERT INTO `qt_item` (`tag`,`name`,`name_2`,`age`,`email`,`creator`) VALUES (@t,@n,@n2,@a,@e,@c)",
-                new SugarParameter("@t", tag), new SugarParameter("@n", row.Name), new SugarParameter("@n2", row.Name2),
-                new SugarParameter("@a", row.Age), new SugarParameter("@e", row.Email), new SugarParameter("@c", row.Creator));
+            await host.Db.Insertable(new QtItem { Tag = tag, Name = row.Name, Name2 = row.Name2, Age = row.Age, Email = row.Email, Creator = row.Creator }).ExecuteCommandAsync();
         }
         return tag;
     }
