@@ -112,10 +112,6 @@ public interface IAdo : ITenant
     int CommandTimeOut { get; set; }
     TimeSpan SqlExecutionTime { get; }
     StackTraceInfo SqlStackTrace { get; }
-    int ExecuteCommand(string sql, params SugarParameter[] parameters);
-    Task<int> ExecuteCommandAsync(string sql, params SugarParameter[] parameters);
-    object GetScalar(string sql, params SugarParameter[] parameters);
-    Task<object> GetScalarAsync(string sql, params SugarParameter[] parameters);
 }
 
 public interface ITenant
@@ -128,7 +124,6 @@ public interface ITenant
 public interface ICodeFirst
 {
     void InitTables(Type entityType);
-    void InitTables(params Type[] entityTypes);
 }
 
 public interface ISugarDataConverter
@@ -235,7 +230,6 @@ public class EntityMaintenance
     private readonly System.Collections.Concurrent.ConcurrentDictionary<Type, EntityInfo> cache = new();
     public EntityInfo GetEntityInfo(Type type) => cache.GetOrAdd(type, t => EntityMapping.BuildEntityInfo(Context, t));
     public string GetTableName(Type entityType) => GetEntityInfo(entityType).DbTableName;
-    public string GetTableName<T>() => GetTableName(typeof(T));
     public string GetDbColumnName(string propertyName, Type entityType)
     {
         var columns = GetEntityInfo(entityType).Columns;
@@ -247,7 +241,6 @@ public class EntityMaintenance
 
 public class SqlSugarClient : ISqlSugarClient, IDisposable
 {
-    public SqlSugarClient(ConnectionConfig config) : this(config, null) { }
     public SqlSugarClient(ConnectionConfig config, Action<SqlSugarClient> configAction)
     {
         CurrentConnectionConfig = config;

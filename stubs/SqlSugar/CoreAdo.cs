@@ -87,11 +87,6 @@ internal sealed class AdoProvider : IAdo, IDisposable
         tranConnection = null;
     }
 
-    public int ExecuteCommand(string sql, params SugarParameter[] parameters) => ExecuteCommandAsync(sql, parameters).GetAwaiter().GetResult();
-    public Task<int> ExecuteCommandAsync(string sql, params SugarParameter[] parameters) => context.ExecuteAsync(sql, parameters?.ToList() ?? new());
-    public object GetScalar(string sql, params SugarParameter[] parameters) => GetScalarAsync(sql, parameters).GetAwaiter().GetResult();
-    public Task<object> GetScalarAsync(string sql, params SugarParameter[] parameters) => context.ScalarAsync(sql, parameters?.ToList() ?? new());
-
     /// <summary>Runs one command: logs it through Aop.OnLogExecuted, or reports it to Aop.OnError and throws.</summary>
     internal async Task<TResult> RunAsync<TResult>(string sql, List<SugarParameter> pars, Func<MySqlCommand, Task<TResult>> work)
     {

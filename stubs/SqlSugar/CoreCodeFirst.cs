@@ -10,11 +10,6 @@ internal sealed class CodeFirstProvider : ICodeFirst
 
     public CodeFirstProvider(SqlSugarClient context) { this.context = context; }
 
-    public void InitTables(params Type[] entityTypes)
-    {
-        foreach (var type in entityTypes) InitTables(type);
-    }
-
     public void InitTables(Type entityType) => InitTableAsync(entityType).GetAwaiter().GetResult();
 
     private async Task InitTableAsync(Type entityType)

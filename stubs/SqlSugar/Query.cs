@@ -159,7 +159,6 @@ public interface ISugarQueryable<T>
     ISugarQueryable<T> Where(List<IConditionalModel> conditionalModels);
     ISugarQueryable<T> Where(string whereString, object parameters = null);
     ISugarQueryable<T> WhereIF(bool isWhere, Expression<Func<T, bool>> expression);
-    List<T> ToList();
     Task<List<T>> ToListAsync();
     Task<List<T>> ToPageListAsync(int pageNumber, int pageSize, RefAsync<int> totalNumber);
     Task<List<T>> ToTreeAsync(string childPropertyName, string parentIdPropertyName, object rootValue, string primaryKeyPropertyName);

@@ -123,8 +123,6 @@ internal sealed class SugarQueryable<T> : ISugarQueryable<T>
 
     public ISugarQueryable<T> WhereIF(bool isWhere, Expression<Func<T, bool>> expression) => isWhere ? Where(expression) : this;
 
-    public List<T> ToList() => ToListAsync().GetAwaiter().GetResult();
-
     public Task<List<T>> ToListAsync() => Builder.ToListAsync<T>();
 
     public async Task<List<T>> ToPageListAsync(int pageNumber, int pageSize, RefAsync<int> totalNumber)

@@ -91,8 +91,6 @@ internal sealed class InsertableProvider<T> : IInsertable<T> where T : class, ne
         return db.EntityMaintenance.GetEntityInfo(typeof(T)).Columns.First(c => c.IsPrimarykey).PropertyInfo.GetValue(item);
     }
 
-    public int ExecuteCommand() => ExecuteCommandAsync().GetAwaiter().GetResult();
-
     public async Task<int> ExecuteCommandAsync()
     {
         var count = 0;

@@ -8,7 +8,6 @@ public interface IInsertable<T>
 {
     IInsertable<T> IgnoreColumns(params string[] columns);
     IInsertable<T> IgnoreColumns(Expression<Func<T, object>> columns);
-    int ExecuteCommand();
     Task<int> ExecuteCommandAsync();
     Task<long> ExecuteReturnBigIdentityAsync();
     Task<long> ExecuteReturnSnowflakeIdAsync();
