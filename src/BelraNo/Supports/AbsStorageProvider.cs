@@ -119,24 +119,10 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
     /// <returns></returns>
     public async Task<bool> Validate(Stream stream)
     {
-        // The first two bytes are written as their decimal values one after the other and matched
-        // against FileTypes, e.g. 0x89 0x50 (PNG) gives "13780".
-        var temp = new StringBuilder();
-        // 通过byte字节锁定前两位
-        var bytes = new byte[2];
-        await stream.ReadAsync(bytes);
-        foreach (var item in bytes)
-        {
-            // 文件头：字节的十进制值
-            temp.Append(item);
-        }
-
-        // 指针回到文件流开头
-        stream.Seek(0, SeekOrigin.Begin);
-        // The stream must be seekable; rewinding lets the caller save the whole file after
-        // validation.
-        stream.Position = 0;
-        var fileSignCode = temp.ToString();
+        // The file signature (first two bytes, e.g. "13780" for PNG) is matched against FileTypes.
+        // The stream must be seekable; GetFileTypeMetaData rewinds it, so the caller can save the
+        // whole file after validation.
+        var fileSignCode = this.GetFileTypeMetaData(stream);
         if (this.Options.Value.FileTypes.Contains(fileSignCode))
         {
             return true;
