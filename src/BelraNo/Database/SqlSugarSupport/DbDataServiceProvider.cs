@@ -624,7 +624,7 @@ namespace BelraNo.Database.SqlSugarSupport
                         // Predicate that tells whether an incoming item keeps an existing row:
                         // many-to-many compares the link's child column with the item's Id,
                         // one-to-many the child's Id. Existing rows no item keeps are deleted.
-                        Func<object, Dictionary<string, object>, bool> detectDeleteDataFunc = (item, item1) => true;
+                        Func<object, Dictionary<string, object>, bool> detectDeleteDataFunc = (item, item1) => (string)Clay.Object(item)[mapFieldName] == Convert.ToString(item1.GetValueOrDefault(nameof(IDataEntity.Id)));
                         if (navigate.GetNavigateType() == NavigateType.ManyToMany)
                         {
                             mapFieldName = navigate.GetName2();
@@ -632,14 +632,12 @@ namespace BelraNo.Database.SqlSugarSupport
                                 GetDbDataList(navigate.GetMappingType(), $"new (x.{nameof(IDataEntity.Id)}, x.{navigate.GetName()},x.{mapFieldName})",
                                     $"x=>x.{navigate.GetName()}=={mainRecId}");
                             rawDataList = dbData;
-                            detectDeleteDataFunc = (item, item1) => (string)Clay.Object(item)[mapFieldName] == Convert.ToString(item1.GetValueOrDefault(nameof(IDataEntity.Id)));
                         }
                         else if (navigate.GetNavigateType() == NavigateType.OneToMany)
                         {
                             rawDataList = await GetDbDataList(navigateEntityType,
                                 $"new (x.{mapFieldName},x.{navigate.GetName()})",
                                 $"x=>x.{navigate.GetName()}=={mainRecId}");
-                            detectDeleteDataFunc = (item, item1) => (string)Clay.Object(item)[mapFieldName] == Convert.ToString(item1.GetValueOrDefault(nameof(IDataEntity.Id)));
                         }
                         // With no existing rows nothing is deleted. With existing rows but an
                         // empty incoming list, every existing row is deleted.

@@ -340,9 +340,9 @@ namespace BelraNo.Database.Dataview.Extentions
                     object? rawData = null;
 
                     var mapFieldName = nameof(IDataEntity.Id);
-                    // The detector tells whether an incoming item keeps an existing row. The default
-                    // keeps everything, so with an unrecognized navigate type nothing is deleted.
-                    Func<Dictionary<string, object>, Dictionary<string, object>, bool> detectDeleteDataFunc = (item, _) => true;
+                    // The detector tells whether an incoming item keeps an existing row: the row's child
+                    // id (its Id, or for many-to-many the link's Name2 column) equals the item's Id.
+                    Func<Dictionary<string, object>, Dictionary<string, object>, bool> detectDeleteDataFunc = (item, dataItem) => Convert.ToString(item[mapFieldName]) == Convert.ToString(dataItem.GetValueOrDefault(nameof(IDataEntity.Id)));
                     if (navigate.GetNavigateType() == NavigateType.ManyToMany)
                     {
                         mapFieldName = navigate.GetName2();
@@ -350,8 +350,6 @@ namespace BelraNo.Database.Dataview.Extentions
                             .Select("x", $"new (x.{nameof(IDataEntity.Id)}, x.{navigate.GetName()},x.{mapFieldName})", typeof(Dictionary<string, object>))
                             .Where("it", $"it=>it.{navigate.GetName()}=={mainRecId}")
                             .ToListAsync();
-                        // The incoming items are rows of the other side: the link's child id is compared with the item's Id.
-                        detectDeleteDataFunc = (item, dataItem) => Convert.ToString(item[mapFieldName]) == Convert.ToString(dataItem.GetValueOrDefault(nameof(IDataEntity.Id)));
                     }
                     else if (navigate.GetNavigateType() == NavigateType.OneToMany)
                     {
@@ -361,7 +359,6 @@ namespace BelraNo.Database.Dataview.Extentions
                             .Select("x", $"new (x.{mapFieldName},x.{navigate.GetName()})", typeof(Dictionary<string, object>))
                             .Where("it", $"it=>it.{navigate.GetName()}=={mainRecId}")
                             .ToListAsync();
-                        detectDeleteDataFunc = (item, dataItem) => Convert.ToString(item[mapFieldName]) == Convert.ToString(dataItem.GetValueOrDefault(nameof(IDataEntity.Id)));
                     }
 
                     var rawDataList = rawData as List<Dictionary<string, object>>;
