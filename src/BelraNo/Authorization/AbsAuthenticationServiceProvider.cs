@@ -236,13 +236,13 @@ namespace BelraNo.Authorization
                 // GetTokenByRequest and deleted in Logout.
                 httpContext.Response.Cookies.Append("MKC-" + AppOptions.AppKey + "-" + ACCESS_TOKEN_KEY, token, new CookieOptions
                 {
-                    Expires = DateTime.Now.AddMinutes(ExpiredTime + ClockSkew),
+                    Expires = DateTime.Now.AddMinutes(ExpiredTime).AddSeconds(ClockSkew),
                     HttpOnly = true,
                     Secure = true,
                 });
                 httpContext.Response.Cookies.Append("MKC-" + AppOptions.AppKey + "-" + X_ACCESS_TOKEN_KEY, refreshToken, new CookieOptions
                 {
-                    Expires = DateTime.Now.AddMinutes(RefreshTokenExpiredTime + ClockSkew),
+                    Expires = DateTime.Now.AddMinutes(RefreshTokenExpiredTime).AddSeconds(ClockSkew),
                     HttpOnly = true,
                     Secure = true,
                 });

@@ -68,9 +68,9 @@ public class BelraNoAuthorizeHandler : IAuthorizationHandler {
                 // authResult unchanged.
                 foreach (var requirement in context.PendingRequirements) {
                     if (requirement is ClaimsAuthorizationRequirement car) {
-                        // A missing claim is compared as an empty string, and null AllowedValues
-                        // counts as a failure.
-                        if (car.AllowedValues?.Contains(user.Claims.FirstOrDefault(item => item.Type == car.ClaimType)?.Value ?? "") ?? false) {
+                        // A missing claim is compared as an empty string; with null AllowedValues
+                        // holding the claim is enough.
+                        if (car.AllowedValues?.Contains(user.Claims.FirstOrDefault(item => item.Type == car.ClaimType)?.Value ?? "") ?? user.HasClaim(item => item.Type == car.ClaimType)) {
                             context.Succeed(car);
                         }
                         else {
