@@ -212,7 +212,6 @@ public interface ISqlSugarClient
     ISugarQueryable<T> SqlQueryable<T>(string sql) where T : class, new();
     QueryMethodInfo QueryableByObject(Type entityType, string shortName);
     IInsertable<T> Insertable<T>(T insertObj) where T : class, new();
-    IUpdateable<T> Updateable<T>() where T : class, new();
     IUpdateable<T> Updateable<T>(T updateObj) where T : class, new();
     IDeleteable<T> Deleteable<T>() where T : class, new();
     IStorageable<T> Storageable<T>(List<T> dataList) where T : class, new();
@@ -279,7 +278,6 @@ public class SqlSugarClient : ISqlSugarClient, IDisposable
     public ISugarQueryable<T> SqlQueryable<T>(string sql) where T : class, new() => QueryableFactory.FromSql<T>(this, sql);
     public QueryMethodInfo QueryableByObject(Type entityType, string shortName) => QueryableFactory.ByObject(this, entityType, shortName);
     public IInsertable<T> Insertable<T>(T insertObj) where T : class, new() => new InsertableProvider<T>(this, new List<T> { insertObj });
-    public IUpdateable<T> Updateable<T>() where T : class, new() => new UpdateableProvider<T>(this, new List<T>());
     public IUpdateable<T> Updateable<T>(T updateObj) where T : class, new() => new UpdateableProvider<T>(this, new List<T> { updateObj });
     public IDeleteable<T> Deleteable<T>() where T : class, new() => new DeleteableProvider<T>(this);
     public IStorageable<T> Storageable<T>(List<T> dataList) where T : class, new() => new StorageableProvider<T>(this, dataList);

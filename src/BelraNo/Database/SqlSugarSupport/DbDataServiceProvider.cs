@@ -349,11 +349,12 @@ namespace BelraNo.Database.SqlSugarSupport
             try
             {
                 await SqlSugarClient.AsTenant().BeginTranAsync();
-                // All items are saved within the one transaction, and any failure rolls back every
-                // item.
-                var result = await Task.WhenAll(saveTargetList.Select(item => SingleSave(item, new List<string>())));
+                // All items are saved one after another within the one transaction, and any failure
+                // rolls back every item.
+                var result = new List<long>();
+                foreach (var item in saveTargetList) result.Add(await SingleSave(item, new List<string>()));
                 await SqlSugarClient.AsTenant().CommitTranAsync();
-                return result.ToList();
+                return result;
             }
             catch
             {
@@ -434,7 +435,9 @@ namespace BelraNo.Database.SqlSugarSupport
         /// <returns></returns>
         internal async Task<List<long>> InternalSaveData(IEnumerable<IDictionary<string, object>> saveTargetList)
         {
-            var results = await Task.WhenAll(saveTargetList.Select(dataItem =>
+            // Select is lazy, so each item's save starts only after the previous one is awaited.
+            var results = new List<long>();
+            foreach (var save in saveTargetList.Select(dataItem =>
             {
                 var dvType = typeof(T);
                 T entityInstace = new T();
@@ -453,8 +456,8 @@ namespace BelraNo.Database.SqlSugarSupport
                     .ToList();
                 var task = SingleSave(entityInstace, ignoreColumns);
                 return task;
-            }));
-            return results.ToList();
+            })) results.Add(await save);
+            return results;
         }
 
         /// <summary>

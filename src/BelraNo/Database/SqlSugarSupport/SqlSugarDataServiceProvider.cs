@@ -62,14 +62,14 @@ namespace BelraNo.Database.SqlSugarSupport
             {
                 if (member != null)
                 {
-                    if (typeof(IEnumerable<>).IsAssignableFrom(member.GetType()))
+                    if (member.PropertyType.IsGenericType && typeof(IEnumerable).IsAssignableFrom(member.PropertyType.GetGenericTypeDefinition()))
                     {
                         if (member.GetValue(entity) is not IEnumerable<object> list)
                         {
                             continue;
                         }
 
-                        var DetailEntityType = member.GetType().GetGenericArguments()[0];
+                        var DetailEntityType = member.PropertyType.GetGenericArguments()[0];
                         // Select is lazy, so the nested dictionaries are built only when the
                         // sequence is enumerated.
                         value.Add(member.Name,
@@ -116,7 +116,7 @@ namespace BelraNo.Database.SqlSugarSupport
             var members = type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy)
                 .Where(memberInfo => memberInfo.GetCustomAttribute<SugarColumn>() != null).ToList();
             var primaryKeyMember = members
-                .Where(propertyInfo => propertyInfo.GetCustomAttribute<SugarColumn>()?.IsPrimaryKey ?? false).First();
+                .Where(propertyInfo => propertyInfo.GetCustomAttribute<SugarColumn>()?.IsPrimaryKey ?? false).FirstOrDefault();
             if (primaryKeyMember == null)
             {
                 throw new Exception($"{type.Name} 主键未配置");
@@ -158,7 +158,12 @@ namespace BelraNo.Database.SqlSugarSupport
                 var insertMethod = insert.GetType().GetMethod("IgnoreColumns", new[] { typeof(string[]) });
                 insert = insertMethod
                     .Invoke(insert, new object?[] { ignoreProps.Select(item => item.Name).ToArray() }) as IInsertable<T0>;
-                if (primaryAttr.IsIdentity)
+                // A row classed as existing keeps its key; only a row to insert gets a new one.
+                if (insertResult.InsertList.Count == 0)
+                {
+                    idList.Add(Convert.ToInt64(saveTarget[primaryKeyMember.Name]));
+                }
+                else if (primaryAttr.IsIdentity)
                 {
                     var newPrimaryKeyId = insert.ExecuteReturnIdentity();
                     // The new key is written back into the caller's dictionary, and the navigation

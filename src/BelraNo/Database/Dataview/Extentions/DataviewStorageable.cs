@@ -79,7 +79,7 @@ namespace BelraNo.Database.Dataview.Extentions
                 {
                     // Creator and CreatedAt are excluded on update so the original creation data
                     // is never overwritten.
-                    var updateable = DbClient.Updateable<T>().IgnoreColumns(InnerIgnoreColumns.ToArray()).SetColumns(it => data).IgnoreColumns(it => new { it.Id, it.Creator, it.CreatedAt });
+                    var updateable = DbClient.Updateable(data).IgnoreColumns(InnerIgnoreColumns.ToArray()).SetColumns(it => data).IgnoreColumns(it => new { it.Id, it.Creator, it.CreatedAt });
                     // With version validation on, SqlSugar's optimistic lock is used; a stale
                     // version then throws inside the try, and the catch rethrows it wrapped in
                     // DataviewStorageableException.
@@ -123,9 +123,11 @@ namespace BelraNo.Database.Dataview.Extentions
         /// <returns>返回新增Id列表</returns>
         public async Task<List<long>> Save(IEnumerable<T> dataList)
         {
-            // All saves start at once on the same DbClient and results come back in input order; a
-            // failed save surfaces when its Result is read.
-            return await new TaskFactory().ContinueWhenAll(dataList.Select(Save).ToArray(), list => list.Select(item => item.Result).ToList());
+            // The saves share one DbClient, so each starts after the previous one is done; results
+            // come back in input order.
+            var ids = new List<long>();
+            foreach (var data in dataList) ids.Add(await Save(data));
+            return ids;
         }
 
 
@@ -164,7 +166,9 @@ namespace BelraNo.Database.Dataview.Extentions
         /// <exception cref="DataviewStorageableException">保存失败抛出的异常类型</exception>
         public async Task<List<long>> Save(IEnumerable<IDictionary<string, object>> dataList)
         {
-            return await new TaskFactory().ContinueWhenAll(dataList.Select(item => new DataviewStorageable<T>(DbClient).Save(item)).ToArray(), list => list.Select(item => item.Result).ToList());
+            var ids = new List<long>();
+            foreach (var item in dataList) ids.Add(await new DataviewStorageable<T>(DbClient).Save(item));
+            return ids;
         }
 
         #region 启用事务保存数据方法单独封装一层
