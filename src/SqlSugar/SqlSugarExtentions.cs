@@ -60,10 +60,12 @@ namespace SqlSugar
                     var args = navigateionOption == null ? new object[] { fieldName } : new object[] { fieldName, navigateionOption };
                     // The first segment of each path starts an include and later segments extend
                     // it. The overload with an options argument is used only when the path has an
-                    // entry.
-                    methodInfo = type.GetMethod(isFirst ? "IncludeByNameString" : "ThenIncludeByNameString", parms);
+                    // entry. The first call is made on the task itself, each later one on the
+                    // method info the call before returned.
+                    var target = result ?? updateAndInsertAndDeleteInfo;
+                    methodInfo = (result == null ? target.GetType() : type).GetMethod(isFirst ? "IncludeByNameString" : "ThenIncludeByNameString", parms);
                     isFirst = false;
-                    result = methodInfo?.Invoke(updateAndInsertAndDeleteInfo, args);
+                    result = methodInfo?.Invoke(target, args);
                 });
 
             });

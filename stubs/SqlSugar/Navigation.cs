@@ -14,7 +14,8 @@ public class NavPathStep
     public object Options { get; set; }
 }
 
-/// <summary>The chain of included paths: IncludeByNameString starts a path, ThenIncludeByNameString extends the last one.</summary>
+/// <summary>The chain of included paths: IncludeByNameString starts a path, ThenIncludeByNameString extends the last one.
+/// A task's first IncludeByNameString gives a new chain; the later calls are made on that chain.</summary>
 public abstract class NavMethodInfo
 {
     public List<List<NavPathStep>> IncludedPaths { get; } = new();
@@ -56,23 +57,29 @@ public class DeleteNavMethodInfo : NavMethodInfo
     public DeleteNavMethodInfo ThenIncludeByNameString(string navMemberName, DeleteNavOptions deleteNavOptions) { ThenInclude(navMemberName, deleteNavOptions); return this; }
 }
 
-public class InsertNavTaskInit<Root, T> : InsertNavMethodInfo where Root : class, new() where T : class, new()
+public class InsertNavTaskInit<Root, T> where Root : class, new() where T : class, new()
 {
     internal InsertNavTaskInit(SqlSugarClient context, List<Root> roots) { Context = context; Roots = roots; }
     internal SqlSugarClient Context { get; }
     public List<Root> Roots { get; }
+    public InsertNavMethodInfo IncludeByNameString(string navMemberName) => new InsertNavMethodInfo().IncludeByNameString(navMemberName);
+    public InsertNavMethodInfo IncludeByNameString(string navMemberName, InsertNavOptions insertNavOptions) => new InsertNavMethodInfo().IncludeByNameString(navMemberName, insertNavOptions);
 }
 
-public class UpdateNavTaskInit<Root, T> : UpdateNavMethodInfo where Root : class, new() where T : class, new()
+public class UpdateNavTaskInit<Root, T> where Root : class, new() where T : class, new()
 {
     internal UpdateNavTaskInit(SqlSugarClient context, List<Root> roots) { Context = context; Roots = roots; }
     internal SqlSugarClient Context { get; }
     public List<Root> Roots { get; }
+    public UpdateNavMethodInfo IncludeByNameString(string navMemberName) => new UpdateNavMethodInfo().IncludeByNameString(navMemberName);
+    public UpdateNavMethodInfo IncludeByNameString(string navMemberName, UpdateNavOptions updateNavOptions) => new UpdateNavMethodInfo().IncludeByNameString(navMemberName, updateNavOptions);
 }
 
-public class DeleteNavTaskInit<Root, T> : DeleteNavMethodInfo where Root : class, new() where T : class, new()
+public class DeleteNavTaskInit<Root, T> where Root : class, new() where T : class, new()
 {
     internal DeleteNavTaskInit(SqlSugarClient context, List<Root> roots) { Context = context; Roots = roots; }
     internal SqlSugarClient Context { get; }
     public List<Root> Roots { get; }
+    public DeleteNavMethodInfo IncludeByNameString(string navMemberName) => new DeleteNavMethodInfo().IncludeByNameString(navMemberName);
+    public DeleteNavMethodInfo IncludeByNameString(string navMemberName, DeleteNavOptions deleteNavOptions) => new DeleteNavMethodInfo().IncludeByNameString(navMemberName, deleteNavOptions);
 }

@@ -38,9 +38,10 @@ namespace SqlSugar.Attributes
             }
             catch
             {
-                // Reached if begin, the action pipeline or commit throws; the exception is not
-                // rethrown.
+                // Reached if begin, the action pipeline or commit throws; the exception is
+                // rethrown after the rollback.
                 await this.SqlClient.Ado.RollbackTranAsync();
+                throw;
             }
         }
     }

@@ -25,8 +25,9 @@ public class AutoTransactionAttribute(ISqlSugarClient sqlClient) : Attribute, IA
         }
         catch
         {
-            // An exception from begin or commit undoes the action's writes.
+            // An exception from begin or commit undoes the action's writes and is passed on.
             await SqlClient.Ado.RollbackTranAsync();
+            throw;
         }
     }
 }

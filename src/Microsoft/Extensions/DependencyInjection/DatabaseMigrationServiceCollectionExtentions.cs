@@ -23,7 +23,7 @@ public static class DatabaseMigrationServiceCollectionExtentions
         var partManager = (services.FirstOrDefault(s => s.ServiceType == typeof(ApplicationPartManager))?.ImplementationInstance as ApplicationPartManager)
             ?? throw new InvalidOperationException("`AddDatabaseMigration` must be invoked after `AddControllers`.");
         string assemblyName = "BelraNo.Database.Migration";
-        if (partManager.ApplicationParts.Any(u => u.Name != assemblyName))
+        if (partManager.ApplicationParts.All(u => u.Name != assemblyName))
         {
             foreach (Type item in SysaLio.EffectiveTypes)
             {

@@ -89,7 +89,7 @@ public static class DataviewServiceCollectionExtentions
                 Assembly dvAssemblie = DataviewControllerGennerator.Generate(moduleAssembly, dvTypesMap, appModule.GetType().GetCustomAttribute<AppModuleNameAttribute>()?.Name);
                 // Generated types are appended so later scans of EffectiveTypes include them.
                 SysaLio.EffectiveTypes = SysaLio.EffectiveTypes.Concat(dvAssemblie.GetTypes().Where(t => !(typeof(Microsoft.AspNetCore.Mvc.Controller).IsAssignableFrom(t) || !typeof(Microsoft.AspNetCore.Mvc.ControllerBase).IsAssignableFrom(t)) || t.IsDefined(typeof(Microsoft.AspNetCore.Mvc.ApiControllerAttribute), inherit: true)));
-                if (partManager.ApplicationParts.Any(u => u.Name != dvAssemblie.GetName().Name))
+                if (partManager.ApplicationParts.All(u => u.Name != dvAssemblie.GetName().Name))
                 {
                     // The assembly must be an application part for MVC to discover its
                     // controllers.
