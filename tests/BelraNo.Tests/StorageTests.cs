@@ -106,6 +106,8 @@ public class StorageTests
 
         Assert.Equal(listed, EntryNames(storage.GetDirectoryZipBytes(Today)));
         Assert.Equal(new[] { a.FileName, b.FileName }.OrderBy(n => n), EntryNames(storage.GetBatchZipBytes([a.RelativePath, b.RelativePath])));
+        // The files read into the archives are closed again.
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget), t => t == a.SavePath || t == b.SavePath);
 
         Assert.Equal($"{Today}/{a.FileName}", storage.GetRelativeSaveRootPath($"/Uploads/{Today}/{a.FileName}"));
         Assert.Equal("/other/x.png", storage.GetRelativeSaveRootPath("other/x.png"));

@@ -215,9 +215,10 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
                         // 创建 Zip 文件条目
                         var zipEntry = zip.CreateEntry(fileInfo.Name);
                         using (var entryStream = zipEntry.Open())
+                        using (var readStream = fileInfo.CreateReadStream())
                         {
                             // 将文件内容复制到 Zip 文件条目
-                            fileInfo.CreateReadStream().CopyTo(entryStream);
+                            readStream.CopyTo(entryStream);
                         }
                     }
                 });
@@ -265,9 +266,10 @@ public abstract class AbsStorageProvider : IStorageProvider, IFileProvider
                     // 创建 Zip 文件条目
                     var zipEntry = zip.CreateEntry(fileInfo.Name);
                     using (var entryStream = zipEntry.Open())
+                    using (var readStream = fileInfo.CreateReadStream())
                     {
                         // 将文件内容复制到 Zip 文件条目
-                        fileInfo.CreateReadStream().CopyTo(entryStream);
+                        readStream.CopyTo(entryStream);
                     }
                 });
 

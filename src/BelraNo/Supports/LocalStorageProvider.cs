@@ -36,7 +36,7 @@ namespace BelraNo.Supports
         /// <returns></returns>
         public async override Task<StorageResult> Save(Stream stream, string fileName)
         {
-            string dirName = DateTime.Now.ToString("yyyy/MM/dd");  //      2022/08/30
+            string dirName = DateTime.Now.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);  //      2022/08/30
             string saveDirPath = (SaveRootDir + "/" + dirName).ToLocalFileSystemPath();
             string saveFilePath = (saveDirPath + "/" + fileName).ToLocalFileSystemPath();
             string fullDirPath = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(saveDirPath)) + System.IO.Path.DirectorySeparatorChar;

@@ -56,7 +56,7 @@ public class S3StorageProvider : AbsStorageProvider
         // Client-supplied folders are dropped, so every upload lands directly in the date folder.
         fileName = GetPlainFileName(fileName);
         // The folder name comes from the local clock, giving one folder per day.
-        var dirName = DateTime.Now.ToString("yyyy/MM/dd");
+        var dirName = DateTime.Now.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
         var saveDirPath = $"{Options.Value.SaveRootPath}/{dirName}".ToWebAccessPath();
         var saveFilePath = $"{saveDirPath}/{fileName}".ToWebAccessPath();
         var result = await this.S3Storage.Save(stream, saveFilePath);
