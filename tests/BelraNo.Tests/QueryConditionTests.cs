@@ -32,6 +32,9 @@ public class QueryConditionTests
         Assert.True(JToken.DeepEquals(JObject.Parse(
             "{\"Key\":-1,\"Value\":{\"FieldName\":\"u.id\",\"FieldValue\":[1,2],\"ConditionalType\":6,\"CSharpTypeName\":\"Int64\"}}"), other[0]));
         Assert.True(JToken.DeepEquals(list[1], other[1]));
+        // A join column names the joined table's column.
+        var join = QueryConditionGroupExtensions.ToConditionalJson<Employee>(QueryConditionGroup.Parse("[{\"f\":\"deptName\",\"v\":\"d\"}]"))[0]["ConditionalList"];
+        Assert.Equal("d.Name", (string)join[0]["Value"]["FieldName"]);
     }
 
     [Fact]

@@ -56,14 +56,14 @@ namespace BelraNo.Dataview
         /// <returns>返回新插入的Id结果组</returns>
         public List<long> Storageable(List<T> data)
         {
-            //单次更新的 Id
-            var updateIds = data.Where(item => item.Id > 0).Select(item => item.Id);
-
             //使用 SqlSugar 内置的 Storageable 方法 (拆分插入和更新)
             var storageable = SqlSugarClient.Storageable(data)
                 .SplitUpdate(it => it.Any())
                 .SplitInsert(it => true)
                 .ToStorage();
+
+            //单次更新的 Id（只有表中已有的行）
+            var updateIds = storageable.UpdateList.Select(item => item.Id);
 
             //插入并获取 Id 集合
             var insertIds = storageable.AsInsertable.IgnoreColumns(nameof(BaseEntity.Id)).ExecuteReturnPkList<long>();

@@ -18,10 +18,9 @@ namespace BelraNo.Dataview
             // An unknown field yields an empty expression rather than an error.
             if (entityField == null) return result;
 
-            // Attributes are read from the property's type, not from the property itself, so only
-            // a type carrying JoinColumnAttribute or SugarColumn changes the result.
-            var sugarJoinColumnAttr = entityField.PropertyType.GetCustomAttribute<JoinColumnAttribute>();
-            var sugarColumnAttr = entityField.PropertyType.GetCustomAttribute<SugarColumn>();
+            // A JoinColumnAttribute on the property names the joined column; a SugarColumn its own.
+            var sugarJoinColumnAttr = entityField.GetCustomAttribute<JoinColumnAttribute>();
+            var sugarColumnAttr = entityField.GetCustomAttribute<SugarColumn>();
             if (sugarJoinColumnAttr != null)
             {
                 result = sugarJoinColumnAttr.Alias + "." + sugarJoinColumnAttr.Name;
@@ -29,7 +28,7 @@ namespace BelraNo.Dataview
             else
             {
                 var dataviewAttr = entityType.GetCustomAttribute<DataviewAttribute>();
-                var fieldName = (sugarColumnAttr != null ? sugarColumnAttr.ColumnName : entityField.Name.ToUnderline())!;
+                var fieldName = !string.IsNullOrEmpty(sugarColumnAttr?.ColumnName) ? sugarColumnAttr.ColumnName : entityField.Name.ToUnderline();
                 // With a dataview alias "v" and column "user_name" this gives "v.user_name";
                 // without an alias, the bare column name.
                 result = dataviewAttr != null && !string.IsNullOrEmpty(dataviewAttr.Alias) ? dataviewAttr.Alias + "." + fieldName : fieldName ?? "";
