@@ -48,7 +48,7 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task J2_sign_in_reads_the_user_back_from_header_and_cookie_and_log_out_ends_it()
+    public async Task Sign_in_reads_the_user_back_from_header_and_cookie_and_log_out_ends_it()
     {
         var (access, refresh, response) = await SignIn(201);
         Assert.Equal(access, await response.Content.ReadAsStringAsync());
@@ -75,7 +75,7 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task J3_a_valid_token_passes_and_none_or_a_bad_one_gets_401()
+    public async Task A_valid_token_passes_and_none_or_a_bad_one_gets_401()
     {
         var (access, refresh, _) = await SignIn(202);
         var ok = await Send("/account/protected", access);
@@ -100,7 +100,7 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task J3_client_policies_and_roles_are_enforced_and_refusal_answers_401()
+    public async Task Client_policies_and_roles_are_enforced_and_refusal_answers_401()
     {
         var app = await SignIn(203, "App", "admin");
         var mobile = await SignIn(204, "Mobile", "user", "admin");
@@ -126,7 +126,7 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task J4_an_expired_token_with_its_refresh_token_gets_new_tokens()
+    public async Task An_expired_token_with_its_refresh_token_gets_new_tokens()
     {
         var (expired, refresh, _) = await SignInExpired(207, "admin");
 
@@ -140,7 +140,7 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task J4_a_refresh_token_of_another_token_or_used_before_gets_401()
+    public async Task A_refresh_token_of_another_token_or_used_before_gets_401()
     {
         SysaLio.Settings.UseSingleSignIn = false;
         try

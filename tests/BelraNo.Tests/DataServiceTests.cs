@@ -31,7 +31,7 @@ public class DataServiceTests(ExampleHost host)
     }
 
     [Fact]
-    public async Task J6_conditions_with_every_operator_order_and_paging_with_total()
+    public async Task Conditions_with_every_operator_order_and_paging_with_total()
     {
         await Provider<Employee>().SaveData(new[] { 10, 20, 30, 40 }.Select((age, i) =>
             new Employee { Name = (char)('A' + i) + tag, Age = age, Email = age == 40 ? null : "e" }));

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace BelraNo.Tests;
 
-/// <summary>J13 database registration, J14 migrations, J17 action transactions, J18 blob converters.</summary>
+/// <summary>Database registration, migrations, action transactions and blob converters.</summary>
 [Collection(ExampleHostCollection.Name)]
 public class DatabaseTests(ExampleHost host)
 {

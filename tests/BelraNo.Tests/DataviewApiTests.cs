@@ -37,7 +37,7 @@ public class DataviewApiTests(ExampleHost host)
     }
 
     [Fact]
-    public async Task J5_generated_api_lists_with_encrypted_condition_and_order_saves_and_updates()
+    public async Task Generated_api_lists_with_encrypted_condition_and_order_saves_and_updates()
     {
         var tag = Guid.NewGuid().ToString("N")[..8];
         var deptId = (await Save("department", new[] { new { name = "D" + tag, code = "C" + tag } }))[0];

@@ -13,7 +13,7 @@ using Row = System.Collections.Generic.Dictionary<string, object>;
 
 namespace BelraNo.Tests;
 
-/// <summary>J7 dataview fluent API, J8 interaction context, J9 field helpers, J16 navigation helpers.</summary>
+/// <summary>The dataview fluent API, the interaction context, the field helpers and the navigation helpers.</summary>
 [Collection(ExampleHostCollection.Name)]
 public class FluentApiTests
 {

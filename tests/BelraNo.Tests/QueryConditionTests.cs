@@ -11,7 +11,7 @@ public class QueryConditionTests
     private const string Condition = "[{\"f\":\"id\",\"o\":\"in\",\"v\":[1,2]},\"or\",[{\"f\":\"deptName\",\"v\":\"d\"},\"and\",{\"f\":\"name\",\"o\":\"like\",\"v\":\"x\"}]]";
 
     [Fact]
-    public void J20_encrypted_conditions_become_conditional_models_in_both_versions()
+    public void Encrypted_conditions_become_conditional_models_in_both_versions()
     {
         var vo = new QueryListVO { Conditions = DataviewApiTests.Encrypt(Condition), OrderByConditions = DataviewApiTests.Encrypt("[{\"f\":\"age\",\"n\":\"desc\"}]") };
         var group = vo.GetQueryCondition();

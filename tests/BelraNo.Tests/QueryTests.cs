@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BelraNo.Tests;
 
-/// <summary>J15: MkSqlFunc in query expressions.</summary>
+/// <summary>MkSqlFunc in query expressions.</summary>
 [Collection(ExampleHostCollection.Name)]
 public class QueryTests
 {
