@@ -1,6 +1,7 @@
 using BelraNo.Dataview;
 using Example.Entities;
 using Newtonsoft.Json.Linq;
+using SqlSugar;
 using Xunit;
 
 namespace BelraNo.Tests;
@@ -21,7 +22,7 @@ public class QueryConditionTests
         var list = DbDataServiceConditionExtensions.ToConditionalJson<Employee>(group)[0]["ConditionalList"];
         Assert.True(JToken.DeepEquals(JObject.Parse(
             "{\"Key\":-1,\"Value\":{\"FieldName\":\"u.id\",\"FieldValue\":\"1','2\",\"ConditionalType\":6,\"CSharpTypeName\":\"Int64\"}}"), list[0]));
-        Assert.Equal(1, (int)list[1]["Key"]);
+        Assert.Equal(WhereType.Or, (WhereType)(int)list[1]["Key"]);
         var nested = list[1]["Value"]["ConditionalList"];
         Assert.Equal("d.name", (string)nested[0]["Value"]["FieldName"]);
         Assert.True(JToken.DeepEquals(JObject.Parse(
@@ -42,7 +43,7 @@ public class QueryConditionTests
     {
         var list = DbDataServiceConditionExtensions.ToConditionalJson<Employee>(
             QueryConditionGroup.Parse("[{\"f\":\"email\",\"v\":null},{\"f\":\"email\",\"o\":\"!=\",\"v\":null},{\"f\":\"email\",\"o\":\"is\",\"v\":null}]"))[0]["ConditionalList"];
-        Assert.Equal(new[] { 14, 12, 14 }, list.Select(c => (int)c["Value"]["ConditionalType"]));
+        Assert.Equal(new[] { ConditionalType.EqualNull, ConditionalType.IsNot, ConditionalType.EqualNull }, list.Select(c => (ConditionalType)(int)c["Value"]["ConditionalType"]));
         var error = Assert.Throws<Exception>(() => DbDataServiceConditionExtensions.ToConditionalJson<Employee>(QueryConditionGroup.Parse("[{\"f\":\"nope\",\"v\":1}]")));
         Assert.Contains("字段不存在", error.Message);
     }
