@@ -51,7 +51,6 @@ namespace SqlSugar
                 var layerKey = "";
                 fieldNames.ForEach(fieldName =>
                 {
-                    System.Reflection.MethodInfo? methodInfo = null;
                     // Options are keyed by the dotted path so far, e.g. "Customer.Items" for the
                     // second step of "Customer,Items".
                     layerKey += (layerKey == "" ? fieldName : $".{fieldName}");
@@ -63,7 +62,7 @@ namespace SqlSugar
                     // entry. The first call is made on the task itself, each later one on the
                     // method info the call before returned.
                     var target = result ?? updateAndInsertAndDeleteInfo;
-                    methodInfo = (result == null ? target.GetType() : type).GetMethod(isFirst ? "IncludeByNameString" : "ThenIncludeByNameString", parms);
+                    var methodInfo = (result == null ? target.GetType() : type).GetMethod(isFirst ? "IncludeByNameString" : "ThenIncludeByNameString", parms);
                     isFirst = false;
                     result = methodInfo?.Invoke(target, args);
                 });
@@ -119,7 +118,7 @@ namespace SqlSugar
                 {
                     return;
                 }
-                var result = methodInfo.Invoke(queryable, fieldNames.ToArray());
+                methodInfo.Invoke(queryable, fieldNames.ToArray());
             });
             return queryable;
         }

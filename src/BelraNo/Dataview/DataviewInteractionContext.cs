@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 namespace BelraNo.Dataview
 {
     /// <summary>
@@ -90,21 +89,10 @@ namespace BelraNo.Dataview
         /// <param name="data">要更新|插入的值</param>
         public long Storageable(T data)
         {
-            // 创建集合
-            List<T> list = new();
-            // 设置容量
-            CollectionsMarshal.SetCount(list, 1);
-            // 获取引用
-            Span<T> span = CollectionsMarshal.AsSpan(list);
-            // 元素赋值
-            int index = 0;
-            // SetCount made the count 1 without adding an item, so slot 0 is filled through the
-            // span. The list overload puts inserted ids ahead of updated ids, so index 0 is the
-            // new id for an insert or the existing Id for an update.
-            span[index] = data;
-            index++;
+            // The list overload puts inserted ids ahead of updated ids, so index 0 is the new id
+            // for an insert or the existing Id for an update.
             // 更新并返回数据Id
-            return Storageable(list)[0];
+            return Storageable([data])[0];
         }
     }
 }

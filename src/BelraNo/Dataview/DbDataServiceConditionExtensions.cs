@@ -142,7 +142,7 @@ public static partial class DbDataServiceConditionExtensions
             ["Value"] = new JObject{
                         ["FieldName"] = entityType.GetFieldSqlExpr(prop.Name, null),
                         ["FieldValue"] = fv,
-                        ["ConditionalType"] = (int)omap[opkey],
+                        ["ConditionalType"] = omap[opkey],
                         ["CSharpTypeName"] = csharpTypeName,
                     }
         };

@@ -81,7 +81,7 @@ namespace BelraNo.SqlSugarSupport
         static Action<SqlSugarClient> GetSqlSugarConfig(Action<SqlSugarClient> configAction)
         {
             var appOptions = MkApp.Settings;
-            Action<SqlSugarClient>? action = (client) =>
+            return (client) =>
             {
                 client.Ado.CommandTimeOut = 10; //设置超时时间 默认30秒
                 //注入软删除过滤器
@@ -173,7 +173,6 @@ namespace BelraNo.SqlSugarSupport
                 // handlers set above.
                 configAction?.Invoke(client);
             };
-            return action;
         }
 
         /// <summary>

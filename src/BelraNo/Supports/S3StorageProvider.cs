@@ -161,8 +161,7 @@ public class S3StorageProvider : AbsStorageProvider
         var fileOriginPath = filePath.StartsWith(saveRootPath, true, null)
             ? filePath
             : $"{saveRootPath}{filePath}".ToWebAccessPath();
-        var fileInfo = this.S3Storage.GetFileInfo(fileOriginPath);
-        return fileInfo;
+        return this.S3Storage.GetFileInfo(fileOriginPath);
     }
 
     /// <summary>

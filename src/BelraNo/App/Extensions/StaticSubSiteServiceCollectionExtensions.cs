@@ -110,9 +110,7 @@ namespace BelraNo.App.Extensions
                             if (filterType == null)
                                 throw new Exception("未找到授权过滤器 " + options.AuthFilterName);
 
-                            object _filterObj = Activator.CreateInstance(filterType);
-
-                            if (_filterObj is IEndpointFilter filter)
+                            if (Activator.CreateInstance(filterType) is IEndpointFilter filter)
                             {
                                 // Filters run in the order added, so the header override only runs
                                 // when the authorization filter passes the request on.

@@ -454,8 +454,7 @@ namespace BelraNo.Database.SqlSugarSupport
                                    !dataItem.Keys.Contains(item.Name.ToLowerCamelCase()))
                     .Select(item => item.Name)
                     .ToList();
-                var task = SingleSave(entityInstace, ignoreColumns);
-                return task;
+                return SingleSave(entityInstace, ignoreColumns);
             })) results.Add(await save);
             return results;
         }

@@ -35,9 +35,8 @@ public static class DataviewServiceCollectionExtentions
             ?? throw new InvalidOperationException("`AddDataviewApiControllers` must be invoked after `AddControllers`.");
         List<Type> dvTypes = new List<Type>();
         List<Type> dvControllerType = new List<Type>();
-        foreach (Type item in SysaLio.EffectiveTypes)
+        foreach (Type type in SysaLio.EffectiveTypes)
         {
-            Type type = item;
             // Only public, non-abstract classes are considered.
             if (type != null
                 && type.IsClass
@@ -47,7 +46,7 @@ public static class DataviewServiceCollectionExtentions
                 // Types flagged for generation skip the controller check below.
                 if (type.GetCustomAttribute<DataviewAttribute>()?.CreateApiController == true)//由框架自动生成Controller
                 {
-                    dvTypes.Add(item);
+                    dvTypes.Add(type);
                     continue;
                 }
 
@@ -56,7 +55,7 @@ public static class DataviewServiceCollectionExtentions
                 {
                     continue;
                 }
-                if (typeof(Microsoft.AspNetCore.Mvc.ControllerBase).IsAssignableFrom(item))   // 已手动定义ApiController
+                if (typeof(Microsoft.AspNetCore.Mvc.ControllerBase).IsAssignableFrom(type))   // 已手动定义ApiController
                 {
                     // A hand-written controller whose base is a generic such as
                     // DataviewApiController<T> records T. Its dataview then gets no generated
@@ -68,7 +67,7 @@ public static class DataviewServiceCollectionExtentions
                                )
                         )
                     {
-                        dvControllerType.Add(item.BaseType.GenericTypeArguments[0]);
+                        dvControllerType.Add(type.BaseType.GenericTypeArguments[0]);
                     }
                 }
             }
