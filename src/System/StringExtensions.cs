@@ -222,7 +222,7 @@ public static class StringExtensions
     /// <returns></returns>
     public static string ToWebAccessPath(this string path)
     {
-        string queary = "";
+        string scheme = "";
         if (path.StartsWith("http://") || path.StartsWith("https://"))
         {
             // The scheme is set aside only when "://" occurs once, so its double slash survives
@@ -230,12 +230,12 @@ public static class StringExtensions
             var urls = path.Split("://", StringSplitOptions.None);
             if (urls.Length == 2)
             {
-                queary = urls[0] + "://";
+                scheme = urls[0] + "://";
                 path = urls[1];
             }
         }
         // "a\\b//c" becomes "a/b/c".
-        return queary + System.Text.RegularExpressions.Regex.Replace(path, "[/|\\\\]+", "/");
+        return scheme + System.Text.RegularExpressions.Regex.Replace(path, "[/|\\\\]+", "/");
     }
 
     /// <summary>

@@ -251,13 +251,13 @@ namespace BelraNo.Authorization
             httpContext.Response.Headers[ACCESS_TOKEN_KEY] = token;
             httpContext.Response.Headers[X_ACCESS_TOKEN_KEY] = refreshToken;
             string expose = "Access-Control-Expose-Headers";
-            httpContext.Response.Headers.TryGetValue(expose, out StringValues Access_Control_Expose_Headers);
+            httpContext.Response.Headers.TryGetValue(expose, out StringValues exposedHeaders);
 
             // Browsers only let script read custom response headers listed here. Merging with
             // existing values and Distinct keeps a second SetToken in the same response from
             // duplicating names.
             httpContext.Response.Headers[expose] = string.Join(',',
-                StringValues.Concat(Access_Control_Expose_Headers, new StringValues(new[] { ACCESS_TOKEN_KEY, X_ACCESS_TOKEN_KEY })).Distinct());
+                StringValues.Concat(exposedHeaders, new StringValues(new[] { ACCESS_TOKEN_KEY, X_ACCESS_TOKEN_KEY })).Distinct());
         }
 
 

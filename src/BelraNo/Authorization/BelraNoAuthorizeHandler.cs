@@ -12,10 +12,10 @@ public class BelraNoAuthorizeHandler : IAuthorizationHandler {
     protected static async Task<ClaimsPrincipal?> GetUserClaimsPrincipal(AuthorizationHandlerContext context) {
         var user = context.User.Identity;
         if (user is { IsAuthenticated: true }) {
-            var needWait = new[] { "f", "e", "s", "l", "k" };
+            var refreshTokenClaimTypes = new[] { "f", "e", "s", "l", "k" };
             // A principal carrying every one of these claim types yields null and is refused; one
             // lacking any of them passes through unchanged.
-            return needWait.All(k => context.User.Claims.Any(c => c.Type == k)) ? null : context.User;
+            return refreshTokenClaimTypes.All(k => context.User.Claims.Any(c => c.Type == k)) ? null : context.User;
         }
 
         var httpContext = context.GetCurrentHttpContext();

@@ -626,7 +626,7 @@ namespace BelraNo.Database.SqlSugarSupport
                         // Predicate that tells whether an incoming item keeps an existing row:
                         // many-to-many compares the link's child column with the item's Id,
                         // one-to-many the child's Id. Existing rows no item keeps are deleted.
-                        Func<object, Dictionary<string, object>, bool> detectDeleteDataFunc = (item, item1) => (string)Clay.Object(item)[mapFieldName] == Convert.ToString(item1.GetValueOrDefault(nameof(IDataEntity.Id)));
+                        Func<object, Dictionary<string, object>, bool> detectDeleteDataFunc = (item, dataItem) => (string)Clay.Object(item)[mapFieldName] == Convert.ToString(dataItem.GetValueOrDefault(nameof(IDataEntity.Id)));
                         if (navigate.GetNavigateType() == NavigateType.ManyToMany)
                         {
                             mapFieldName = navigate.GetName2();

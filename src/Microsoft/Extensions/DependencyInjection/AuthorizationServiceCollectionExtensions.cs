@@ -53,13 +53,13 @@ public static partial class AuthorizationServiceCollectionExtensions
             {
                 OnMessageReceived = async context =>
                 {
-                    var authSPS = context.HttpContext.RequestServices.GetService<IAuthenticationServiceProvider>();
-                    if (authSPS != null)
+                    var authService = context.HttpContext.RequestServices.GetService<IAuthenticationServiceProvider>();
+                    if (authService != null)
                     {
                         // With a provider registered, the token comes from it rather than the
                         // Authorization header. Without one, Token stays null and the handler
                         // reads the header itself.
-                        context.Token = await authSPS.GetToken(context.HttpContext);
+                        context.Token = await authService.GetToken(context.HttpContext);
 
                         if (string.IsNullOrEmpty(context.Token))
                         {
@@ -71,25 +71,25 @@ public static partial class AuthorizationServiceCollectionExtensions
                 },
                 OnAuthenticationFailed = async context =>
                 {
-                    var authSPS = context.HttpContext.RequestServices.GetService<IAuthenticationServiceProvider>();
+                    var authService = context.HttpContext.RequestServices.GetService<IAuthenticationServiceProvider>();
 
                     // Every path that does not finish a refresh signs out: no provider, a missing
                     // token, or a null refreshed token.
                     var isLogout = true;
-                    if (authSPS != null)
+                    if (authService != null)
                     {
-                        var expiredToken = await authSPS.GetToken(context.HttpContext);
-                        string refreshToken = authSPS.GetRefreshToken(context.HttpContext);
+                        var expiredToken = await authService.GetToken(context.HttpContext);
+                        string refreshToken = authService.GetRefreshToken(context.HttpContext);
                         if (!string.IsNullOrWhiteSpace(expiredToken) && !string.IsNullOrWhiteSpace(refreshToken))
                         {
-                            string token = await authSPS.GetRefreshedValidToken(expiredToken, refreshToken);
+                            string token = await authService.GetRefreshedValidToken(expiredToken, refreshToken);
                             if (token != null)
                             {
                                 // The principal must be set before Success(), because Success()
                                 // builds the ticket from it.
-                                context.Principal = authSPS.CreateClaimsPrincipalByToken(token);
+                                context.Principal = authService.CreateClaimsPrincipalByToken(token);
 
-                                authSPS.RefreshRequestToken(context.HttpContext as Microsoft.AspNetCore.Http.DefaultHttpContext, token);
+                                authService.RefreshRequestToken(context.HttpContext as Microsoft.AspNetCore.Http.DefaultHttpContext, token);
 
                                 context.Success();
                                 isLogout = false;
@@ -99,7 +99,7 @@ public static partial class AuthorizationServiceCollectionExtensions
                     if (isLogout)
                     {
                         context.HttpContext.SignoutToSwagger();
-                        authSPS?.Logout(null);
+                        authService?.Logout(null);
                     }
                 },
                 OnForbidden = context =>

@@ -340,7 +340,7 @@ namespace BelraNo.Database.Dataview.Extentions
                 {
                     //获取实际的泛型类型（如查询的字段名是　xx = List<SysAppAccessModel>，那么获取的类型是 SysAppAccessModel）
                     var actualType = field.PropertyType.GetGenericArguments()[0];
-                    var haveModifyList = new List<Dictionary<string, object>>();
+                    var deleteItems = new List<Dictionary<string, object>>();
                     object? rawData = null;
 
                     var mapFieldName = nameof(IDataEntity.Id);
@@ -371,9 +371,9 @@ namespace BelraNo.Database.Dataview.Extentions
                         // 检查当前数据库里的记录是否有需要删除的数据
                         //      如果 modifyDataList.Count > 0 说明是有需要修改的数据，返回没有被传入数据保留的记录
                         //      反之 modifyDataList.Count == 0 说明用户想清空里面可能为空的数据
-                        haveModifyList = rawDataList.Count > 0
+                        deleteItems = rawDataList.Count > 0
                             ? (modifyDataList.Count > 0 ? rawDataList.Where(item => !modifyDataList.Any(dataItem => detectDeleteDataFunc.Invoke(item, dataItem))).ToList() : rawDataList.ToList())
-                            : haveModifyList;
+                            : deleteItems;
 
                         // 修改并保存数据
                         var modifyDataResult = new List<long>();
@@ -384,12 +384,12 @@ namespace BelraNo.Database.Dataview.Extentions
                         }
 
                         // 删除数据
-                        if (haveModifyList.Any())
+                        if (deleteItems.Any())
                         {
-                            // Rows in haveModifyList are deleted after the incoming list is saved,
+                            // Rows in deleteItems are deleted after the incoming list is saved,
                             // so incoming and existing rows that match are written before the old
                             // ones are removed.
-                            await InternalCallDeleteById(db, actualType, haveModifyList.Select(item => item[mapFieldName].ToString()));
+                            await InternalCallDeleteById(db, actualType, deleteItems.Select(item => item[mapFieldName].ToString()));
                         }
 
                         if (navigate.GetNavigateType() == NavigateType.ManyToMany)
@@ -397,10 +397,10 @@ namespace BelraNo.Database.Dataview.Extentions
                             // For many-to-many, the mapping rows of removed items are deleted too,
                             // and new mapping rows are written only for saved ids not already in
                             // the existing rows.
-                            if (haveModifyList.Any())
-                                await InternalCallDeleteById(db, navigate.GetMappingType()!, haveModifyList.Select(item => item[nameof(IDataEntity.Id)].ToString()));
+                            if (deleteItems.Any())
+                                await InternalCallDeleteById(db, navigate.GetMappingType()!, deleteItems.Select(item => item[nameof(IDataEntity.Id)].ToString()));
                             // 将添加/修改后的数据ID写入关联里
-                            var addLinks = modifyDataResult.Where(oo => rawDataList.All(item => item[mapFieldName]?.ToString() != oo.ToString()))
+                            var addLinks = modifyDataResult.Where(id => rawDataList.All(item => item[mapFieldName]?.ToString() != id.ToString()))
                                 .Select(addId => new Dictionary<string, object> { { navigate.GetName2()!, addId }, { navigate.GetName()!, mainRecId } })
                                 .ToList();
                             if (addLinks.Any())
@@ -420,14 +420,14 @@ namespace BelraNo.Database.Dataview.Extentions
         /// </summary>
         private bool IsInnerIgnoreColumn(PropertyInfo fieldInfo)
         {
-            bool addOrAttr;
+            bool isNavigate;
             // The assignment inside the condition is deliberate: a property with Navigate is
             // recorded in NavigateColumns and also counted as ignored, because it is saved
             // separately rather than as a column.
-            if (addOrAttr = fieldInfo.HasAttribute<Navigate>()) NavigateColumns.Add(fieldInfo);
+            if (isNavigate = fieldInfo.HasAttribute<Navigate>()) NavigateColumns.Add(fieldInfo);
             // A property is ignored when it has Navigate, has no SugarColumn at all, or has a
             // SugarColumn marked IsIgnore; only explicitly mapped columns reach the SQL.
-            return addOrAttr || (!fieldInfo.HasAttribute<SugarColumn>() || fieldInfo.GetCustomAttribute<SugarColumn>()?.IsIgnore == true);
+            return isNavigate || (!fieldInfo.HasAttribute<SugarColumn>() || fieldInfo.GetCustomAttribute<SugarColumn>()?.IsIgnore == true);
         }
     }
 }
