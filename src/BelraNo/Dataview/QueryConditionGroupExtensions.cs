@@ -50,7 +50,7 @@ namespace BelraNo.Dataview
             var omap = new ConditionOperatorCharMap();
             Type entityType = typeof(T);
 
-            var json = new JArray() {
+            return new JArray() {
                     new JObject() {
                         ["ConditionalList"] = new JArray(
                             thisQcg
@@ -99,7 +99,7 @@ namespace BelraNo.Dataview
                                         propTypeName = entityField.PropertyType.GenericTypeArguments[0].Name;
                                     }
 
-                                    var result = new JObject() {
+                                    return new JObject() {
                                         ["Key"] = prevConditionalConnector,     // and: 0; or: 1
                                         ["Value"] = new JObject() {
                                             ["FieldName"] = entityType.GetFieldSqlExpr(f),
@@ -108,16 +108,14 @@ namespace BelraNo.Dataview
                                             ["CSharpTypeName"] = propTypeName
                                         }
                                     };
-                                    return result;
                                 }
                                 else if (item is QueryConditionGroup qcg)
                                 {
-                                    var result = new JObject()
+                                    return new JObject()
                                     {
                                         ["Key"] = prevConditionalConnector,
                                         ["Value"] = DbDataServiceConditionExtensions.ToConditionalJson<T>(qcg)[0]
                                     };
-                                    return result;
                                 }
                                 else
                                 {
@@ -138,7 +136,6 @@ namespace BelraNo.Dataview
                         ),
                     }
                 };
-            return json;
         }
 
         [GeneratedRegex("\\s+")]

@@ -49,7 +49,7 @@ public static class StorageExtensions
                 app.UseFileServer(new FileServerOptions()
                 {
                     RequestPath = storageOptions.AccessRootPath,
-                    FileProvider = (IFileProvider)app.ApplicationServices.GetService<IStorageProvider>()
+                    FileProvider = app.ApplicationServices.GetService<IStorageProvider>()
                 });
             }
         }

@@ -630,10 +630,9 @@ namespace BelraNo.Database.SqlSugarSupport
                         if (navigate.GetNavigateType() == NavigateType.ManyToMany)
                         {
                             mapFieldName = navigate.GetName2();
-                            var dbData = await
+                            rawDataList = await
                                 GetDbDataList(navigate.GetMappingType(), $"new (x.{nameof(IDataEntity.Id)}, x.{navigate.GetName()},x.{mapFieldName})",
                                     $"x=>x.{navigate.GetName()}=={mainRecId}");
-                            rawDataList = dbData;
                         }
                         else if (navigate.GetNavigateType() == NavigateType.OneToMany)
                         {
