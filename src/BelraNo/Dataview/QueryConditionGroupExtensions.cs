@@ -19,11 +19,11 @@ namespace BelraNo.Dataview
             if (entityField == null) return result;
 
             // A JoinColumnAttribute on the property names the joined column; a SugarColumn its own.
-            var sugarJoinColumnAttr = entityField.GetCustomAttribute<JoinColumnAttribute>();
+            var joinColumnAttr = entityField.GetCustomAttribute<JoinColumnAttribute>();
             var sugarColumnAttr = entityField.GetCustomAttribute<SugarColumn>();
-            if (sugarJoinColumnAttr != null)
+            if (joinColumnAttr != null)
             {
-                result = sugarJoinColumnAttr.Alias + "." + sugarJoinColumnAttr.Name;
+                result = joinColumnAttr.Alias + "." + joinColumnAttr.Name;
             }
             else
             {

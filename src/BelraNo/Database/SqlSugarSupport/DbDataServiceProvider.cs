@@ -165,10 +165,10 @@ namespace BelraNo.Database.SqlSugarSupport
             // A child is deleted only if the property has CascadeDeleteAttribute or the entity
             // type has one whose Name equals the property name.
             var navigate = field.GetCustomAttribute<Navigate>();
-            var caseDeleteOptions = typeof(T).GetCustomAttributes<CascadeDeleteAttribute>();
-            var resultCaseDelete = field.HasAttribute<CascadeDeleteAttribute>() ||
-                                   caseDeleteOptions.Any(item => item.Name == field.Name);
-            if (navigate == null || !resultCaseDelete)
+            var cascadeDeleteOptions = typeof(T).GetCustomAttributes<CascadeDeleteAttribute>();
+            var isCascadeDelete = field.HasAttribute<CascadeDeleteAttribute>() ||
+                                  cascadeDeleteOptions.Any(item => item.Name == field.Name);
+            if (navigate == null || !isCascadeDelete)
                 return;
 
             Type navigateEntityType = field.PropertyType;
@@ -573,10 +573,10 @@ namespace BelraNo.Database.SqlSugarSupport
             // Cascading needs CascadeSaveAttribute on the property, or one on the entity type
             // whose Name equals the property name.
             var navigate = field.GetCustomAttribute<Navigate>();
-            var caseSaveOptions = typeof(T).GetCustomAttributes<CascadeSaveAttribute>();
-            var resultCaseSave = field.HasAttribute<CascadeSaveAttribute>() ||
-                                 caseSaveOptions.Any(item => item.Name == field.Name);
-            if (navigate == null || !resultCaseSave)
+            var cascadeSaveOptions = typeof(T).GetCustomAttributes<CascadeSaveAttribute>();
+            var isCascadeSave = field.HasAttribute<CascadeSaveAttribute>() ||
+                                cascadeSaveOptions.Any(item => item.Name == field.Name);
+            if (navigate == null || !isCascadeSave)
                 return;
 
             //一对一

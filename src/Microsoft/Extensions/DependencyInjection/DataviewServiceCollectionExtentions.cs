@@ -81,11 +81,11 @@ public static class DataviewServiceCollectionExtentions
             Assembly moduleAssembly = appModule.GetType().Assembly;
             // Each module's remaining dataview types are compiled together into one assembly,
             // named from its AppModuleNameAttribute or null.
-            var dvTypesMap = dvTypes.Where(t => t.Assembly == moduleAssembly).ToList();
+            var moduleDvTypes = dvTypes.Where(t => t.Assembly == moduleAssembly).ToList();
 
-            if (dvTypesMap.Count > 0)
+            if (moduleDvTypes.Count > 0)
             {
-                Assembly dvAssemblie = DataviewControllerGennerator.Generate(moduleAssembly, dvTypesMap, appModule.GetType().GetCustomAttribute<AppModuleNameAttribute>()?.Name);
+                Assembly dvAssemblie = DataviewControllerGennerator.Generate(moduleAssembly, moduleDvTypes, appModule.GetType().GetCustomAttribute<AppModuleNameAttribute>()?.Name);
                 // Generated types are appended so later scans of EffectiveTypes include them.
                 SysaLio.EffectiveTypes = SysaLio.EffectiveTypes.Concat(dvAssemblie.GetTypes().Where(t => !(typeof(Microsoft.AspNetCore.Mvc.Controller).IsAssignableFrom(t) || !typeof(Microsoft.AspNetCore.Mvc.ControllerBase).IsAssignableFrom(t)) || t.IsDefined(typeof(Microsoft.AspNetCore.Mvc.ApiControllerAttribute), inherit: true)));
                 if (partManager.ApplicationParts.All(u => u.Name != dvAssemblie.GetName().Name))
