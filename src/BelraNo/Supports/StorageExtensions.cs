@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.FileProviders;
 using BelraNo.Supports.StorageProvider;
 
 namespace BelraNo.Supports;
